@@ -28,7 +28,7 @@ namespace ValheimAviation
     /// Aircraft, Controller and PersistentId are filled only on Assembled. A failure carries
     /// Message and, once a plan exists, the plan.
     /// </summary>
-    public class AssemblyResult
+    internal class AssemblyResult
     {
         public AssemblyOutcome Outcome;
         public string Message;

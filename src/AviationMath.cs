@@ -440,6 +440,37 @@ namespace ValheimAviation
             Stopping = 3
         }
 
+        /// <summary>What the player asked of the engine: the E toggle, the hub start or the cut-off switch.</summary>
+        public enum EngineRequestIntent
+        {
+            Toggle,
+            StartOnly,
+            StopOnly
+        }
+
+        public enum EngineRequestAction
+        {
+            None,
+            Start,
+            Stop,
+            CancelStart
+        }
+
+        public enum EngineRequestRefusal
+        {
+            None,
+            AlreadyRunning,
+            AlreadyStopped,
+            PropellerStillTurning
+        }
+
+        public enum HubAccess
+        {
+            Ok,
+            TooFar,
+            NotAllowed
+        }
+
         public static bool CanStartEngine(EngineLifecycleState state, bool drowned)
         {
             // A drowned engine cannot be started even when it is Stopped.
@@ -537,8 +568,8 @@ namespace ValheimAviation
         public static float ImpactDamage(float normalClosingSpeedMps, float thresholdMps, float damagePerMpsAboveThreshold)
         {
             var excess = normalClosingSpeedMps - thresholdMps;
-            // The negated test also sends a NaN excess to the zero branch.
-            return !(excess <= 0f) ? excess * damagePerMpsAboveThreshold : 0f;
+            // The comparison is false for a NaN excess, which goes to the zero branch too.
+            return excess > 0f ? excess * damagePerMpsAboveThreshold : 0f;
         }
 
         // Repeated samples of one sustained slam charge only the increase in the
