@@ -292,6 +292,12 @@ namespace ValheimAviation {
         internal static float NoiseListenerExpirySeconds => _noiseListenerExpirySeconds?.Value ?? 3f;
         internal static bool ShowPilotDiagnostics => _showPilotDiagnostics?.Value ?? false;
 
+        // Opt-in native material preview and its developer timber diagnostic - both off by default.
+        private static ConfigEntry<bool> _nativeMaterialPreview;
+        private static ConfigEntry<int> _previewWheelDiagnostic;
+        internal static bool NativeMaterialPreview => _nativeMaterialPreview?.Value ?? false;
+        internal static int PreviewWheelDiagnostic => _previewWheelDiagnostic?.Value ?? 0;
+
         private static bool _bound;
 
         /// <summary>
@@ -473,6 +479,11 @@ namespace ValheimAviation {
                     new AcceptableValueRange<float>(0f, 5f)));
             _showPilotDiagnostics = config.Bind("Development", "ShowPilotDiagnostics", false,
                 "Show development-only throttle and stall readouts while piloting. Disabled for normal play.");
+            _nativeMaterialPreview = config.Bind("Preview", "NativeMaterialPreview", false,
+                "Opt-in visual preview: spawn the aircraft from aircraft_material_preview.assetbundle and dress it in materials cloned from the game's own prefabs. Off keeps the accepted aircraft.");
+            _previewWheelDiagnostic = config.Bind("Preview", "WheelDiagnostic", 0,
+                new ConfigDescription("Developer diagnostic for the preview's timber: 0 off, 1 native timber with the donor's vertex ripple, 2 timber textures on the rigid Standard shader.",
+                    new AcceptableValueRange<int>(0, 2)));
             _fuelEnabled = config.Bind("Fuel", "FuelEnabled", FuelEnabled,
                 "Enables finite fuel: a fresh aircraft starts empty, the engine refuses to start without fuel, and a running engine consumes fuel and shuts down when depleted. OFF by default - with this false every fuel code path is skipped and engine/flight behaviour is byte-identical to before this task.");
             _fuelCapacityUnits = config.Bind("Fuel", "FuelCapacityUnits", FuelCapacityUnits,

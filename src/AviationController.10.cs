@@ -38,7 +38,7 @@ namespace ValheimAviation
 
             public GroundDustContactSample(bool touching, bool dustEligible, Vector3 point, Vector3 normal,
                 float rollSpeedMps, float slipSpeedMps, float closingSpeedMps)
-                : this(touching, dustEligible ? AviationMath.DustSurface.Terrain : AviationMath.DustSurface.None,
+                : this(touching, dustEligible ? AviationMath.DustSurface.Ground : AviationMath.DustSurface.None,
                     point, normal, rollSpeedMps, slipSpeedMps, closingSpeedMps)
             {
             }

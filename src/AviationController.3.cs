@@ -885,8 +885,8 @@ namespace ValheimAviation
             {
                 return DebugRecheckNoiseEligibilityOverride(ai);
             }
-            // Noise is ignored when it is disabled in config or when the NoMap global key is set.
-            if (!AviationConfig.NoiseEnabled || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap)))
+            // Noise is ignored when it is disabled in config or when the PassiveMobs global key is set.
+            if (!AviationConfig.NoiseEnabled || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.PassiveMobs)))
             {
                 return false;
             }
@@ -921,6 +921,57 @@ namespace ValheimAviation
         public static System.Func<BaseAI, bool> DebugMakeFixedRecheckResult(bool result)
         {
             return _ => result;
+        }
+
+        /// <summary>
+        /// The real world scan behind the noise pulse: every live creature with a BaseAI, with
+        /// the same inputs RecheckNoiseEligibilityNow computes and its distance to the origin.
+        /// The pulse itself applies the radius and the eligibility rules.
+        /// </summary>
+        private System.Collections.Generic.IEnumerable<NoiseCandidate> RealNoiseCandidates(Vector3 origin)
+        {
+            // A snapshot, so a reaction during the pulse cannot disturb the enumeration.
+            var candidates = new System.Collections.Generic.List<NoiseCandidate>();
+            foreach (Character ch in Character.GetAllCharacters())
+            {
+                if (ch == null)
+                {
+                    continue;
+                }
+                BaseAI ai = ch.GetComponent<BaseAI>();
+                if (ai == null)
+                {
+                    continue;
+                }
+                MonsterAI ma = ai as MonsterAI;
+                ZNetView zn = ch.GetComponent<ZNetView>();
+                candidates.Add(new NoiseCandidate
+                {
+                    HasAi = true,
+                    IsDead = ch.IsDead(),
+                    IsPlayer = ch.IsPlayer(),
+                    IsTamed = ch.IsTamed(),
+                    IsHostileFaction = IsHostileMonsterFaction(ch.GetFaction()),
+                    HasExistingTarget = ai.GetTargetCreature() != null || (ma != null && ma.GetStaticTarget() != null),
+                    IsAggravatableAndNotYetAggravated = ai.IsAggravatable() && !ai.IsAggravated(),
+                    AlreadyAlerted = ai.IsAlerted(),
+                    DistanceMeters = Vector3.Distance(ai.transform.position, origin),
+                    // The recheck right before the reaction also keeps it to the creature's owner,
+                    // the only peer that may change its state.
+                    Reactor = () =>
+                    {
+                        if (ai == null || !RecheckNoiseEligibilityNow(ai))
+                        {
+                            return false;
+                        }
+                        ai.Alert();
+                        return ai.IsAlerted();
+                    },
+                    Ai = ai,
+                    IsLocallyOwned = zn != null && zn.IsValid() && zn.IsOwner()
+                });
+            }
+            return candidates;
         }
     }
 }

@@ -116,10 +116,10 @@ namespace ValheimAviation
 
         public AviationMath.HammerRepairDecision RepairForHammer()
         {
-            // The decision is returned whatever it is. Health changes only when it is Restore.
+            // The decision is returned whatever it is. Health changes only when it is Repair.
             AviationMath.HammerRepairDecision decision = AviationMath.DecideHammerRepair(
                 AviationConfig.DamageEnabled, _destroyed, _health, AviationConfig.MaxHealth);
-            if (decision == AviationMath.HammerRepairDecision.Restore)
+            if (decision == AviationMath.HammerRepairDecision.Repair)
             {
                 Repair();
             }

@@ -120,6 +120,19 @@ namespace ValheimAviation
             }
         }
 
+        /// <summary>
+        /// The recorder has no I/O thread of its own: every record and flush is written
+        /// synchronously on the thread that steps the aircraft. This names that thread.
+        /// </summary>
+        private static string RecorderIoThreadLabel
+        {
+            get
+            {
+                System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
+                return string.IsNullOrEmpty(thread.Name) ? "thread-" + thread.ManagedThreadId : thread.Name;
+            }
+        }
+
         // Disabling the recorder mid-flight closes the file with `disabledByConfig`; enabling it
         // while piloted starts a new recording.
         private void HandleRecorderEnabledToggle(bool piloted)

@@ -783,7 +783,7 @@ namespace ValheimAviation
         private void StepRotor(float dt)
         {
             // A hand crank only turns a stopped engine on an intact aircraft.
-            if (_handCrank.Active && (_destroyed || _engineState != AviationMath.EngineLifecycleState.Off))
+            if (_handCrank.Active && (_destroyed || _engineState != AviationMath.EngineLifecycleState.Stopped))
             {
                 _handCrank.Cancel();
             }

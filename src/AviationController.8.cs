@@ -114,6 +114,20 @@ namespace ValheimAviation
             return (lowest, highest);
         }
 
+        // Ordering-only key: the coordinate rounded to the nearest millimetre, so corners that
+        // differ only by float noise tie and fall to the fixed tie-break order. The unrounded
+        // corner is what the callers return.
+        private static float CornerSortKey(float v)
+        {
+            return Mathf.Round(v / 0.001f) * 0.001f;
+        }
+
+        // The wingtip pick rounds the same way.
+        private static float ExtremeCornerSortKey(float v)
+        {
+            return CornerSortKey(v);
+        }
+
         // Returns the root-frame corner with the lowest or highest X, ties broken by Y then Z.
         private Vector3 ExtremeRootXCorner(Collider collider, bool wantMaxX)
         {

@@ -246,8 +246,8 @@ internal sealed class AviationCopperStillProduction : MonoBehaviour
             var returned = _machine.Dismantle();
             // Drops 0.9 m above the still root.
             var position = transform.position + Vector3.up * 0.9f;
-            if (returned == StillReturn.FermentedBucket) AviationMoonshineJerrycan.DropFermentedBucket(position);
-            else if (returned == StillReturn.FilledCan) AviationMoonshineJerrycan.DropFullCan(position);
+            if (returned == StillReturn.Mash) AviationMoonshineJerrycan.DropFermentedBucket(position);
+            else if (returned == StillReturn.JerrycanFull) AviationMoonshineJerrycan.DropFullCan(position);
             Debug.Log("AVIATION_STILL_PRODUCTION: the still was removed or destroyed; returned: " + returned + " (once, apart from the native building refund).");
             // Dismantle() reset the machine, so the owner persists the emptied state.
             if (_nview != null && _nview.IsValid() && _nview.IsOwner()) SaveState();

@@ -268,7 +268,7 @@ namespace ValheimAviation
             // True only for the hub, and only when the start was accepted or the crank-failure
             // count changed during this press.
             return Kind == TargetKind.PropellerHub
-                && (outcome == AviationController.EngineToggleOutcome.Accepted
+                && (outcome == AviationController.EngineToggleOutcome.Started
                     || Controller.CrankFailCount != failsBefore);
         }
 

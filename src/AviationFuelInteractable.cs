@@ -197,7 +197,7 @@ namespace ValheimAviation
             Inventory inventory = user != null ? user.GetInventory() : null;
 
             // A carried fuel can is tried before the spirits.
-            if (AviationCanPourSession.TryStart(Controller, transform, new PlayerRefuelActor(human), inventory, null, hold, EligibleNow(user), true) != AviationCanPourSession.Rejection.None)
+            if (AviationCanPourSession.TryStart(Controller, transform, new PlayerRefuelActor(human), inventory, null, hold, EligibleNow(user), true) != CanPourStart.NotACan)
             {
                 return false;
             }
@@ -290,7 +290,7 @@ namespace ValheimAviation
             }
 
             Player human = user as Player;
-            return AviationCanPourSession.TryStart(Controller, transform, new PlayerRefuelActor(human), user != null ? user.GetInventory() : null, item, false, EligibleNow(user), false) != AviationCanPourSession.Rejection.None;
+            return AviationCanPourSession.TryStart(Controller, transform, new PlayerRefuelActor(human), user != null ? user.GetInventory() : null, item, false, EligibleNow(user), false) != CanPourStart.NotACan;
         }
 
         private static Transform FindByName(Transform root, string objectName)

@@ -9,7 +9,7 @@ namespace ValheimAviation
     {
         /// <summary>
         /// Returns null for a missing aim target or when the health bar rules reject it; the caller
-        /// only aims for the local player, hence localPlayerHolds is fixed true.
+        /// only aims for the local player, hence aimedAtThisAircraft is fixed true.
         /// </summary>
         internal static AviationController FindTarget(AviationController aimed, bool hammerHeld)
         {
@@ -22,7 +22,7 @@ namespace ValheimAviation
                 AviationConfig.DamageEnabled,
                 aimed.IsDestroyed,
                 hammerHeld,
-                localPlayerHolds: true)
+                aimedAtThisAircraft: true)
                 ? aimed
                 : null;
         }

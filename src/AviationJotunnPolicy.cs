@@ -14,7 +14,7 @@ namespace ValheimAviation
         /// Compatible when the game lacks the HashSet field layout, or when Jotunn is at
         /// least FirstCompatibleVersion.
         /// </summary>
-        internal static bool IsCompatible(Version jotunn, bool gameHasHashSetLayout) =>
+        internal static bool IsCompatible(System.Version jotunn, bool gameHasHashSetLayout) =>
             !gameHasHashSetLayout
             || (jotunn != null && jotunn >= FirstCompatibleVersion);
 
@@ -22,6 +22,6 @@ namespace ValheimAviation
         /// Version compares component by component: 2.30.0 and the recommended 2.30.2 pass, 2.29.9
         /// fails. A null version fails only when the game has the HashSet layout.
         /// </summary>
-        internal static readonly Version FirstCompatibleVersion = new Version(2, 30, 0);
+        internal static readonly System.Version FirstCompatibleVersion = new System.Version(2, 30, 0);
     }
 }

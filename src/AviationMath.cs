@@ -484,6 +484,100 @@ namespace ValheimAviation
             return state == EngineLifecycleState.Running;
         }
 
+        // Propeller speed above which a start is refused: 30 rpm, i.e. 180 deg/s, the same line
+        // the hub's hover text draws for "Propeller still turning".
+        private const double StartMaxPropellerRpm = 30d;
+
+        // The hub's reach, the same 3 m as AviationEngineInteractable.MaxUseDistanceMeters; kept
+        // here so this class stays free of game types.
+        private const float HubReachMeters = 3.0f;
+
+        /// <summary>
+        /// Resolves an engine request to one action. A Toggle that resolves to no action gets no
+        /// refusal; the start-only and stop-only requests name why nothing happened, except while
+        /// Stopping or drowned, which the caller reports as busy or drowned.
+        /// </summary>
+        public static EngineRequestAction DecideEngineRequest(EngineRequestIntent intent, EngineLifecycleState state, bool drowned, double propellerRpm, out EngineRequestRefusal refusal)
+        {
+            refusal = EngineRequestRefusal.None;
+            switch (state)
+            {
+                case EngineLifecycleState.Stopped:
+                    if (intent == EngineRequestIntent.StopOnly)
+                    {
+                        refusal = EngineRequestRefusal.AlreadyStopped;
+                        return EngineRequestAction.None;
+                    }
+                    if (drowned)
+                    {
+                        return EngineRequestAction.None;
+                    }
+                    // A propeller still coasting (or being turned by hand) cannot be started
+                    // against.
+                    if (propellerRpm > StartMaxPropellerRpm)
+                    {
+                        if (intent == EngineRequestIntent.StartOnly)
+                        {
+                            refusal = EngineRequestRefusal.PropellerStillTurning;
+                        }
+                        return EngineRequestAction.None;
+                    }
+                    return EngineRequestAction.Start;
+                case EngineLifecycleState.Running:
+                    if (intent == EngineRequestIntent.StartOnly)
+                    {
+                        refusal = EngineRequestRefusal.AlreadyRunning;
+                        return EngineRequestAction.None;
+                    }
+                    return EngineRequestAction.Stop;
+                case EngineLifecycleState.Starting:
+                    // Only the cut-off switch cancels a start; the toggle and the hub wait for it,
+                    // as the toggle always did.
+                    return intent == EngineRequestIntent.StopOnly ? EngineRequestAction.CancelStart : EngineRequestAction.None;
+                default:
+                    return EngineRequestAction.None;
+            }
+        }
+
+        /// <summary>
+        /// Propeller-hub reach, measured from the eye: never from the seat or while dead.
+        /// </summary>
+        public static HubAccess HubStartAccess(bool attached, bool dead, float eyeToHubDistance)
+        {
+            if (attached || dead)
+            {
+                return HubAccess.NotAllowed;
+            }
+
+            return eyeToHubDistance > HubReachMeters ? HubAccess.TooFar : HubAccess.Ok;
+        }
+
+        // The ignition lever rests fully on (1) with the ignition on and fully off (0) otherwise.
+        public static double IgnitionLeverTarget01(bool ignitionOn)
+        {
+            return ignitionOn ? 1d : 0d;
+        }
+
+        // Moves the lever toward its target at 1/travelSeconds per second, landing exactly on the
+        // target instead of overshooting. A non-positive travel time snaps.
+        public static double StepLever01(double position, double target, double dt, double travelSeconds)
+        {
+            if (travelSeconds <= 0d)
+            {
+                return target;
+            }
+
+            double maxStep = Math.Max(0d, dt) / travelSeconds;
+            double delta = target - position;
+            return Math.Abs(delta) <= maxStep ? target : position + Math.Sign(delta) * maxStep;
+        }
+
+        public static double SmoothStep01(double t)
+        {
+            t = t < 0d ? 0d : (t > 1d ? 1d : t);
+            return t * t * (3d - 2d * t);
+        }
+
         // Debounce for the start/stop interaction: hold events are never
         // accepted, and presses need a minimum interval.
         public static bool InteractionAccepted(bool hold, double now, double lastAcceptedTime, double minIntervalSeconds)

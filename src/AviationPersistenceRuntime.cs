@@ -356,6 +356,9 @@ namespace ValheimAviation
 
         private static AviationSpawnPlacement.GroundHeightQuery _groundQuery;
 
+        /// The same ground query, for the placement check of a newly assembled aircraft.
+        internal static AviationSpawnPlacement.GroundHeightQuery PlacementGroundQuery() => GroundQuery();
+
         /// Highest STATIC collider point at or below `pos` (terrain + pieces).
         /// Rigidbody props/creature colliders are ignored - a standing NPC
         /// under a wreck must not count as ground.
@@ -545,7 +548,7 @@ namespace ValheimAviation
             int restorable = 0, preserved = 0;
             foreach (var r in s_session.Records)
             {
-                if (r.Status == AircraftStatus.Pending)
+                if (r.Status == RecordStatus.Valid)
                 {
                     restorable++;
                 }
@@ -669,19 +672,20 @@ namespace ValheimAviation
         }
 
         /// Called right after a player-built aircraft is accepted: remembers
-        /// the new live claim and writes immediately.
-        internal static void RegisterNew(AviationController controller)
+        /// the new live claim and writes immediately. True only when that
+        /// write succeeded with this aircraft's record in it.
+        internal static bool RegisterNew(AviationController controller)
         {
             try
             {
                 if (controller == null || string.IsNullOrEmpty(controller.PersistentId))
                 {
-                    return;
+                    return false;
                 }
                 var scope = CurrentScope();
                 if (!scope.Ok)
                 {
-                    return;
+                    return false;
                 }
                 var session = EnsureSession(scope);
                 // The controller is tracked before the first save. CaptureLive can only include
@@ -696,10 +700,99 @@ namespace ValheimAviation
                 }
                 session.RegisterLive(controller.PersistentId);
                 SaveNow("new aircraft");
+                // A successful save wrote exactly Records, so the aircraft is saved when its record is
+                // there (it is not when the file was at capacity or its state was refused).
+                return session.LastSaveOk && session.Records.Exists(r => r.Id == controller.PersistentId);
             }
             catch (Exception e)
             {
                 Debug.LogWarning("AVIATION_PERSISTENCE: register threw (gameplay unaffected): " + e.Message);
+                return false;
+            }
+        }
+
+        /// Whether a newly built aircraft could be saved now: single-player
+        /// scope, a sidecar that may be written, and room in it for one more
+        /// record.
+        internal static bool CanAcceptNewAircraft(out string problem)
+        {
+            problem = null;
+            try
+            {
+                var scope = CurrentScope();
+                if (!scope.Ok)
+                {
+                    problem = scope.Reason;
+                    return false;
+                }
+                var session = EnsureSession(scope);
+                if (session.SaveBlocked)
+                {
+                    problem = $"the aircraft file of this world is {session.Loaded.Status} and is kept as found, so no aircraft can be saved";
+                    return false;
+                }
+                if (session.Records.Count >= AviationPersistenceStore.MaxRecords)
+                {
+                    problem = $"this world already holds the most aircraft that can be saved ({AviationPersistenceStore.MaxRecords})";
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                problem = "the persistence check threw: " + e.Message;
+                return false;
+            }
+        }
+
+        /// Destruction of an aircraft with a paid receipt. The record removal
+        /// and a pending salvage entry go into one save; only once that save
+        /// holds are the items dropped and the entry retired, so a reload can
+        /// never bring back both the aircraft and its items.
+        internal static AviationPersistenceSession.SalvageBegin RetireWithSalvage(string id, AviationReceiptLine[] receipt, Vector3 centre, string source, out int drops)
+        {
+            drops = 0;
+            try
+            {
+                if (s_session == null || string.IsNullOrEmpty(id))
+                {
+                    Debug.LogWarning($"AVIATION_SALVAGE: aircraft {id} destroyed ({source}) outside a persistence session - its items are not returned.");
+                    return AviationPersistenceSession.SalvageBegin.Refused;
+                }
+                // The same session-local cleanup as RecordRemoval.
+                s_live.Remove(id);
+                s_lastSafe.Remove(id);
+                s_notBefore.Remove(id);
+                s_sinkChecked.Remove(id);
+                s_placementAttempts.Remove(id);
+                var begin = s_session.BeginSalvage(id, receipt, centre.x, centre.y, centre.z, out string error);
+                switch (begin)
+                {
+                    case AviationPersistenceSession.SalvageBegin.Persisted:
+                        drops = AviationSalvage.Release(receipt, centre, id, source);
+                        if (!s_session.TryRetireSalvage(id, out _, out string retireError))
+                        {
+                            Debug.LogWarning($"AVIATION_SALVAGE: aircraft {id}: the items were returned but the pending entry could not be retired ({retireError}); it stays in the file.");
+                        }
+                        break;
+                    case AviationPersistenceSession.SalvageBegin.Held:
+                        Debug.LogWarning($"AVIATION_SALVAGE: aircraft {id} destroyed ({source}) but the save failed ({error}); its salvage is held pending and nothing is dropped now.");
+                        break;
+                    case AviationPersistenceSession.SalvageBegin.Refused:
+                        // The aircraft is gone either way; its record must not bring it back after a reload.
+                        Debug.LogWarning($"AVIATION_SALVAGE: aircraft {id} destroyed ({source}); salvage refused ({error}) - its items are not returned.");
+                        RecordRemoval(id, "destroyed; salvage refused");
+                        break;
+                    default:
+                        Debug.Log($"AVIATION_SALVAGE: aircraft {id} destroyed ({source}); its salvage was already handled.");
+                        break;
+                }
+                return begin;
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning("AVIATION_SALVAGE: filing the salvage threw (gameplay unaffected): " + e.Message);
+                return AviationPersistenceSession.SalvageBegin.Refused;
             }
         }
 

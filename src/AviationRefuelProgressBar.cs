@@ -183,7 +183,7 @@ namespace ValheimAviation
         /// action owns the action bar this frame (the clone is hidden then) or
         /// the template cannot be resolved.
         /// </summary>
-        internal static bool Show(float progress01, bool nativeActionActive)
+        internal static bool Show(float progress01, bool nativeActionActive, string label = Label)
         {
             // A native timed action takes priority; the clone is destroyed, not just hidden, and
             // rebuilt on the next Show.
@@ -208,11 +208,11 @@ namespace ValheimAviation
                 // 0..1 are clamped.
                 float clamped = AviationMath.Clamp01(progress01);
                 s_bar.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, s_fullWidth * clamped);
-                // The label is written only once per clone, not every frame.
-                if (s_label != null && s_lastLabel != Label)
+                // The label is written only when it changes, not every frame.
+                if (s_label != null && s_lastLabel != label)
                 {
-                    s_labelText.SetValue(s_label, Label, null);
-                    s_lastLabel = Label;
+                    s_labelText.SetValue(s_label, label, null);
+                    s_lastLabel = label;
                 }
                 IsVisible = true;
                 DebugLastProgress = clamped;

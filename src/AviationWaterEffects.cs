@@ -492,7 +492,14 @@ namespace ValheimAviation
                         horizontalVelocity.magnitude,
                         AviationWaterWake.Ready,
                         AviationWaterWake.SourceDescription,
-                        effectsCreated));
+                        effectsCreated)
+                    {
+                        CreatedNewChild = pairIsNew,
+                        IsSplashBurst = state.Group != null && AviationMath.WaterSkimStartBurstCount(horizontalSpeed, skimStrength, profile) > 0,
+                        SplashAmount01 = skimStrength,
+                        SurfaceSpeed01 = skimSpeedFraction,
+                        SplashCadence01 = AviationMath.WaterSkimSprayPerSecond(horizontalSpeed, skimStrength, profile) / profile.SprayMaxPerSecond
+                    });
 
                     // The contact log is shared by all instances and stops after four lines for
                     // the life of the process.
@@ -526,16 +533,16 @@ namespace ValheimAviation
                     _audio = new AviationWaterSound.SkimAudio(transform); // smoothing state survives across dispatches (rising/falling skim rate)
                 }
                 _audio?.Step(
-                    skimStrength: strongestSkimStrength,
-                    skimSpeedFraction: strongestSkimSpeedFraction,
-                    impactPosition: bestImpactPosition,
-                    bestImpactLoudness: bestImpactLoudness,
-                    penetrationEntryThisStep: entryDispatchedThisStep,
+                    aggStrength01: strongestSkimStrength,
+                    aggSpeed01: strongestSkimSpeedFraction,
+                    anchor: bestImpactPosition,
+                    startSeverity01: bestImpactLoudness,
+                    entryNow: entryDispatchedThisStep,
                     now: stepNow,
                     dt: stepDt,
                     impactClip: _impactClip,
                     impactVolume: _impactVolume,
-                    impactMixerGroup: _impactGroup);
+                    impactGroup: _impactGroup);
             }
 
             return dispatches;
@@ -690,7 +697,12 @@ namespace ValheimAviation
                 }
             }
 
-            return new WaterEffectDispatch(kind, label, position, immersion01, speed, _assetResolved, _resolvedAssetName, effectsCreated);
+            return new WaterEffectDispatch(kind, label, position, immersion01, speed, _assetResolved, _resolvedAssetName, effectsCreated)
+            {
+                IsSplashBurst = true,
+                SplashAmount01 = immersion01,
+                SurfaceSpeed01 = Mathf.Clamp01(speed / AviationMath.WaterSkim().FullSpeedMps)
+            };
         }
 
         // Distance culling against the camera (or the test override); with no camera the

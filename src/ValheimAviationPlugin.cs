@@ -683,7 +683,7 @@ namespace ValheimAviation
                 UnityEngine.Object.Destroy(go);
                 return;
             }
-            var placement = AviationSpawnPlacement.TryPlace(go, spawnTarget, groundQuery, SpawnGroundClearance);
+            var placement = AviationSpawnPlacement.TryPlace(go, spawnTarget, groundQuery, SpawnGroundClearance, 5);
             Logger.LogInfo($"AVIATION_SPAWN_DIAGNOSTIC: {placement.Attempts.Count} candidate(s) tried - " + string.Join(" | ", placement.Attempts));
             if (!placement.Success)
             {

@@ -79,5 +79,24 @@ namespace ValheimAviation
             ResolvedAssetName = resolvedAssetName;
             SpawnedInstanceCount = spawnedInstanceCount;
         }
+
+        // What the flight recorder notes about each cue, set where the cue is built.
+
+        /// <summary>The cue's role in the recorder: its kind ("entry" or "skim").</summary>
+        public string Role => Kind;
+        /// <summary>True when the cue built a new effect object under the aircraft (a fresh skim group).</summary>
+        public bool CreatedNewChild { get; init; }
+        /// <summary>True for a burst of spray: the entry splash, or a skim start that threw its start burst.</summary>
+        public bool IsSplashBurst { get; init; }
+        /// <summary>How long the cue's contact had been live; cues are dispatched as a contact starts, so 0.</summary>
+        public float AgeSeconds { get; init; }
+        /// <summary>Skim: the skim strength. Entry: the overall immersion that fired it.</summary>
+        public float SplashAmount01 { get; init; }
+        /// <summary>Speed over the water as a share of the skim's full speed.</summary>
+        public float SurfaceSpeed01 { get; init; }
+        /// <summary>Skim: the spray rate as a share of its maximum. Entry: 0.</summary>
+        public float SplashCadence01 { get; init; }
+        /// <summary>Not measured by the dispatch: 0.</summary>
+        public float YawDelta { get; init; }
     }
 }

@@ -435,7 +435,7 @@ namespace ValheimAviation.BlackBox
             _waterLevel = water > -9999f ? water : (float?)null;
         }
 
-        public void RecordEvent(string kind, double elapsedSeconds, Action<JsonObjectWriter> extraFields)
+        public void RecordEvent(string kind, double elapsedSeconds, Action<JsonObjectWriter> extraFields = null)
         {
             _lastKnownElapsedSeconds = elapsedSeconds;
             if (!IsActive) return;
@@ -449,6 +449,50 @@ namespace ValheimAviation.BlackBox
             // would give the record duplicate JSON keys.
             if (extraFields != null) extraFields(o);
             AppendLine(o.ToString());
+        }
+
+        /// <summary>One water effect cue (a splash or skim dispatch) as an event record.</summary>
+        public void RecordWaterEffectCue(double elapsedSeconds, string role, string label, bool createdNewChild, bool isSplashBurst,
+            float ageSeconds, float splashAmount01, float surfaceSpeed01, float splashCadence01, float yawDelta, string ioThreadLabel)
+        {
+            RecordEvent("waterEffectCue", elapsedSeconds, w => w
+                .Field("role", role)
+                .Field("label", label)
+                .Field("createdNewChild", createdNewChild)
+                .Field("isSplashBurst", isSplashBurst)
+                .Field("ageSeconds", ageSeconds)
+                .Field("splashAmount01", splashAmount01)
+                .Field("surfaceSpeed01", surfaceSpeed01)
+                .Field("splashCadence01", splashCadence01)
+                .Field("yawDelta", yawDelta)
+                .Field("ioThread", ioThreadLabel));
+        }
+
+        /// <summary>A water-state snapshot as its own record type, with the per-sample JSON embedded.</summary>
+        public void RecordWaterState(RecorderWaterState s)
+        {
+            _lastKnownElapsedSeconds = s.Elapsed;
+            if (!IsActive) return;
+            JsonObjectWriter o = new JsonObjectWriter();
+            o.Field("v", SchemaVersion)
+             .Field("type", "water")
+             .Field("step", _currentStep)
+             .Field("t", s.Elapsed)
+             .Field("waterPhysicsModel", s.WaterPhysicsModel)
+             .Field("overallImmersion01", s.OverallImmersion01)
+             .Field("floodedFraction", s.FloodedFraction)
+             .Field("engineX", s.EnginePosition.x).Field("engineY", s.EnginePosition.y).Field("engineZ", s.EnginePosition.z)
+             .Field("engineWaterLevel", s.EngineWaterLevel)
+             .Field("waterLevel", s.WaterLevel)
+             .RawField("points", s.PointsJson);
+            AppendLine(o.ToString());
+        }
+
+        /// <summary>A one-shot water transition (entry, exit, fully flooded, engine drowned) as an event record.</summary>
+        public void RecordWaterStateTransition(double elapsedSeconds, string kind, string detail)
+        {
+            // The transition goes under its own name: "kind" is the event's own field.
+            RecordEvent("waterStateTransition", elapsedSeconds, w => w.Field("transition", kind).Field("detail", detail));
         }
 
         /// <summary>

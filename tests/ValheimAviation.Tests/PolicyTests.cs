@@ -9,8 +9,8 @@ namespace ValheimAviation.Tests
         [Fact]
         public void JotunnVersionMattersOnlyWithTheHashSetLayout()
         {
-            Assert.True(AviationJotunnPolicy.IsCompatible(new Version(2, 30, 0), true));
-            Assert.False(AviationJotunnPolicy.IsCompatible(new Version(2, 29, 9), true));
+            Assert.True(AviationJotunnPolicy.IsCompatible(new System.Version(2, 30, 0), true));
+            Assert.False(AviationJotunnPolicy.IsCompatible(new System.Version(2, 29, 9), true));
             Assert.False(AviationJotunnPolicy.IsCompatible(null, true));
             Assert.True(AviationJotunnPolicy.IsCompatible(null, false));
         }

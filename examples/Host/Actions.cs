@@ -1,0 +1,302 @@
+// The player's side of the host: one input line is a console command, as typed into the game's console, or a
+// player action done through the game's own methods. After each line, what changed on screen is printed.
+using System;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+
+namespace ValheimAviation.Host
+{
+    internal sealed class Actions
+    {
+        private const float Frame = 1f / 60f;
+
+        private string _shownHover = "";
+        private string _shownLabels = "";
+
+        private static Player Player => Player.m_localPlayer;
+
+        public void Run(string raw)
+        {
+            string line = raw.Trim();
+            if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal))
+            {
+                return;
+            }
+            System.Console.WriteLine("> " + line);
+            string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                switch (w[0].ToLowerInvariant())
+                {
+                    case "wait": EngineLoop.Run(Number(w, 1)); break;
+                    case "key": Key(w); break;
+                    case "interact": Interact(w); break;
+                    case "use": Use(w); break;
+                    case "give": Give(w); break;
+                    case "craft": Craft(w); break;
+                    case "build": Build(w); break;
+                    case "repair": Repair(); break;
+                    case "equip": Equip(w); break;
+                    case "move": NeedPlayer().TeleportTo(new Vector3(Number(w, 1), Number(w, 2), Number(w, 3)), Player.transform.rotation, false); break;
+                    case "look": Look(w); break;
+                    case "save": ZNet.instance.Save(false); Program.Say("world saved"); break;
+                    case "inventory": Inventory(); break;
+                    case "hover": Hover(w); break;
+                    default: global::Console.instance.TryRunCommand(line); break;
+                }
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException)
+            {
+                // A mistyped line or a missing object: the player's error, not the game's.
+                Program.Say(e.Message);
+            }
+            catch (Exception e)
+            {
+                System.Console.WriteLine("[Error] HOST: '" + line + "' failed: " + e);
+            }
+            ReportScreen();
+        }
+
+        // key NAME down|up: a key of the keyboard (Unity's KeyCode names: E, W, Space, Mouse0...).
+        private static void Key(string[] w)
+        {
+            if (w.Length < 3 || !Enum.TryParse(w[1], true, out KeyCode key) || (w[2] != "down" && w[2] != "up"))
+            {
+                throw new FormatException("key NAME down|up");
+            }
+            Input.SetKey(key, w[2] == "down");
+        }
+
+        // interact NAME [hold SECONDS]: uses (E) the object; holding repeats the use every frame.
+        private static void Interact(string[] w)
+        {
+            GameObject target = Named(w, 1);
+            NeedPlayer().Interact(target, false, false);
+            if (w.Length >= 4 && w[2] == "hold")
+            {
+                for (float held = 0f; held < Number(w, 3); held += Frame)
+                {
+                    EngineLoop.Step(Frame);
+                    Player.Interact(target, true, false);
+                }
+            }
+        }
+
+        // use ITEM on NAME: uses an inventory item on the object.
+        private static void Use(string[] w)
+        {
+            if (w.Length < 4 || w[2] != "on")
+            {
+                throw new FormatException("use ITEM on NAME");
+            }
+            ItemDrop.ItemData item = Item(w[1]);
+            NeedPlayer().SetHover(Named(w, 3));
+            Player.UseItem(null, item, false);
+        }
+
+        // give ITEM N: puts N of the item prefab into the inventory.
+        private static void Give(string[] w)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(Word(w, 1));
+            if (prefab == null)
+            {
+                throw new ArgumentException("no item prefab '" + w[1] + "'");
+            }
+            int count = w.Length > 2 ? (int)Number(w, 2) : 1;
+            bool added = NeedPlayer().GetInventory().AddItem(prefab, count);
+            Program.Say(added ? "gave " + count + " " + w[1] : "the inventory has no room for " + count + " " + w[1]);
+        }
+
+        // craft ITEM: at the station its recipe needs (in reach), or by hand: select the recipe, press craft.
+        private static void Craft(string[] w)
+        {
+            string name = Word(w, 1);
+            Player player = NeedPlayer();
+            Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.gameObject.name == name);
+            if (recipe == null)
+            {
+                throw new ArgumentException("no recipe makes '" + name + "'");
+            }
+            CraftingStation station = recipe.m_craftingStation == null ? null : CraftingStation.GetAllStations()
+                .FirstOrDefault(s => s != null && s.m_name == recipe.m_craftingStation.m_name && s.InUseDistance(player));
+            if (recipe.m_craftingStation != null && station == null)
+            {
+                Program.Say("no " + recipe.m_craftingStation.m_name + " in reach");
+                return;
+            }
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(station);
+            int index = gui.IndexOfRecipe(name);
+            if (index < 0)
+            {
+                Program.Say("the crafting panel does not list '" + name + "' (recipe not known here)");
+                gui.Hide();
+                return;
+            }
+            gui.SetRecipe(index, false);
+            gui.OnCraftPressed();
+            EngineLoop.Run(gui.m_craftDuration + Frame);
+            gui.Hide();
+        }
+
+        // build PIECE: selects the piece on the equipped build tool and places it where the player aims.
+        private static void Build(string[] w)
+        {
+            PieceTable table = NeedPlayer().GetBuildTool();
+            if (table == null)
+            {
+                Program.Say("no build tool equipped (give Hammer 1, equip Hammer)");
+                return;
+            }
+            if (!table.SelectPiece(Word(w, 1)))
+            {
+                Program.Say("'" + w[1] + "' is not an available piece of " + table.name);
+                return;
+            }
+            Player.TryPlacePiece(table.GetSelectedPiece());
+        }
+
+        // repair: the build tool's repair mode on the aimed piece.
+        private static void Repair()
+        {
+            PieceTable table = NeedPlayer().GetBuildTool();
+            Piece repair = table == null ? null : table.m_pieces.Select(p => p != null ? p.GetComponent<Piece>() : null)
+                .FirstOrDefault(p => p != null && p.m_repairPiece);
+            if (repair == null)
+            {
+                Program.Say("no build tool with a repair mode equipped");
+                return;
+            }
+            Player.Repair(Player.GetRightItem(), repair);
+        }
+
+        // equip ITEM: equips an inventory item (a Hammer makes its pieces buildable).
+        private static void Equip(string[] w)
+        {
+            ItemDrop.ItemData item = Item(Word(w, 1));
+            bool equipped = NeedPlayer().EquipItem(item);
+            Program.Say(equipped ? "equipped " + w[1] : "could not equip " + w[1]);
+        }
+
+        // look X Y Z | look NAME: turns the view to a point or an object; the camera follows over a few frames.
+        private static void Look(string[] w)
+        {
+            Vector3 target = w.Length >= 4 ? new Vector3(Number(w, 1), Number(w, 2), Number(w, 3)) : Centre(Named(w, 1));
+            LookAt(target);
+            GameObject hovered = Player.GetHoverObject();
+            Program.Say("looking at " + target + (hovered != null ? ", hovering " + hovered.name : ", hovering nothing"));
+        }
+
+        // hover NAME: looks at the object and prints the hover text the HUD shows.
+        private void Hover(string[] w)
+        {
+            LookAt(Centre(Named(w, 1)));
+            _shownHover = HoverText();
+            System.Console.WriteLine("HOVER: " + (_shownHover.Length == 0 ? "(nothing)" : _shownHover.Replace("\n", " | ")));
+        }
+
+        private static void Inventory()
+        {
+            foreach (ItemDrop.ItemData item in NeedPlayer().GetInventory().GetAllItems())
+            {
+                string name = Localization.instance.Localize(item.m_shared.m_name);
+                string data = item.m_customData.Count == 0 ? "" : " {" + string.Join(", ", item.m_customData.Select(p => p.Key + "=" + p.Value)) + "}";
+                System.Console.WriteLine("INVENTORY: " + name + " x" + item.m_stack + " (" + (item.m_dropPrefab != null ? item.m_dropPrefab.name : "?")
+                    + ", quality " + item.m_quality + ", variant " + item.m_variant + (item.m_equipped ? ", equipped" : "") + ")" + data);
+            }
+        }
+
+        // The game's camera sits behind the eye on the look line, raised by its offset, so looking from that point
+        // makes its ray pass through the target. It follows the eye a frame late: a few frames settle it, and one
+        // more lets the HUD show what is hovered.
+        private static void LookAt(Vector3 target)
+        {
+            Player player = NeedPlayer();
+            GameCamera camera = GameCamera.instance;
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 pivot = player.GetEyePoint() + (camera != null ? camera.transform.rotation * camera.m_offset : Vector3.zero);
+                player.SetLookDir(target - pivot);
+                EngineLoop.Step(Frame);
+                if (camera == null || Vector3.Angle(camera.transform.forward, target - camera.transform.position) < 0.2f)
+                {
+                    break;
+                }
+            }
+            EngineLoop.Step(Frame);
+        }
+
+        // What changed on screen: the hover text and the GUI labels of the last frame.
+        private void ReportScreen()
+        {
+            string hover = HoverText();
+            if (hover != _shownHover)
+            {
+                _shownHover = hover;
+                System.Console.WriteLine("HUD hover: " + (hover.Length == 0 ? "(none)" : hover.Replace("\n", " | ")));
+            }
+            string labels = string.Join(" | ", GUI.DrawnLabels.Where(l => !string.IsNullOrEmpty(l)).Select(l => l.Replace("\n", " / ")));
+            if (labels != _shownLabels)
+            {
+                _shownLabels = labels;
+                System.Console.WriteLine("HUD labels: " + (labels.Length == 0 ? "(none)" : labels));
+            }
+        }
+
+        private static string HoverText()
+        {
+            return Hud.instance != null && Hud.instance.m_hoverName != null ? Hud.instance.m_hoverName.text ?? "" : "";
+        }
+
+        private static Player NeedPlayer()
+        {
+            return Player ?? throw new InvalidOperationException("no local player");
+        }
+
+        // The live object of that name (or its "(Clone)") nearest the player.
+        private static GameObject Named(string[] w, int index)
+        {
+            string name = Word(w, index);
+            Vector3 near = NeedPlayer().transform.position;
+            GameObject found = UnityEngine.Object.FindObjectsOfType<Transform>()
+                .Where(t => t.name == name || t.name == name + "(Clone)")
+                .OrderBy(t => (t.position - near).sqrMagnitude)
+                .Select(t => t.gameObject)
+                .FirstOrDefault();
+            return found ?? throw new ArgumentException("no object named '" + name + "'");
+        }
+
+        // Where to aim at an object: the middle of its colliders, else of its renderers, else its origin.
+        private static Vector3 Centre(GameObject go)
+        {
+            Collider collider = go.GetComponentInChildren<Collider>();
+            if (collider != null)
+            {
+                return collider.bounds.center;
+            }
+            Renderer renderer = go.GetComponentInChildren<Renderer>();
+            return renderer != null ? renderer.bounds.center : go.transform.position;
+        }
+
+        // An inventory item by prefab name or by (localised) item name.
+        private static ItemDrop.ItemData Item(string name)
+        {
+            ItemDrop.ItemData item = NeedPlayer().GetInventory().GetAllItems().FirstOrDefault(i =>
+                (i.m_dropPrefab != null && string.Equals(i.m_dropPrefab.name, name, StringComparison.OrdinalIgnoreCase))
+                || string.Equals(i.m_shared.m_name, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(Localization.instance.Localize(i.m_shared.m_name), name, StringComparison.OrdinalIgnoreCase));
+            return item ?? throw new ArgumentException("no '" + name + "' in the inventory");
+        }
+
+        private static string Word(string[] w, int index)
+        {
+            return index < w.Length ? w[index] : throw new FormatException("'" + w[0] + "' needs more words");
+        }
+
+        private static float Number(string[] w, int index)
+        {
+            return float.Parse(Word(w, index), NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+    }
+}
