@@ -41,7 +41,7 @@ namespace ValheimAviation.Tests
         [Fact]
         public void BootRegistersTheItemsPiecesCommandsAndPatchesAndUnloadsCleanly()
         {
-            string root = NewRoot();
+            string root = HostSession.NewRoot();
             TextWriter console = System.Console.Out;
             StringWriter log = new StringWriter();
             System.Console.SetOut(log);
@@ -49,7 +49,6 @@ namespace ValheimAviation.Tests
             {
                 using (Boot boot = Boot.Start(root))
                 {
-                    Assert.True(File.Exists(boot.ConfigFilePath));
                     foreach (string item in Items)
                     {
                         Assert.True(ObjectDB.instance.GetItemPrefab(item) != null, item + " is not in the ObjectDB");
@@ -75,48 +74,37 @@ namespace ValheimAviation.Tests
             finally
             {
                 System.Console.SetOut(console);
-                Directory.Delete(Path.GetDirectoryName(root), true);
+                HostSession.DeleteRoot(root);
             }
         }
 
+        // The plug-in binds its config once a process (AviationConfig.Bind), so the file is checked through the
+        // host program itself, started twice.
         [Fact]
-        public void AConfigValueEditedInTheFileHoldsAtTheNextStart()
+        public void TheHostWritesTheConfigAndAValueEditedThereHoldsAtTheNextStart()
         {
-            string root = NewRoot();
+            string root = HostSession.NewRoot();
             try
             {
-                string path;
-                using (Boot boot = Boot.Start(root))
-                {
-                    path = boot.ConfigFilePath;
-                    Assert.False(FuelEnabled(boot));
-                }
+                string first = HostSession.RunProcess(root);
+                Assert.Contains("(written)", first);
+                Assert.Contains("world destroyed", first);
+                string path = Path.Combine(root, "config", ValheimAviationPlugin.PluginGuid + ".cfg");
                 string text = File.ReadAllText(path);
                 Assert.Matches(new Regex(@"^FuelEnabled = false\s*$", RegexOptions.Multiline), text);
                 File.WriteAllText(path, Regex.Replace(text, @"^FuelEnabled = false", "FuelEnabled = true", RegexOptions.Multiline));
 
-                using (Boot boot = Boot.Start(root))
-                {
-                    Assert.True(FuelEnabled(boot));
-                }
+                // With fuel on, a new aircraft's empty tank refuses the start.
+                string second = HostSession.RunProcess(root, "devcommands", "aviation_spawn", "wait 2", "move 0 32 5",
+                    "look EngineInteractionPoint", "interact EngineInteractionPoint");
+                Assert.Contains("Fuel tank empty - refuel at the tank behind the seat.", second);
                 Assert.Matches(new Regex(@"^FuelEnabled = true\s*$", RegexOptions.Multiline), File.ReadAllText(path));
             }
             finally
             {
-                Directory.Delete(Path.GetDirectoryName(root), true);
+                HostSession.DeleteRoot(root);
             }
         }
 
-        // The plug-in's bound entry (binding again returns it).
-        private static bool FuelEnabled(Boot boot)
-        {
-            return boot.Plugin.Config.Bind("Fuel", "FuelEnabled", false).Value;
-        }
-
-        // A fresh BepInEx root in a folder of its own.
-        private static string NewRoot()
-        {
-            return Path.Combine(Path.GetTempPath(), "aviation-boot-" + Guid.NewGuid().ToString("N"), "BepInEx");
-        }
     }
 }
