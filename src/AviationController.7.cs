@@ -781,7 +781,7 @@ namespace ValheimAviation
                         // Elapsed time is copied into a local so the closure records this step's
                         // value.
                         double elapsed = _recorderElapsedSeconds;
-                        SafeRecorderCall(() => _recorder.RecordWaterEffectCue(
+                        SafeRecorderCall(() => _recorder?.RecordWaterEffectCue(
                             elapsed,
                             dispatch.Role,
                             dispatch.Label,
@@ -865,7 +865,7 @@ namespace ValheimAviation
                 _waterDetailLastFlushElapsed = _recorderElapsedSeconds;
                 double elapsed = _recorderElapsedSeconds;
                 string pointsJson = BuildWaterPointsJson(sampleDetails);
-                SafeRecorderCall(() => _recorder.RecordWaterState(new RecorderWaterState(
+                SafeRecorderCall(() => _recorder?.RecordWaterState(new RecorderWaterState(
                     elapsed,
                     waterPhysicsModel: ValheimBoatBuoyancy.PlannedAuthorityModelTag,
                     overallImmersion01,

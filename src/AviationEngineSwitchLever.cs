@@ -51,7 +51,7 @@ namespace ValheimAviation
             lever.Configure(controller, leverMesh.localRotation, onPose.localRotation);
             Debug.Log(string.Format(
                 "AVIATION_ENGINE: preview aircraft - cut-off lever '{0}' animates between its two authored poses ({1:F1} degrees apart, {2:F2} s travel), driven by the observed engine state only.",
-                leverMesh.name, Quaternion.Angle(leverMesh.localRotation, onPose.localRotation),
+                leverMesh.name, Quaternion.Angle(lever.OffRotation, lever.OnRotation),
                 0.2));
             return lever;
         }

@@ -13,6 +13,8 @@ namespace ValheimAviation.Host
 
         private string _shownHover = "";
         private string _shownLabels = "";
+        private string _shownBuild = "";
+        private string _shownHealth = "";
 
         private static Player Player => Player.m_localPlayer;
 
@@ -36,13 +38,17 @@ namespace ValheimAviation.Host
                     case "give": Give(w); break;
                     case "craft": Craft(w); break;
                     case "build": Build(w); break;
+                    case "wheel": Wheel(w); break;
                     case "repair": Repair(); break;
+                    case "remove": Remove(w); break;
+                    case "tooltip": Tooltip(w); break;
                     case "equip": Equip(w); break;
                     case "move": NeedPlayer().TeleportTo(new Vector3(Number(w, 1), Number(w, 2), Number(w, 3)), Player.transform.rotation, false); break;
                     case "look": Look(w); break;
                     case "save": ZNet.instance.Save(false); Program.Say("world saved"); break;
                     case "inventory": Inventory(); break;
                     case "hover": Hover(w); break;
+                    case "settings": Settings(w); break;
                     default: global::Console.instance.TryRunCommand(line); break;
                 }
             }
@@ -108,7 +114,8 @@ namespace ValheimAviation.Host
             Program.Say(added ? "gave " + count + " " + w[1] : "the inventory has no room for " + count + " " + w[1]);
         }
 
-        // craft ITEM: at the station its recipe needs (in reach), or by hand: select the recipe, press craft.
+        // craft ITEM [VARIANT]: at the station its recipe needs (in reach), or by hand: select the recipe, pick the
+        // style variant if given (else the panel's preselection), press craft.
         private static void Craft(string[] w)
         {
             string name = Word(w, 1);
@@ -135,12 +142,17 @@ namespace ValheimAviation.Host
                 return;
             }
             gui.SetRecipe(index, false);
+            if (w.Length > 2)
+            {
+                gui.SetSelectedVariant((int)Number(w, 2));
+            }
             gui.OnCraftPressed();
             EngineLoop.Run(gui.m_craftDuration + Frame);
             gui.Hide();
         }
 
-        // build PIECE: selects the piece on the equipped build tool and places it where the player aims.
+        // build PIECE: selects the piece on the equipped build tool and presses attack: the game's placement update
+        // places it where the player aims (next frame).
         private static void Build(string[] w)
         {
             PieceTable table = NeedPlayer().GetBuildTool();
@@ -154,7 +166,19 @@ namespace ValheimAviation.Host
                 Program.Say("'" + w[1] + "' is not an available piece of " + table.name);
                 return;
             }
-            Player.TryPlacePiece(table.GetSelectedPiece());
+            Player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false, false);
+            EngineLoop.Step(Frame);
+        }
+
+        // wheel N: turns the mouse wheel N notches (negative: the other way), one a frame; in build mode each turns the piece.
+        private static void Wheel(string[] w)
+        {
+            int notches = (int)Number(w, 1);
+            for (int i = 0; i < Math.Abs(notches); i++)
+            {
+                Input.SetMouseScrollDelta(new Vector2(0f, Math.Sign(notches)));
+                EngineLoop.Step(Frame);
+            }
         }
 
         // repair: the build tool's repair mode on the aimed piece.
@@ -169,6 +193,26 @@ namespace ValheimAviation.Host
                 return;
             }
             Player.Repair(Player.GetRightItem(), repair);
+        }
+
+        // remove NAME: the build tool's remove mode on a built piece: it goes and its recoverable resources drop.
+        private static void Remove(string[] w)
+        {
+            Piece piece = Named(w, 1).GetComponentInParent<Piece>();
+            WearNTear wear = piece != null ? piece.GetComponent<WearNTear>() : null;
+            if (NeedPlayer().GetBuildTool() == null || wear == null || !piece.m_canBeRemoved)
+            {
+                Program.Say("no build tool equipped, or '" + w[1] + "' is not a removable piece");
+                return;
+            }
+            wear.Remove();
+        }
+
+        // tooltip ITEM: the tooltip the inventory shows for a carried item.
+        private static void Tooltip(string[] w)
+        {
+            string text = Localization.instance.Localize(Item(Word(w, 1)).GetTooltip());
+            System.Console.WriteLine("TOOLTIP: " + text.Replace("\n", " | "));
         }
 
         // equip ITEM: equips an inventory item (a Hammer makes its pieces buildable).
@@ -194,6 +238,34 @@ namespace ValheimAviation.Host
             LookAt(Centre(Named(w, 1)));
             _shownHover = HoverText();
             System.Console.WriteLine("HOVER: " + (_shownHover.Length == 0 ? "(nothing)" : _shownHover.Replace("\n", " | ")));
+        }
+
+        // settings [click NAME | close]: the settings window on its controls tab, printed row by row (label, key);
+        // click presses the button of a row (the next key pressed binds it) or another named button; close saves.
+        private static void Settings(string[] w)
+        {
+            if (w.Length > 1 && w[1] == "close")
+            {
+                global::Settings.instance?.Close();
+                EngineLoop.Step(Frame);
+                Program.Say("settings closed");
+                return;
+            }
+            global::Settings settings = global::Settings.instance ?? GameWorldScreens.OpenSettings();
+            EngineLoop.Step(Frame);
+            if (w.Length > 1 && w[1] == "click")
+            {
+                Transform target = settings.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == Word(w, 2))
+                    ?? throw new ArgumentException("no settings button '" + w[2] + "'");
+                target.GetComponentInChildren<UnityEngine.UI.Button>(true).onClick.Invoke();
+                EngineLoop.Step(Frame);
+            }
+            foreach (KeySetting key in settings.m_keyboardMouseSettings.GetKeys())
+            {
+                UnityEngine.UI.Button button = key.m_keyTransform.GetComponentInChildren<UnityEngine.UI.Button>(true);
+                string label = key.m_keyTransform.GetComponentsInChildren<TMPro.TMP_Text>(true).First(t => !t.transform.IsChildOf(button.transform)).text;
+                System.Console.WriteLine("SETTINGS: " + label + " " + button.GetComponentInChildren<TMPro.TMP_Text>(true).text);
+            }
         }
 
         private static void Inventory()
@@ -227,7 +299,7 @@ namespace ValheimAviation.Host
             EngineLoop.Step(Frame);
         }
 
-        // What changed on screen: the hover text and the GUI labels of the last frame.
+        // What changed on screen: the hover text, the build panel, the health bar and the GUI labels of the last frame.
         private void ReportScreen()
         {
             string hover = HoverText();
@@ -236,12 +308,48 @@ namespace ValheimAviation.Host
                 _shownHover = hover;
                 System.Console.WriteLine("HUD hover: " + (hover.Length == 0 ? "(none)" : hover.Replace("\n", " | ")));
             }
+            string build = BuildPanel();
+            if (build != _shownBuild)
+            {
+                _shownBuild = build;
+                System.Console.WriteLine("HUD build: " + (build.Length == 0 ? "(none)" : build));
+            }
+            string health = HealthBar();
+            if (health != _shownHealth)
+            {
+                _shownHealth = health;
+                System.Console.WriteLine("HUD health bar: " + (health.Length == 0 ? "(none)" : health));
+            }
             string labels = string.Join(" | ", GUI.DrawnLabels.Where(l => !string.IsNullOrEmpty(l)).Select(l => l.Replace("\n", " / ")));
             if (labels != _shownLabels)
             {
                 _shownLabels = labels;
                 System.Console.WriteLine("HUD labels: " + (labels.Length == 0 ? "(none)" : labels));
             }
+        }
+
+        // The build panel: the selected piece and its shown requirement tiles (name, have/need).
+        private static string BuildPanel()
+        {
+            Hud hud = Hud.instance;
+            if (hud == null || hud.m_buildHud == null || !hud.m_buildHud.activeInHierarchy || hud.m_buildSelection == null
+                || hud.m_buildSelection.text.Length == 0)
+            {
+                return "";
+            }
+            var tiles = hud.m_buildHud.GetComponentsInChildren<Transform>()
+                .Select(t => (name: t.Find("res_name")?.GetComponent<TMPro.TMP_Text>(), amount: t.Find("res_amount")?.GetComponent<TMPro.TMP_Text>()))
+                .Where(t => t.name != null && t.amount != null && t.name.gameObject.activeInHierarchy)
+                .Select(t => (t.name.text + " " + t.amount.text).Trim());
+            return hud.m_buildSelection.text + ": " + string.Join(", ", tiles);
+        }
+
+        // The aimed piece's health bar, while shown: how full it is.
+        private static string HealthBar()
+        {
+            RectTransform root = Hud.instance != null ? Hud.instance.m_pieceHealthRoot : null;
+            GuiBar bar = root != null && root.gameObject.activeInHierarchy ? root.GetComponent<GuiBar>() : null;
+            return bar != null ? Mathf.RoundToInt(bar.GetValue() * 100f) + "%" : "";
         }
 
         private static string HoverText()
@@ -254,13 +362,14 @@ namespace ValheimAviation.Host
             return Player ?? throw new InvalidOperationException("no local player");
         }
 
-        // The live object of that name (or its "(Clone)") nearest the player.
+        // The live object of that name (or its "(Clone)") nearest the player; the build tool's placement ghost is not one.
         private static GameObject Named(string[] w, int index)
         {
             string name = Word(w, index);
             Vector3 near = NeedPlayer().transform.position;
+            int ghost = LayerMask.NameToLayer("ghost");
             GameObject found = UnityEngine.Object.FindObjectsOfType<Transform>()
-                .Where(t => t.name == name || t.name == name + "(Clone)")
+                .Where(t => (t.name == name || t.name == name + "(Clone)") && t.gameObject.layer != ghost)
                 .OrderBy(t => (t.position - near).sqrMagnitude)
                 .Select(t => t.gameObject)
                 .FirstOrDefault();

@@ -22,8 +22,8 @@ namespace ValheimAviation.Host
             Say(patched.Count + " methods patched by " + ValheimAviationPlugin.PluginGuid + ": " + string.Join(", ", patched));
             List<string> commands = Boot.AviationCommands();
             Say(commands.Count + " console commands of the plug-in: " + string.Join(", ", commands));
-            Say("ready: console commands and player actions (wait, key, interact, use, give, craft, build, repair, equip, "
-                + "move, look, save, inventory, hover) from standard input");
+            Say("ready: console commands and player actions (wait, key, interact, use, give, craft, build, wheel, repair, remove, equip, "
+                + "move, look, save, inventory, tooltip, hover, settings) from standard input");
 
             Actions actions = new Actions();
             string line;

@@ -619,6 +619,28 @@ public class StaticTarget : MonoBehaviour
         }
         return bounds.center;
     }
+
+    /// <summary>Stand-in only (for MonsterAI): the point of the target's solid colliders nearest to a point (its position when it has none).</summary>
+    public Vector3 FindClosestPoint(Vector3 point)
+    {
+        Vector3 best = transform.position;
+        float bestDistance = float.MaxValue;
+        foreach (Collider c in GetComponentsInChildren<Collider>())
+        {
+            if (c.isTrigger)
+            {
+                continue;
+            }
+            Vector3 closest = c.ClosestPoint(point);
+            float distance = (closest - point).sqrMagnitude;
+            if (distance < bestDistance)
+            {
+                bestDistance = distance;
+                best = closest;
+            }
+        }
+        return best;
+    }
 }
 
 /// <summary>Creature AI: senses, alertness and static-target search.</summary>
@@ -759,8 +781,10 @@ public class MonsterAI : BaseAI
 
     private void UpdateAttack(float dt)
     {
+        // A static target is approached to the nearest point of its colliders: a large one (a ship, an
+        // aircraft) has its centre out of reach inside it.
         Vector3? goal = m_targetCreature != null ? m_targetCreature.transform.position
-            : m_targetStatic != null ? m_targetStatic.GetCenter() : (Vector3?)null;
+            : m_targetStatic != null ? m_targetStatic.FindClosestPoint(transform.position) : (Vector3?)null;
         if (!goal.HasValue)
         {
             m_character.SetMoveDir(Vector3.zero);

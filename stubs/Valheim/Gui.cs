@@ -274,6 +274,15 @@ public class Terminal : MonoBehaviour
                 player.TeleportTo(target, player.transform.rotation, true);
             }
         }, isCheat: true);
+        new ConsoleCommand("skiptime", "skiptime [seconds] - moves the world clock forward (240 s by default).", args =>
+        {
+            if (ZNet.instance != null)
+            {
+                double seconds = args.TryParameterFloat(1, out float given) ? given : 240f;
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+                args.Context.AddString("Skipping " + seconds.ToString("0") + "s");
+            }
+        }, isCheat: true);
         new ConsoleCommand("pos", "Prints the player's position.", args =>
         {
             if (Player.m_localPlayer != null)

@@ -256,12 +256,16 @@ public class InventoryGui : MonoBehaviour
         return m_availableRecipes.FindIndex(p => p.Recipe.m_item != null && p.Recipe.m_item.gameObject.name == itemPrefabName);
     }
 
-    /// <summary>Selects a recipe row; the style variant starts at 0 and the requirement slots are rebuilt.</summary>
+    /// <summary>Selects a recipe row; another recipe starts at style variant 0, the same one keeps its variant; the requirement slots are rebuilt.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRecipe(int index, bool center)
     {
-        m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : default;
-        m_selectedVariant = 0;
+        RecipeDataPair selected = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : default;
+        if (selected.Recipe != m_selectedRecipe.Recipe || selected.ItemData != m_selectedRecipe.ItemData)
+        {
+            m_selectedVariant = 0;
+        }
+        m_selectedRecipe = selected;
         Player player = Player.m_localPlayer;
         if (player != null)
         {

@@ -274,6 +274,11 @@ public class Player : Humanoid
             return;
         }
         base.FixedUpdate();
+        // The body turned to the look; the eye (its child) keeps looking where the player looks.
+        if (m_eye != null)
+        {
+            m_eye.rotation = Quaternion.LookRotation(m_lookDir, Vector3.up);
+        }
     }
 
     private void LateUpdate()
@@ -598,7 +603,7 @@ public class Player : Humanoid
 
     // Building -------------------------------------------------------------------------------
 
-    /// <summary>Places the selected piece in front of the player when the attack button is pressed.</summary>
+    /// <summary>Places the selected piece in front of the player when the attack button is pressed; the wheel turns it by 22.5° a notch.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt)
     {
@@ -607,6 +612,11 @@ public class Player : Humanoid
             m_placeRequested = false;
             DestroyGhost();
             return;
+        }
+        float wheel = takeInput ? ZInput.GetMouseScrollWheel() : 0f;
+        if (wheel != 0f)
+        {
+            m_placeRotation += wheel > 0f ? 1 : -1;
         }
         Piece selected = m_buildPieces.GetSelectedPiece();
         UpdatePlacementGhost(selected);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
 using ValheimAviation.Host;
 
 namespace ValheimAviation.Tests
@@ -16,8 +18,28 @@ namespace ValheimAviation.Tests
         private readonly Actions _actions = new Actions();
         private readonly bool _ownsRoot;
 
+        /// <summary>
+        /// The plug-in binds its config once a process (AviationConfig.Bind), taking the values current then as
+        /// its defaults. The tests' process binds it as it loads, before any test sets a setting's override, so
+        /// that an override never becomes the value of the boots after it.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void BindTheConfigOnce()
+        {
+            string path = Path.Combine(AppContext.BaseDirectory, "test-defaults.cfg");
+            File.Delete(path);
+            AviationConfig.Bind(new ConfigFile(path, false));
+        }
+
         private HostSession(string root, bool ownsRoot)
         {
+            // The plug-in's unload latches these off for the rest of the process (the game loads it once): each
+            // boot here starts them as a new game process does, through their own test resets.
+            AviationNativeEffects.DebugResetAllStateForTests();
+            AviationBreakup.DebugReset();
+            AviationRefuelSound.DebugReset();
+            AviationWaterEffects.DebugResetAllStateForTests();
+            AviationParkedTiltMonitor.ResetGlobalBudget();
             _console = System.Console.Out;
             _log = new StringWriter();
             System.Console.SetOut(_log);
@@ -44,6 +66,17 @@ namespace ValheimAviation.Tests
             return root == null ? new HostSession(NewRoot(), true) : new HostSession(root, false);
         }
 
+        /// <summary>A creature's hit, as the game's attack hands it to what it struck: the IDestructible above the collider.</summary>
+        public static void CreatureHit(AviationController aircraft, float damage)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = damage;
+            hit.m_point = aircraft.transform.position;
+            hit.m_dir = aircraft.transform.forward;
+            hit.m_hitType = HitData.HitType.EnemyHit;
+            aircraft.gameObject.GetComponentInChildren<UnityEngine.Collider>().GetComponentInParent<IDestructible>().Damage(hit);
+        }
+
         /// <summary>A fresh loader root folder, for a test that boots more than once on it.</summary>
         public static string NewRoot()
         {
@@ -66,6 +99,12 @@ namespace ValheimAviation.Tests
         /// </summary>
         public static string RunProcess(string root, params string[] lines)
         {
+            return RunProcessIn(AppContext.BaseDirectory, root, lines);
+        }
+
+        /// <summary>As <see cref="RunProcess"/>, with the host program and the plug-in beside it taken from <paramref name="folder"/>.</summary>
+        public static string RunProcessIn(string folder, string root, params string[] lines)
+        {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,
@@ -73,7 +112,7 @@ namespace ValheimAviation.Tests
                 RedirectStandardError = true,
                 UseShellExecute = false,
             };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ValheimAviation.Host.dll"));
+            start.ArgumentList.Add(Path.Combine(folder, "ValheimAviation.Host.dll"));
             start.ArgumentList.Add(root);
             using (Process host = Process.Start(start))
             {
