@@ -61,7 +61,7 @@ namespace ValheimAviation
                     sb.Append("null");
                     break;
                 case string s:
-                    WriteString(sb, s);
+                    BlackBox.JsonObjectWriter.WriteJsonString(sb, s);
                     break;
                 case bool b:
                     sb.Append(b ? "true" : "false");
@@ -82,7 +82,7 @@ namespace ValheimAviation
                         sb.Append(firstKey ? "\n" : ",\n");
                         firstKey = false;
                         sb.Append(' ', (indent + 1) * 2);
-                        WriteString(sb, kv.Key);
+                        BlackBox.JsonObjectWriter.WriteJsonString(sb, kv.Key);
                         sb.Append(": ");
                         WriteValue(sb, kv.Value, indent + 1);
                     }
@@ -118,37 +118,6 @@ namespace ValheimAviation
             if (double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture) != d)
                 text = d.ToString("G17", CultureInfo.InvariantCulture);
             sb.Append(text);
-        }
-
-        private static void WriteString(StringBuilder sb, string s)
-        {
-            sb.Append('"');
-            for (int i = 0; i < s.Length; i++)
-            {
-                char c = s[i];
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    case '\b': sb.Append("\\b"); break;
-                    case '\f': sb.Append("\\f"); break;
-                    default:
-                        // A lone surrogate would not survive UTF-8 encoding, so it is escaped and a string
-                        // read from the file is written back unchanged.
-                        bool paired = char.IsHighSurrogate(c) ? i + 1 < s.Length && char.IsLowSurrogate(s[i + 1])
-                            : char.IsLowSurrogate(c) ? i > 0 && char.IsHighSurrogate(s[i - 1])
-                            : true;
-                        if (c < ' ' || !paired)
-                            sb.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
-                        else
-                            sb.Append(c);
-                        break;
-                }
-            }
-            sb.Append('"');
         }
 
         /// <summary>Recursive-descent reader over RFC 8259 JSON; any fault throws FormatException with its

@@ -205,12 +205,6 @@ namespace BepInEx.Configuration
     /// <summary>Restricts the values a setting may take.</summary>
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -219,7 +213,7 @@ namespace BepInEx.Configuration
     /// <summary>An inclusive range; values outside it are clamped to the nearer end.</summary>
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;

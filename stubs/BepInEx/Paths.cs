@@ -5,7 +5,7 @@ namespace BepInEx
 {
     /// <summary>
     /// Folders of the loader. By default BepInExRootPath is ./BepInEx under the working folder
-    /// (resolved to a full path when first read); ConfigPath and PluginPath lie inside it.
+    /// (resolved to a full path when first read); ConfigPath lies inside it.
     /// </summary>
     public static class Paths
     {
@@ -13,7 +13,6 @@ namespace BepInEx
 
         public static string BepInExRootPath => s_root ?? (s_root = Path.GetFullPath("BepInEx"));
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Stand-in only: moves the BepInEx root folder (the host and tests point it elsewhere).</summary>
         public static void SetRoot(string bepInExRootPath)

@@ -38,10 +38,8 @@ namespace BepInEx
     /// <summary>What the loader knows of a loaded plug-in.</summary>
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>Full path of the plug-in's assembly file.</summary>
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     /// <summary>
@@ -59,7 +57,7 @@ namespace BepInEx
                 throw new InvalidOperationException("Plug-in type " + type.FullName + " has no [BepInPlugin] attribute.");
             }
 
-            Info = new PluginInfo { Metadata = metadata, Location = type.Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = type.Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }

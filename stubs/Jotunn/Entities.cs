@@ -25,12 +25,10 @@ namespace Jotunn.Entities
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             ItemPrefab = itemPrefab;
-            ItemDrop = itemPrefab.GetComponent<ItemDrop>();
             FixReference = fixReference;
         }
 
         public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop { get; }
         public bool FixReference { get; set; }
     }
 

@@ -6,7 +6,6 @@ namespace Jotunn
     public static class Main
     {
         public const string ModGuid = "com.jotunn.jotunn";
-        public const string ModName = "Jotunn";
         /// <summary>The library version this stand-in answers for (also the assembly's version).</summary>
         public const string Version = "2.30.2";
 

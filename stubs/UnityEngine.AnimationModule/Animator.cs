@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         private Dictionary<string, int> _integers = new Dictionary<string, int>();
         private Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-        private Dictionary<string, float> _floats = new Dictionary<string, float>();
 
         /// <summary>0 for a parameter never set, as for an unset parameter of a controller.</summary>
         public int GetInteger(string name)
@@ -22,29 +21,12 @@ namespace UnityEngine
             _integers[name] = value;
         }
 
-        public bool GetBool(string name)
-        {
-            bool value;
-            return _bools.TryGetValue(name, out value) && value;
-        }
-
         public void SetBool(string name, bool value)
         {
             _bools[name] = value;
         }
 
-        public float GetFloat(string name)
-        {
-            float value;
-            return _floats.TryGetValue(name, out value) ? value : 0f;
-        }
-
-        public void SetFloat(string name, float value)
-        {
-            _floats[name] = value;
-        }
-
-        /// <summary>A trigger is a bool that the state machine consumes; with no state machine it stays set (GetBool reads it).</summary>
+        /// <summary>A trigger is a bool that the state machine consumes; with no state machine it stays set.</summary>
         public void SetTrigger(string name)
         {
             _bools[name] = true;

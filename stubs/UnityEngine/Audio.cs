@@ -159,9 +159,7 @@ namespace UnityEngine
 
     public enum AudioRolloffMode
     {
-        Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
+        Logarithmic = 0
     }
 }
 

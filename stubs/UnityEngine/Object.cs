@@ -15,12 +15,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
     }
@@ -136,8 +130,6 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         private int m_Layer;
         private string m_Tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -322,7 +314,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public Component GetComponentInChildren(Type type) => m_GameObject.GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
@@ -392,13 +383,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) m_LocalRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
             Vector3 worldAxis = relativeTo == Space.Self ? TransformDirection(axis) : axis;
@@ -425,8 +409,6 @@ namespace UnityEngine
 
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -536,7 +518,6 @@ namespace UnityEngine
             if (!EngineLoop.s_invokers.Contains(this)) EngineLoop.s_invokers.Add(this);
         }
 
-        public void CancelInvoke() => m_Invokes.Clear();
         public void CancelInvoke(string methodName) => m_Invokes.RemoveAll(e => e.Method == methodName);
 
         /// <summary>Runs the routine to its first yield now, then each frame after Update; null when the object is inactive.</summary>
@@ -870,16 +851,6 @@ namespace UnityEngine
             go.m_Transform = next;
             old.m_Destroyed = true;
             return next;
-        }
-
-        internal static bool PathEndsWith(Transform t, string path)
-        {
-            string[] parts = path.Split('/');
-            for (int i = parts.Length - 1; i >= 0; i--, t = t.m_Parent)
-            {
-                if ((object)t == null || t.name != parts[i]) return false;
-            }
-            return true;
         }
 
         internal static void CollectInChildren<T>(GameObject go, bool includeInactive, List<T> into, bool firstOnly)

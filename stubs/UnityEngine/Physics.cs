@@ -10,9 +10,9 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1 }
 
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { Discrete = 0, ContinuousDynamic = 2 }
 
     /// <summary>How two materials' friction values are combined; the higher-priority mode of the two wins
     /// (Average, then Minimum, then Multiply, then Maximum).</summary>
@@ -117,16 +117,6 @@ namespace UnityEngine
 
         public Collider collider { get { return m_Collider; } }
         public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
-
-        public GameObject gameObject
-        {
-            get
-            {
-                Rigidbody body = rigidbody;
-                if (body != null) return body.gameObject;
-                return m_Collider != null ? m_Collider.gameObject : null;
-            }
-        }
 
         public Vector3 relativeVelocity { get { return m_RelativeVelocity; } }
         public Vector3 impulse { get { return m_Impulse; } }

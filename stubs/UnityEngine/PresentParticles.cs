@@ -9,87 +9,80 @@ namespace UnityEngine
 {
     public sealed class ParticleSystem : Component
     {
-        // Module settings live in value-type fields so that a copied system (Instantiate) owns its own settings.
-        internal MainState mainState = new MainState
-        {
-            duration = 5f,
-            loop = true,
-            startLifetime = 5f,
-            startSpeed = 5f,
-            startSize = 1f,
-            startColor = Color.white,
-            scalingMode = ParticleSystemScalingMode.Local,
-            playOnAwake = true,
-            maxParticles = 1000
-        };
-        internal EmissionState emissionState = new EmissionState { enabled = true, rateOverTime = 10f };
-        internal ShapeState shapeState = new ShapeState { enabled = true, shapeType = ParticleSystemShapeType.Cone, angle = 25f, radius = 1f, scale = Vector3.one };
-        internal SizeOverLifetimeState sizeOverLifetimeState = new SizeOverLifetimeState { size = 1f };
-        internal ColorOverLifetimeState colorOverLifetimeState = new ColorOverLifetimeState { color = Color.white };
-        internal VelocityOverLifetimeState velocityOverLifetimeState;
-        internal LimitVelocityOverLifetimeState limitVelocityOverLifetimeState = new LimitVelocityOverLifetimeState { limit = 1f, limitX = 1f, limitY = 1f, limitZ = 1f };
-        internal NoiseState noiseState = new NoiseState
-        {
-            strength = 1f,
-            strengthX = 1f,
-            strengthY = 1f,
-            strengthZ = 1f,
-            frequency = 0.5f,
-            damping = true,
-            quality = ParticleSystemNoiseQuality.High,
-            positionAmount = 1f
-        };
-        internal RotationOverLifetimeState rotationOverLifetimeState = new RotationOverLifetimeState { z = Mathf.PI / 4f };
-        internal bool forceOverLifetimeEnabled, inheritVelocityEnabled, lifetimeByEmitterSpeedEnabled, subEmittersEnabled,
-            collisionEnabled, trailsEnabled, lightsEnabled, sizeBySpeedEnabled, colorBySpeedEnabled, rotationBySpeedEnabled;
+        // Module settings live in module objects held by the system; a copied system (Instantiate) gets copies of
+        // its own, so a module read from a system writes through to that system, as in Unity.
+        private readonly MainModule _main = new MainModule();
+        private readonly EmissionModule _emission;
+        private readonly ShapeModule _shape = new ShapeModule();
+        private readonly SizeOverLifetimeModule _sizeOverLifetime = new SizeOverLifetimeModule();
+        private readonly ColorOverLifetimeModule _colorOverLifetime = new ColorOverLifetimeModule();
+        private readonly VelocityOverLifetimeModule _velocityOverLifetime = new VelocityOverLifetimeModule();
+        private readonly LimitVelocityOverLifetimeModule _limitVelocityOverLifetime = new LimitVelocityOverLifetimeModule();
+        private readonly NoiseModule _noise = new NoiseModule();
+        private readonly RotationOverLifetimeModule _rotationOverLifetime = new RotationOverLifetimeModule();
+        private readonly ForceOverLifetimeModule _forceOverLifetime = new ForceOverLifetimeModule();
+        private readonly InheritVelocityModule _inheritVelocity = new InheritVelocityModule();
+        private readonly LifetimeByEmitterSpeedModule _lifetimeByEmitterSpeed = new LifetimeByEmitterSpeedModule();
+        private readonly SubEmittersModule _subEmitters = new SubEmittersModule();
+        private readonly CollisionModule _collision = new CollisionModule();
+        private readonly TrailModule _trails = new TrailModule();
+        private readonly LightsModule _lights = new LightsModule();
+        private readonly SizeBySpeedModule _sizeBySpeed = new SizeBySpeedModule();
+        private readonly ColorBySpeedModule _colorBySpeed = new ColorBySpeedModule();
+        private readonly RotationBySpeedModule _rotationBySpeed = new RotationBySpeedModule();
 
         // Simulation: death times of the live particles on the system's own clock. The array is replaced, never
         // changed in place, so that a copied system does not share its particles.
         private float[] _deaths = new float[0];
         private bool _awoken;
         private bool _playing;
-        private bool _paused;
         private bool _emitting;
         private float _clock;
         private float _lastGameTime = -1f;
         private float _emitStart;
         private float _emitCarry;
 
-        public MainModule main => new MainModule(Ready());
-        public EmissionModule emission => new EmissionModule(Ready());
-        public ShapeModule shape => new ShapeModule(Ready());
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(Ready());
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(Ready());
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(Ready());
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(Ready());
-        public NoiseModule noise => new NoiseModule(Ready());
-        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(Ready());
-        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(Ready());
-        public InheritVelocityModule inheritVelocity => new InheritVelocityModule(Ready());
-        public LifetimeByEmitterSpeedModule lifetimeByEmitterSpeed => new LifetimeByEmitterSpeedModule(Ready());
-        public SubEmittersModule subEmitters => new SubEmittersModule(Ready());
-        public CollisionModule collision => new CollisionModule(Ready());
-        public TrailModule trails => new TrailModule(Ready());
-        public LightsModule lights => new LightsModule(Ready());
-        public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule(Ready());
-        public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(Ready());
-        public RotationBySpeedModule rotationBySpeed => new RotationBySpeedModule(Ready());
+        public ParticleSystem()
+        {
+            _emission = new EmissionModule(this);
+        }
+
+        public MainModule main => Ready()._main;
+        public EmissionModule emission => Ready()._emission;
+        public ShapeModule shape => Ready()._shape;
+        public SizeOverLifetimeModule sizeOverLifetime => Ready()._sizeOverLifetime;
+        public ColorOverLifetimeModule colorOverLifetime => Ready()._colorOverLifetime;
+        public VelocityOverLifetimeModule velocityOverLifetime => Ready()._velocityOverLifetime;
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => Ready()._limitVelocityOverLifetime;
+        public NoiseModule noise => Ready()._noise;
+        public RotationOverLifetimeModule rotationOverLifetime => Ready()._rotationOverLifetime;
+        public ForceOverLifetimeModule forceOverLifetime => Ready()._forceOverLifetime;
+        public InheritVelocityModule inheritVelocity => Ready()._inheritVelocity;
+        public LifetimeByEmitterSpeedModule lifetimeByEmitterSpeed => Ready()._lifetimeByEmitterSpeed;
+        public SubEmittersModule subEmitters => Ready()._subEmitters;
+        public CollisionModule collision => Ready()._collision;
+        public TrailModule trails => Ready()._trails;
+        public LightsModule lights => Ready()._lights;
+        public SizeBySpeedModule sizeBySpeed => Ready()._sizeBySpeed;
+        public ColorBySpeedModule colorBySpeed => Ready()._colorBySpeed;
+        public RotationBySpeedModule rotationBySpeed => Ready()._rotationBySpeed;
 
         public bool isPlaying
         {
             get
             {
                 Advance();
-                return _playing && !_paused;
+                return _playing;
             }
         }
 
+        /// <summary>Nothing pauses a system here; the read still brings the system up to date, as every query does.</summary>
         public bool isPaused
         {
             get
             {
                 Advance();
-                return _paused;
+                return false;
             }
         }
 
@@ -112,11 +105,6 @@ namespace UnityEngine
             foreach (ParticleSystem system in Family(withChildren))
             {
                 system.Advance();
-                if (system._paused)
-                {
-                    system._paused = false;
-                    continue;
-                }
                 if (!system._playing)
                 {
                     system._playing = true;
@@ -127,41 +115,17 @@ namespace UnityEngine
             }
         }
 
-        public void Stop()
-        {
-            Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        }
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem system in Family(withChildren))
             {
                 system.Advance();
                 system._playing = false;
-                system._paused = false;
                 system._emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
                 {
                     system._deaths = new float[0];
                 }
-            }
-        }
-
-        public void Pause()
-        {
-            foreach (ParticleSystem system in Family(true))
-            {
-                system.Advance();
-                system._paused = true;
-            }
-        }
-
-        public void Clear()
-        {
-            foreach (ParticleSystem system in Family(true))
-            {
-                system.Advance();
-                system._deaths = new float[0];
             }
         }
 
@@ -202,9 +166,9 @@ namespace UnityEngine
         private void AddParticles(int count, float lifetime, float bornFrom, float bornTo)
         {
             List<float> deaths = new List<float>(_deaths);
-            for (int i = 0; i < count && deaths.Count < mainState.maxParticles; i++)
+            for (int i = 0; i < count && deaths.Count < _main.maxParticles; i++)
             {
-                float life = lifetime >= 0f ? lifetime : mainState.startLifetime.Evaluate(0f, Random.value);
+                float life = lifetime >= 0f ? lifetime : _main.startLifetime.Evaluate(0f, Random.value);
                 float death = Mathf.Lerp(bornFrom, bornTo, (i + 1f) / count) + life;
                 if (death > _clock)
                 {
@@ -223,7 +187,7 @@ namespace UnityEngine
                 // Play on Awake: a system that was neither played nor stopped before it is first used starts now.
                 _awoken = true;
                 _lastGameTime = Time.time;
-                if (mainState.playOnAwake && gameObject.activeInHierarchy)
+                if (_main.playOnAwake && gameObject.activeInHierarchy)
                 {
                     Play(false);
                 }
@@ -236,21 +200,17 @@ namespace UnityEngine
             }
             float dt = now - _lastGameTime;
             _lastGameTime = now;
-            if (_paused)
-            {
-                return;
-            }
             float from = _clock;
             _clock += dt;
-            if (_emitting && emissionState.enabled)
+            if (_emitting && _emission.enabled)
             {
-                float start = _emitStart + mainState.startDelay.Evaluate(0f, 0.5f);
-                float end = mainState.loop ? float.MaxValue : start + mainState.duration;
+                float start = _emitStart + _main.startDelay.Evaluate(0f, 0.5f);
+                float end = _main.loop ? float.MaxValue : start + _main.duration;
                 float bornFrom = Mathf.Max(from, start);
                 float bornTo = Mathf.Min(_clock, end);
                 if (bornTo > bornFrom)
                 {
-                    _emitCarry += (bornTo - bornFrom) * emissionState.rateOverTime.Evaluate(0f, Random.value);
+                    _emitCarry += (bornTo - bornFrom) * _emission.rateOverTime.Evaluate(0f, Random.value);
                     int whole = (int)_emitCarry;
                     _emitCarry -= whole;
                     AddParticles(whole, -1f, bornFrom, bornTo);
@@ -261,313 +221,145 @@ namespace UnityEngine
                 }
             }
             _deaths = System.Array.FindAll(_deaths, death => death > _clock);
-            if (_playing && !_emitting && !mainState.loop && _deaths.Length == 0)
+            if (_playing && !_emitting && !_main.loop && _deaths.Length == 0)
             {
                 // A one-shot system stops by itself once its duration is over and its particles are gone.
                 _playing = false;
             }
         }
 
-        internal struct MainState
+        // The modules, with Unity's defaults.
+
+        public sealed class MainModule
         {
-            public float duration;
-            public bool loop;
-            public bool prewarm;
-            public MinMaxCurve startDelay;
-            public MinMaxCurve startLifetime;
-            public MinMaxCurve startSpeed;
-            public MinMaxCurve startSize;
-            public bool startSize3D;
-            public MinMaxCurve startRotation;
-            public bool startRotation3D;
-            public float flipRotation;
-            public MinMaxGradient startColor;
-            public MinMaxCurve gravityModifier;
-            public ParticleSystemSimulationSpace simulationSpace;
-            public ParticleSystemScalingMode scalingMode;
-            public bool playOnAwake;
-            public int maxParticles;
-            public ParticleSystemCullingMode cullingMode;
+            private MinMaxCurve _startLifetime = 5f;
+            private MinMaxCurve _startSize = 1f;
+
+            /// <summary>Seconds a system emits for when it does not loop (no caller sets it).</summary>
+            internal float duration => 5f;
+            public bool loop { get; set; } = true;
+            public bool prewarm { get; set; }
+            public MinMaxCurve startDelay { get; set; }
+            public MinMaxCurve startLifetime { get => _startLifetime; set => _startLifetime = value; }
+            public float startLifetimeMultiplier { get => _startLifetime.Multiplier; set => _startLifetime.Multiplier = value; }
+            public MinMaxCurve startSpeed { get; set; } = 5f;
+            public MinMaxCurve startSize { get => _startSize; set => _startSize = value; }
+            public float startSizeMultiplier { get => _startSize.Multiplier; set => _startSize.Multiplier = value; }
+            public bool startSize3D { get; set; }
+            public MinMaxCurve startRotation { get; set; }
+            public bool startRotation3D { get; set; }
+            public float flipRotation { get; set; }
+            public MinMaxGradient startColor { get; set; } = Color.white;
+            public MinMaxCurve gravityModifier { get; set; }
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
+            public bool playOnAwake { get; set; } = true;
+            public int maxParticles { get; set; } = 1000;
+            public ParticleSystemCullingMode cullingMode { get; set; }
         }
 
-        internal struct EmissionState
-        {
-            public bool enabled;
-            public MinMaxCurve rateOverTime;
-            public MinMaxCurve rateOverDistance;
-            public int burstCount;
-        }
-
-        internal struct ShapeState
-        {
-            public bool enabled;
-            public ParticleSystemShapeType shapeType;
-            public float angle;
-            public float radius;
-            public Vector3 position;
-            public Vector3 rotation;
-            public Vector3 scale;
-            public bool alignToDirection;
-            public float randomDirectionAmount;
-            public float sphericalDirectionAmount;
-            public float randomPositionAmount;
-        }
-
-        internal struct SizeOverLifetimeState
-        {
-            public bool enabled;
-            public bool separateAxes;
-            public MinMaxCurve size;
-        }
-
-        internal struct ColorOverLifetimeState
-        {
-            public bool enabled;
-            public MinMaxGradient color;
-        }
-
-        internal struct VelocityOverLifetimeState
-        {
-            public bool enabled;
-            public ParticleSystemSimulationSpace space;
-            public MinMaxCurve x;
-            public MinMaxCurve y;
-            public MinMaxCurve z;
-        }
-
-        internal struct LimitVelocityOverLifetimeState
-        {
-            public bool enabled;
-            public bool separateAxes;
-            public ParticleSystemSimulationSpace space;
-            public MinMaxCurve limit;
-            public MinMaxCurve limitX;
-            public MinMaxCurve limitY;
-            public MinMaxCurve limitZ;
-            public float dampen;
-            public MinMaxCurve drag;
-        }
-
-        internal struct NoiseState
-        {
-            public bool enabled;
-            public bool separateAxes;
-            public MinMaxCurve strength;
-            public MinMaxCurve strengthX;
-            public MinMaxCurve strengthY;
-            public MinMaxCurve strengthZ;
-            public float frequency;
-            public MinMaxCurve scrollSpeed;
-            public bool damping;
-            public ParticleSystemNoiseQuality quality;
-            public MinMaxCurve positionAmount;
-            public MinMaxCurve rotationAmount;
-            public MinMaxCurve sizeAmount;
-        }
-
-        internal struct RotationOverLifetimeState
-        {
-            public bool enabled;
-            public bool separateAxes;
-            public MinMaxCurve z;
-        }
-
-        // The modules: handles whose setters write through to their system, as in Unity.
-
-        public struct MainModule
+        public sealed class EmissionModule
         {
             private readonly ParticleSystem s;
-            internal MainModule(ParticleSystem system) { s = system; }
-            public bool loop { get => s.mainState.loop; set => s.mainState.loop = value; }
-            public bool prewarm { get => s.mainState.prewarm; set => s.mainState.prewarm = value; }
-            public MinMaxCurve startDelay { get => s.mainState.startDelay; set => s.mainState.startDelay = value; }
-            public MinMaxCurve startLifetime { get => s.mainState.startLifetime; set => s.mainState.startLifetime = value; }
-            public float startLifetimeMultiplier { get => s.mainState.startLifetime.Multiplier; set => s.mainState.startLifetime.Multiplier = value; }
-            public MinMaxCurve startSpeed { get => s.mainState.startSpeed; set => s.mainState.startSpeed = value; }
-            public MinMaxCurve startSize { get => s.mainState.startSize; set => s.mainState.startSize = value; }
-            public float startSizeMultiplier { get => s.mainState.startSize.Multiplier; set => s.mainState.startSize.Multiplier = value; }
-            public bool startSize3D { get => s.mainState.startSize3D; set => s.mainState.startSize3D = value; }
-            public MinMaxCurve startRotation { get => s.mainState.startRotation; set => s.mainState.startRotation = value; }
-            public bool startRotation3D { get => s.mainState.startRotation3D; set => s.mainState.startRotation3D = value; }
-            public float flipRotation { get => s.mainState.flipRotation; set => s.mainState.flipRotation = value; }
-            public MinMaxGradient startColor { get => s.mainState.startColor; set => s.mainState.startColor = value; }
-            public MinMaxCurve gravityModifier { get => s.mainState.gravityModifier; set => s.mainState.gravityModifier = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => s.mainState.simulationSpace; set => s.mainState.simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => s.mainState.scalingMode; set => s.mainState.scalingMode = value; }
-            public bool playOnAwake { get => s.mainState.playOnAwake; set => s.mainState.playOnAwake = value; }
-            public int maxParticles { get => s.mainState.maxParticles; set => s.mainState.maxParticles = value; }
-            public ParticleSystemCullingMode cullingMode { get => s.mainState.cullingMode; set => s.mainState.cullingMode = value; }
-        }
-
-        public struct EmissionModule
-        {
-            private readonly ParticleSystem s;
+            private MinMaxCurve _rateOverTime = 10f;
             internal EmissionModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.emissionState.enabled; set => s.emissionState.enabled = value; }
-            public MinMaxCurve rateOverTime { get => s.emissionState.rateOverTime; set { s.Advance(); s.emissionState.rateOverTime = value; } }
-            public MinMaxCurve rateOverDistance { get => s.emissionState.rateOverDistance; set => s.emissionState.rateOverDistance = value; }
-            public int burstCount { get => s.emissionState.burstCount; set => s.emissionState.burstCount = value; }
+            public bool enabled { get; set; } = true;
+            /// <summary>Brings the system up to date first, so that the particles so far were emitted at the old rate.</summary>
+            public MinMaxCurve rateOverTime { get => _rateOverTime; set { s.Advance(); _rateOverTime = value; } }
+            public MinMaxCurve rateOverDistance { get; set; }
+            public int burstCount { get; set; }
         }
 
-        public struct ShapeModule
+        public sealed class ShapeModule
         {
-            private readonly ParticleSystem s;
-            internal ShapeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.shapeState.enabled; set => s.shapeState.enabled = value; }
-            public ParticleSystemShapeType shapeType { get => s.shapeState.shapeType; set => s.shapeState.shapeType = value; }
-            public float angle { get => s.shapeState.angle; set => s.shapeState.angle = value; }
-            public float radius { get => s.shapeState.radius; set => s.shapeState.radius = value; }
-            public Vector3 position { get => s.shapeState.position; set => s.shapeState.position = value; }
-            public Vector3 rotation { get => s.shapeState.rotation; set => s.shapeState.rotation = value; }
-            public Vector3 scale { get => s.shapeState.scale; set => s.shapeState.scale = value; }
-            public bool alignToDirection { get => s.shapeState.alignToDirection; set => s.shapeState.alignToDirection = value; }
-            public float randomDirectionAmount { get => s.shapeState.randomDirectionAmount; set => s.shapeState.randomDirectionAmount = value; }
-            public float sphericalDirectionAmount { get => s.shapeState.sphericalDirectionAmount; set => s.shapeState.sphericalDirectionAmount = value; }
-            public float randomPositionAmount { get => s.shapeState.randomPositionAmount; set => s.shapeState.randomPositionAmount = value; }
+            public bool enabled { get; set; } = true;
+            public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
+            public float angle { get; set; } = 25f;
+            public float radius { get; set; } = 1f;
+            public Vector3 position { get; set; }
+            public Vector3 rotation { get; set; }
+            public Vector3 scale { get; set; } = Vector3.one;
+            public bool alignToDirection { get; set; }
+            public float randomDirectionAmount { get; set; }
+            public float sphericalDirectionAmount { get; set; }
+            public float randomPositionAmount { get; set; }
         }
 
-        public struct SizeOverLifetimeModule
+        public sealed class SizeOverLifetimeModule
         {
-            private readonly ParticleSystem s;
-            internal SizeOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.sizeOverLifetimeState.enabled; set => s.sizeOverLifetimeState.enabled = value; }
-            public bool separateAxes { get => s.sizeOverLifetimeState.separateAxes; set => s.sizeOverLifetimeState.separateAxes = value; }
-            public MinMaxCurve size { get => s.sizeOverLifetimeState.size; set => s.sizeOverLifetimeState.size = value; }
+            public bool enabled { get; set; }
+            public bool separateAxes { get; set; }
+            public MinMaxCurve size { get; set; } = 1f;
         }
 
-        public struct ColorOverLifetimeModule
+        public sealed class ColorOverLifetimeModule
         {
-            private readonly ParticleSystem s;
-            internal ColorOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.colorOverLifetimeState.enabled; set => s.colorOverLifetimeState.enabled = value; }
-            public MinMaxGradient color { get => s.colorOverLifetimeState.color; set => s.colorOverLifetimeState.color = value; }
+            public bool enabled { get; set; }
+            public MinMaxGradient color { get; set; } = Color.white;
         }
 
-        public struct VelocityOverLifetimeModule
+        public sealed class VelocityOverLifetimeModule
         {
-            private readonly ParticleSystem s;
-            internal VelocityOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.velocityOverLifetimeState.enabled; set => s.velocityOverLifetimeState.enabled = value; }
-            public ParticleSystemSimulationSpace space { get => s.velocityOverLifetimeState.space; set => s.velocityOverLifetimeState.space = value; }
-            public MinMaxCurve x { get => s.velocityOverLifetimeState.x; set => s.velocityOverLifetimeState.x = value; }
-            public MinMaxCurve y { get => s.velocityOverLifetimeState.y; set => s.velocityOverLifetimeState.y = value; }
-            public MinMaxCurve z { get => s.velocityOverLifetimeState.z; set => s.velocityOverLifetimeState.z = value; }
+            public bool enabled { get; set; }
+            public ParticleSystemSimulationSpace space { get; set; }
+            public MinMaxCurve x { get; set; }
+            public MinMaxCurve y { get; set; }
+            public MinMaxCurve z { get; set; }
         }
 
-        public struct LimitVelocityOverLifetimeModule
+        public sealed class LimitVelocityOverLifetimeModule
         {
-            private readonly ParticleSystem s;
-            internal LimitVelocityOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.limitVelocityOverLifetimeState.enabled; set => s.limitVelocityOverLifetimeState.enabled = value; }
-            public bool separateAxes { get => s.limitVelocityOverLifetimeState.separateAxes; set => s.limitVelocityOverLifetimeState.separateAxes = value; }
-            public ParticleSystemSimulationSpace space { get => s.limitVelocityOverLifetimeState.space; set => s.limitVelocityOverLifetimeState.space = value; }
-            public MinMaxCurve limit { get => s.limitVelocityOverLifetimeState.limit; set => s.limitVelocityOverLifetimeState.limit = value; }
-            public MinMaxCurve limitX { get => s.limitVelocityOverLifetimeState.limitX; set => s.limitVelocityOverLifetimeState.limitX = value; }
-            public MinMaxCurve limitY { get => s.limitVelocityOverLifetimeState.limitY; set => s.limitVelocityOverLifetimeState.limitY = value; }
-            public MinMaxCurve limitZ { get => s.limitVelocityOverLifetimeState.limitZ; set => s.limitVelocityOverLifetimeState.limitZ = value; }
-            public float dampen { get => s.limitVelocityOverLifetimeState.dampen; set => s.limitVelocityOverLifetimeState.dampen = value; }
-            public MinMaxCurve drag { get => s.limitVelocityOverLifetimeState.drag; set => s.limitVelocityOverLifetimeState.drag = value; }
+            public bool enabled { get; set; }
+            public bool separateAxes { get; set; }
+            public ParticleSystemSimulationSpace space { get; set; }
+            public MinMaxCurve limit { get; set; } = 1f;
+            public MinMaxCurve limitX { get; set; } = 1f;
+            public MinMaxCurve limitY { get; set; } = 1f;
+            public MinMaxCurve limitZ { get; set; } = 1f;
+            public float dampen { get; set; }
+            public MinMaxCurve drag { get; set; }
         }
 
-        public struct NoiseModule
+        public sealed class NoiseModule
         {
-            private readonly ParticleSystem s;
-            internal NoiseModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.noiseState.enabled; set => s.noiseState.enabled = value; }
-            public bool separateAxes { get => s.noiseState.separateAxes; set => s.noiseState.separateAxes = value; }
-            public MinMaxCurve strength { get => s.noiseState.strength; set => s.noiseState.strength = value; }
-            public MinMaxCurve strengthX { get => s.noiseState.strengthX; set => s.noiseState.strengthX = value; }
-            public MinMaxCurve strengthY { get => s.noiseState.strengthY; set => s.noiseState.strengthY = value; }
-            public MinMaxCurve strengthZ { get => s.noiseState.strengthZ; set => s.noiseState.strengthZ = value; }
-            public float frequency { get => s.noiseState.frequency; set => s.noiseState.frequency = value; }
-            public MinMaxCurve scrollSpeed { get => s.noiseState.scrollSpeed; set => s.noiseState.scrollSpeed = value; }
-            public bool damping { get => s.noiseState.damping; set => s.noiseState.damping = value; }
-            public ParticleSystemNoiseQuality quality { get => s.noiseState.quality; set => s.noiseState.quality = value; }
-            public MinMaxCurve positionAmount { get => s.noiseState.positionAmount; set => s.noiseState.positionAmount = value; }
-            public MinMaxCurve rotationAmount { get => s.noiseState.rotationAmount; set => s.noiseState.rotationAmount = value; }
-            public MinMaxCurve sizeAmount { get => s.noiseState.sizeAmount; set => s.noiseState.sizeAmount = value; }
+            public bool enabled { get; set; }
+            public bool separateAxes { get; set; }
+            public MinMaxCurve strength { get; set; } = 1f;
+            public MinMaxCurve strengthX { get; set; } = 1f;
+            public MinMaxCurve strengthY { get; set; } = 1f;
+            public MinMaxCurve strengthZ { get; set; } = 1f;
+            public float frequency { get; set; } = 0.5f;
+            public MinMaxCurve scrollSpeed { get; set; }
+            public bool damping { get; set; } = true;
+            public ParticleSystemNoiseQuality quality { get; set; } = ParticleSystemNoiseQuality.High;
+            public MinMaxCurve positionAmount { get; set; } = 1f;
+            public MinMaxCurve rotationAmount { get; set; }
+            public MinMaxCurve sizeAmount { get; set; }
         }
 
-        public struct RotationOverLifetimeModule
+        public sealed class RotationOverLifetimeModule
         {
-            private readonly ParticleSystem s;
-            internal RotationOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.rotationOverLifetimeState.enabled; set => s.rotationOverLifetimeState.enabled = value; }
-            public bool separateAxes { get => s.rotationOverLifetimeState.separateAxes; set => s.rotationOverLifetimeState.separateAxes = value; }
-            public MinMaxCurve z { get => s.rotationOverLifetimeState.z; set => s.rotationOverLifetimeState.z = value; }
+            public bool enabled { get; set; }
+            public bool separateAxes { get; set; }
+            public MinMaxCurve z { get; set; } = Mathf.PI / 4f;
         }
 
         // Modules the callers only switch on or off.
-
-        public struct ForceOverLifetimeModule
+        public abstract class SwitchModule
         {
-            private readonly ParticleSystem s;
-            internal ForceOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.forceOverLifetimeEnabled; set => s.forceOverLifetimeEnabled = value; }
+            public bool enabled { get; set; }
         }
 
-        public struct InheritVelocityModule
-        {
-            private readonly ParticleSystem s;
-            internal InheritVelocityModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.inheritVelocityEnabled; set => s.inheritVelocityEnabled = value; }
-        }
-
-        public struct LifetimeByEmitterSpeedModule
-        {
-            private readonly ParticleSystem s;
-            internal LifetimeByEmitterSpeedModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.lifetimeByEmitterSpeedEnabled; set => s.lifetimeByEmitterSpeedEnabled = value; }
-        }
-
-        public struct SubEmittersModule
-        {
-            private readonly ParticleSystem s;
-            internal SubEmittersModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.subEmittersEnabled; set => s.subEmittersEnabled = value; }
-        }
-
-        public struct CollisionModule
-        {
-            private readonly ParticleSystem s;
-            internal CollisionModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.collisionEnabled; set => s.collisionEnabled = value; }
-        }
-
-        public struct TrailModule
-        {
-            private readonly ParticleSystem s;
-            internal TrailModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.trailsEnabled; set => s.trailsEnabled = value; }
-        }
-
-        public struct LightsModule
-        {
-            private readonly ParticleSystem s;
-            internal LightsModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.lightsEnabled; set => s.lightsEnabled = value; }
-        }
-
-        public struct SizeBySpeedModule
-        {
-            private readonly ParticleSystem s;
-            internal SizeBySpeedModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.sizeBySpeedEnabled; set => s.sizeBySpeedEnabled = value; }
-        }
-
-        public struct ColorBySpeedModule
-        {
-            private readonly ParticleSystem s;
-            internal ColorBySpeedModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.colorBySpeedEnabled; set => s.colorBySpeedEnabled = value; }
-        }
-
-        public struct RotationBySpeedModule
-        {
-            private readonly ParticleSystem s;
-            internal RotationBySpeedModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.rotationBySpeedEnabled; set => s.rotationBySpeedEnabled = value; }
-        }
+        public sealed class ForceOverLifetimeModule : SwitchModule { }
+        public sealed class InheritVelocityModule : SwitchModule { }
+        public sealed class LifetimeByEmitterSpeedModule : SwitchModule { }
+        public sealed class SubEmittersModule : SwitchModule { }
+        public sealed class CollisionModule : SwitchModule { }
+        public sealed class TrailModule : SwitchModule { }
+        public sealed class LightsModule : SwitchModule { }
+        public sealed class SizeBySpeedModule : SwitchModule { }
+        public sealed class ColorBySpeedModule : SwitchModule { }
+        public sealed class RotationBySpeedModule : SwitchModule { }
 
         /// <summary>Per-particle overrides for Emit; only the lifetime matters to the count.</summary>
         public struct EmitParams
@@ -729,17 +521,13 @@ namespace UnityEngine
     public enum ParticleSystemGradientMode
     {
         Color = 0,
-        Gradient = 1,
-        TwoColors = 2,
-        TwoGradients = 3,
-        RandomColor = 4
+        Gradient = 1
     }
 
     public enum ParticleSystemSimulationSpace
     {
         Local = 0,
-        World = 1,
-        Custom = 2
+        World = 1
     }
 
     public enum ParticleSystemShapeType
@@ -753,32 +541,26 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode
     {
         Billboard = 0,
-        Stretch = 1,
         HorizontalBillboard = 2,
         VerticalBillboard = 3,
-        Mesh = 4,
-        None = 5
+        Mesh = 4
     }
 
     public enum ParticleSystemScalingMode
     {
         Hierarchy = 0,
-        Local = 1,
-        Shape = 2
+        Local = 1
     }
 
     public enum ParticleSystemCullingMode
     {
         Automatic = 0,
-        PauseAndCatchup = 1,
-        Pause = 2,
         AlwaysSimulate = 3
     }
 
     public enum ParticleSystemNoiseQuality
     {
         Low = 0,
-        Medium = 1,
         High = 2
     }
 

@@ -106,8 +106,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; private set; }
 
-        internal int vertexCount => _vertices.Length;
-
         public void SetVertices(List<Vector3> inVertices)
         {
             _vertices = inVertices.ToArray();
@@ -181,9 +179,6 @@ namespace UnityEngine
             _normals = sums;
         }
 
-        /// <summary>Stand-in only: the normal of each vertex, from RecalculateNormals.</summary>
-        internal Vector3[] Normals => (Vector3[])_normals.Clone();
-
         /// <summary>Stand-in only: an axis-aligned box mesh (24 vertices, 12 triangles, outward normals) around a centre.</summary>
         internal static Mesh Box(string name, Vector3 center, Vector3 size)
         {
@@ -220,8 +215,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
         private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        private static readonly List<string> s_idNames = new List<string>();
-        private static readonly Dictionary<string, float> s_globalFloats = new Dictionary<string, float>();
 
         internal readonly Dictionary<string, object> Defaults = new Dictionary<string, object>();
 
@@ -249,28 +242,14 @@ namespace UnityEngine
             int id;
             if (!s_ids.TryGetValue(name, out id))
             {
-                id = s_idNames.Count;
+                id = s_ids.Count;
                 s_ids[name] = id;
-                s_idNames.Add(name);
             }
             return id;
         }
 
-        internal static string IdToName(int id)
-        {
-            return s_idNames[id];
-        }
-
-        public static float GetGlobalFloat(int nameID)
-        {
-            float value;
-            return s_globalFloats.TryGetValue(IdToName(nameID), out value) ? value : 0f;
-        }
-
-        public static void SetGlobalFloat(int nameID, float value)
-        {
-            s_globalFloats[IdToName(nameID)] = value;
-        }
+        /// <summary>Nothing here sets a shader global, and Unity gives 0 for one never set.</summary>
+        public static float GetGlobalFloat(int nameID) => 0f;
 
         private static void Declare(Shader shader)
         {
@@ -377,12 +356,6 @@ namespace UnityEngine
             set { _renderQueue = value; }
         }
 
-        public Color color
-        {
-            get { return GetColor("_Color"); }
-            set { SetColor("_Color", value); }
-        }
-
         public Texture mainTexture
         {
             get { return GetTexture("_MainTex"); }
@@ -436,11 +409,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value)
         {
             _props[name] = value;
-        }
-
-        public void SetFloat(int nameID, float value)
-        {
-            SetFloat(Shader.IdToName(nameID), value);
         }
 
         public float GetFloat(string name)
@@ -513,10 +481,6 @@ namespace UnityEngine
         private Color[] _pixels;
         private int _width;
         private int _height;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false)
         {
@@ -725,25 +689,19 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum PrimitiveType
@@ -807,24 +765,18 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum ReflectionProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
+        BlendProbes = 1
     }
 }

@@ -14,11 +14,7 @@ public class Piece : StaticTarget
         Misc = 0,
         Crafting = 1,
         BuildingWorkbench = 2,
-        BuildingStonecutter = 3,
         Furniture = 4,
-        Feasts = 5,
-        Food = 6,
-        Meads = 7,
         Max = 8,
         All = 100
     }
@@ -27,13 +23,7 @@ public class Piece : StaticTarget
     public enum UsageTagFlags
     {
         None = 0,
-        Crafting = 1,
-        Comfort = 2,
-        Storage = 4,
-        Light = 8,
-        Heat = 16,
-        Decoration = 32,
-        Building = 64
+        Crafting = 1
     }
 
     [Serializable]
@@ -41,7 +31,6 @@ public class Piece : StaticTarget
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -69,8 +58,6 @@ public class Piece : StaticTarget
     public bool m_noClipping;
     public bool m_allowedInDungeons;
     public bool m_repairPiece;
-    public bool m_isUpgrade;
-    public GameObject m_destroyedLootPrefab;
 
     private ZNetView m_nview;
     private long m_creator;
@@ -118,8 +105,6 @@ public class Piece : StaticTarget
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
     public List<Piece> m_enabledPieces = new List<Piece>();
     public List<Piece> m_availablePieces = new List<Piece>();
 
@@ -160,7 +145,6 @@ public class PieceTable : MonoBehaviour
     }
 
     public Piece.PieceCategory GetSelectedCategory() => m_selectedCategory;
-    public void SetCategory(int index) => m_selectedCategory = (Piece.PieceCategory)index;
     public Piece GetSelectedPiece() => m_selectedPiece;
 
     /// <summary>Stand-in only: selects an available piece of this table by prefab name (the build menu's click).</summary>
@@ -207,10 +191,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public Sprite m_icon;
     public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public float m_useDistance = 2f;
     public int m_useAnimation;
-    public bool m_craftRequireRoof;
-    public bool m_craftRequireFire;
     public GameObject m_areaMarker;
 
     private void Awake()
@@ -265,7 +246,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public string GetHoverName() => m_name;
     public string GetHoverText() => m_name + " ( $msg_stationlevel " + GetLevel() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
 
     /// <summary>Opens the crafting panel at this station.</summary>
@@ -297,12 +277,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public enum MaterialType
     {
         Wood,
-        Stone,
-        Iron,
-        HardWood,
-        Marble,
-        Ashstone,
-        Ancient
+        Iron
     }
 
     public float m_health = 100f;
@@ -311,7 +286,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public bool m_supports = true;
     public bool m_burnable = true;
     public MaterialType m_materialType = MaterialType.Wood;
-    public HitData.DamageModifiers m_damages;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_switchEffect = new EffectList();
@@ -329,7 +303,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         m_currentHealth = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
     }
 
-    public float GetHealth() => m_currentHealth;
     public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(m_currentHealth / m_health) : 0f;
 
     private void SaveHealth()
@@ -346,9 +319,7 @@ public class WearNTear : MonoBehaviour, IDestructible
         {
             return;
         }
-        HitData.DamageTypes damage = hit.m_damage;
-        damage.ApplyResistance(m_damages);
-        float total = damage.GetTotalDamage();
+        float total = hit.m_damage.GetTotalDamage();
         if (total <= 0f)
         {
             return;
@@ -418,8 +389,6 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
     public string m_attachAnimation = "attach_chair";
     public bool m_inShip;
 
-    public string GetHoverName() => m_name;
-
     /// <summary>True while a player sits here.</summary>
     public bool IsInUse()
     {
@@ -461,10 +430,8 @@ public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
 
-    public string m_name = "Guard stone";
     public float m_radius = 32f;
     public bool m_enabledByDefault = true;
-    public List<long> m_permitted = new List<long>();
 
     private void Awake()
     {
@@ -479,12 +446,12 @@ public class PrivateArea : MonoBehaviour
     public bool IsEnabled() => m_enabledByDefault;
     public bool IsInside(Vector3 point, float radius) => Vector3.Distance(transform.position, point) < m_radius + radius;
 
-    /// <summary>The ward's builder and the permitted players have access.</summary>
+    /// <summary>The ward's builder has access (nobody is added to a ward's permitted list here).</summary>
     public bool HaveLocalAccess()
     {
         Piece piece = GetComponent<Piece>();
         long owner = piece != null ? piece.GetCreator() : 0L;
-        return owner == ZNet.GetUID() || m_permitted.Contains(ZNet.GetUID());
+        return owner == ZNet.GetUID();
     }
 
     /// <summary>True unless an enabled ward the local player has no access to covers the point.</summary>
@@ -512,7 +479,6 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         Empty,
         Fermenting,
-        Exposed,
         Ready
     }
 
@@ -530,7 +496,6 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public Transform m_outputPoint;
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
-    public EffectList m_spawnEffects = new EffectList();
 
     private ZNetView m_nview;
 
@@ -581,8 +546,6 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         return m_conversion.FirstOrDefault(c => c.m_from != null && c.m_from.gameObject.name.GetStableHashCode() == contentHash);
     }
-
-    public string GetHoverName() => m_name;
 
     public string GetHoverText()
     {
@@ -660,7 +623,6 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
             item.m_worldLevel = Game.m_worldLevel;
             ItemDrop.DropItem(item, 1, at + Vector3.up * 0.3f * i, Quaternion.identity);
         }
-        m_spawnEffects?.Create(at, Quaternion.identity);
     }
 }
 
@@ -685,7 +647,6 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Item stand";
     public Transform m_attachOther;
     public Orientation m_orientation;
-    public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
 
     private ZNetView m_nview;
     private GameObject m_visualItem;
@@ -758,8 +719,6 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText()
     {
         return HaveAttachment()
@@ -790,7 +749,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (item == null || HaveAttachment() || item.m_dropPrefab == null
-            || (m_supportedTypes.Count > 0 && !m_supportedTypes.Contains(item.m_shared.m_itemType)) || m_nview == null || !m_nview.IsValid())
+            || m_nview == null || !m_nview.IsValid())
         {
             return false;
         }
@@ -814,12 +773,7 @@ public class EffectArea : MonoBehaviour
         None = 0,
         Heat = 1,
         Fire = 2,
-        PlayerBase = 4,
-        Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
-        WarmCozyArea = 64,
-        PrivateProperty = 128
+        Burning = 8
     }
 
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
@@ -862,13 +816,10 @@ public class EffectArea : MonoBehaviour
 public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public string m_overrideName = "";
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
     public bool m_hideWhenPicked = true;
 
     private bool m_picked;
 
-    public string GetHoverName() => m_overrideName;
     public string GetHoverText() => m_picked ? "" : m_overrideName + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup";
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -878,10 +829,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         m_picked = true;
-        if (m_itemPrefab != null)
-        {
-            user.GetInventory().AddItem(m_itemPrefab, m_amount);
-        }
         if (m_hideWhenPicked)
         {
             gameObject.SetActive(false);
@@ -905,8 +852,6 @@ public abstract class WorldDestructible : MonoBehaviour, IDestructible
 
     public abstract DestructibleType GetDestructibleType();
 
-    public float GetHealth() => m_currentHealth < 0f ? m_health : m_currentHealth;
-
     public virtual void Damage(HitData hit)
     {
         if (hit == null || hit.m_toolTier < m_minToolTier && GetDestructibleType() != DestructibleType.Default)
@@ -917,9 +862,7 @@ public abstract class WorldDestructible : MonoBehaviour, IDestructible
         {
             m_currentHealth = m_health;
         }
-        HitData.DamageTypes damage = hit.m_damage;
-        damage.ApplyResistance(m_damages);
-        float total = damage.GetTotalDamage();
+        float total = hit.m_damage.GetTotalDamage();
         if (total <= 0f)
         {
             return;

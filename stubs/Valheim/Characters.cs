@@ -9,8 +9,7 @@ public enum DestructibleType
     None = 0,
     Default = 1,
     Tree = 2,
-    Character = 4,
-    Everything = 7
+    Character = 4
 }
 
 /// <summary>Something that takes hits.</summary>
@@ -24,7 +23,6 @@ public interface IDestructible
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 /// <summary>Something that can be used (E) or have an item used on it.</summary>
@@ -40,129 +38,38 @@ public class HitData
     public enum HitType
     {
         Undefined,
-        EnemyHit,
-        PlayerHit,
-        Fall,
-        Drowning,
-        Burning,
-        Freezing,
-        Poisoned,
-        Water,
-        Smoke,
-        EdgeOfWorld,
-        Impact,
-        Cart,
-        Tree,
-        Self,
-        Structural,
-        Turret,
-        Boat,
-        Stalagtite,
-        Catapult,
-        CinderFire,
-        AshlandsOcean
+        EnemyHit
     }
 
     public enum DamageModifier
     {
         Normal,
         Resistant,
-        Weak,
         Immune,
         Ignore,
-        VeryResistant,
-        VeryWeak,
-        SlightlyResistant,
-        SlightlyWeak
-    }
-
-    [Flags]
-    public enum DamageType
-    {
-        Blunt = 1,
-        Slash = 2,
-        Pierce = 4,
-        Chop = 8,
-        Pickaxe = 16,
-        Fire = 32,
-        Frost = 64,
-        Lightning = 128,
-        Poison = 256,
-        Spirit = 512
+        VeryResistant
     }
 
     [Serializable]
     public struct DamageModPair
     {
-        public DamageType m_type;
-        public DamageModifier m_modifier;
     }
 
+    /// <summary>Resistances by damage type (nothing here is resistant: every one is Normal).</summary>
     [Serializable]
     public struct DamageModifiers
     {
-        public DamageModifier m_blunt;
         public DamageModifier m_slash;
-        public DamageModifier m_pierce;
-        public DamageModifier m_chop;
-        public DamageModifier m_pickaxe;
-        public DamageModifier m_fire;
-        public DamageModifier m_frost;
-        public DamageModifier m_lightning;
-        public DamageModifier m_poison;
-        public DamageModifier m_spirit;
-
-        /// <summary>Scales one damage value by its modifier.</summary>
-        public static float Apply(float damage, DamageModifier modifier)
-        {
-            switch (modifier)
-            {
-                case DamageModifier.Resistant: return damage * 0.5f;
-                case DamageModifier.VeryResistant: return damage * 0.25f;
-                case DamageModifier.SlightlyResistant: return damage * 0.75f;
-                case DamageModifier.Weak: return damage * 1.5f;
-                case DamageModifier.VeryWeak: return damage * 2f;
-                case DamageModifier.SlightlyWeak: return damage * 1.25f;
-                case DamageModifier.Immune:
-                case DamageModifier.Ignore: return 0f;
-                default: return damage;
-            }
-        }
     }
 
+    /// <summary>Damage by type (the hits here deal only blunt and slash damage).</summary>
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
         public float m_slash;
-        public float m_pierce;
-        public float m_chop;
-        public float m_pickaxe;
-        public float m_fire;
-        public float m_frost;
-        public float m_lightning;
-        public float m_poison;
-        public float m_spirit;
 
-        public float GetTotalDamage()
-        {
-            return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-        }
-
-        public void ApplyResistance(DamageModifiers modifiers)
-        {
-            m_blunt = DamageModifiers.Apply(m_blunt, modifiers.m_blunt);
-            m_slash = DamageModifiers.Apply(m_slash, modifiers.m_slash);
-            m_pierce = DamageModifiers.Apply(m_pierce, modifiers.m_pierce);
-            m_chop = DamageModifiers.Apply(m_chop, modifiers.m_chop);
-            m_pickaxe = DamageModifiers.Apply(m_pickaxe, modifiers.m_pickaxe);
-            m_fire = DamageModifiers.Apply(m_fire, modifiers.m_fire);
-            m_frost = DamageModifiers.Apply(m_frost, modifiers.m_frost);
-            m_lightning = DamageModifiers.Apply(m_lightning, modifiers.m_lightning);
-            m_poison = DamageModifiers.Apply(m_poison, modifiers.m_poison);
-            m_spirit = DamageModifiers.Apply(m_spirit, modifiers.m_spirit);
-        }
+        public float GetTotalDamage() => m_blunt + m_slash;
     }
 
     public DamageTypes m_damage;
@@ -170,21 +77,15 @@ public class HitData
     public bool m_dodgeable;
     public bool m_blockable;
     public bool m_ranged;
-    public bool m_ignorePVP;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public string m_statusEffect = "";
     public HitType m_hitType;
     public Collider m_hitCollider;
 
     private Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;
-    public Character GetAttacker() => m_attacker;
-    public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
 
 /// <summary>Drives the animation parameters of a character's animator.</summary>
@@ -212,30 +113,13 @@ public class FootStep : MonoBehaviour
     {
         None = 0,
         Default = 1,
-        Water = 2,
-        Stone = 4,
-        Wood = 8,
-        Snow = 16,
-        Mud = 32,
-        Grass = 64,
-        GenericGround = 128,
-        Metal = 256,
-        Tar = 512,
-        Ashlands = 1024,
-        Lava = 2048,
-        Everything = 4095
+        GenericGround = 128
     }
 
     [Flags]
     public enum MotionType
     {
-        Jog = 1,
-        Run = 2,
-        Sneak = 4,
-        Climbing = 8,
-        Swimming = 16,
-        Land = 32,
-        Walk = 64
+        Jog = 1
     }
 
     [Serializable]
@@ -265,22 +149,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         PlainsMonsters,
         Boss,
         MistlandsMonsters,
-        Dverger,
-        PlayerSpawned,
-        TrainingDummy,
-        AshlandsMonsters
+        AshlandsMonsters = 13
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_tamed;
     public float m_health = 100f;
-    public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 7f;
     public float m_speed = 4f;
-    public HitData.DamageModifiers m_damageModifiers;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -312,16 +190,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_dead;
-    public bool IsTamed() => m_tamed;
+    /// <summary>Nothing tames a creature here.</summary>
+    public bool IsTamed() => false;
     public Faction GetFaction() => m_faction;
-    public float GetHealth() => m_currentHealth;
-    public float GetMaxHealth() => m_health;
-    public void SetHealth(float health) => m_currentHealth = Mathf.Clamp(health, 0f, m_health);
     public ZSyncAnimation GetZAnim() => m_zanim;
     public Vector3 GetMoveDir() => m_moveDir;
     public Vector3 GetLookDir() => m_lookDir;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-    public void SetRun(bool run) => m_run = run;
 
     public virtual void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -343,16 +218,14 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return hit.collider == null || hit.collider.attachedRigidbody == null || hit.collider.attachedRigidbody != m_body;
     }
 
-    /// <summary>Takes a hit: damage after resistances comes off health; at zero the character dies.</summary>
+    /// <summary>Takes a hit: its damage comes off health; at zero the character dies.</summary>
     public virtual void Damage(HitData hit)
     {
         if (m_dead || hit == null)
         {
             return;
         }
-        HitData.DamageTypes damage = hit.m_damage;
-        damage.ApplyResistance(m_damageModifiers);
-        float total = damage.GetTotalDamage();
+        float total = hit.m_damage.GetTotalDamage();
         m_currentHealth -= total;
         if (m_body != null && hit.m_pushForce > 0f && !m_body.isKinematic)
         {
@@ -390,7 +263,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     public virtual string GetHoverText() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
-    public virtual string GetHoverName() => m_name;
 
     protected virtual void FixedUpdate()
     {
@@ -516,7 +388,6 @@ public class Humanoid : Character
         {
             item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(ZNetScene.PrefabNameOf(go));
         }
-        item.m_pickedUp = true;
         if (!m_inventory.AddItem(item))
         {
             Message(MessageHud.MessageType.Center, "$msg_noroom");
@@ -647,12 +518,10 @@ public class StaticTarget : MonoBehaviour
 public class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 50f;
-    public bool m_aggravatable;
 
     protected Character m_character;
     protected ZNetView m_nview;
     protected bool m_alerted;
-    protected bool m_aggravated;
 
     protected virtual void Awake()
     {
@@ -661,9 +530,10 @@ public class BaseAI : MonoBehaviour
     }
 
     public virtual Character GetTargetCreature() => null;
-    public bool IsAggravatable() => m_aggravatable;
-    public bool IsAggravated() => m_aggravated;
-    public void SetAggravated(bool aggravated) => m_aggravated = aggravated;
+    /// <summary>No creature here turns hostile when hit (the game's passive ones do).</summary>
+    public bool IsAggravatable() => false;
+    /// <summary>Nothing here aggravates a creature (as hitting a passive one does in the game).</summary>
+    public bool IsAggravated() => false;
     public bool IsAlerted() => m_alerted;
 
     /// <summary>Puts the creature on alert (it searches more eagerly).</summary>
@@ -816,7 +686,6 @@ public class MonsterAI : BaseAI
         hit.m_point = goal.Value;
         hit.m_dir = delta.normalized;
         hit.m_hitType = HitData.HitType.EnemyHit;
-        hit.SetAttacker(m_character);
         m_character.GetZAnim()?.SetTrigger("attack");
         victim.Damage(hit);
     }

@@ -14,15 +14,8 @@ public class EffectList
     {
         public GameObject m_prefab;
         public bool m_enabled = true;
-        public int m_variant = -1;
-        public bool m_attach;
-        public bool m_follow;
-        public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
-        public bool m_multiplyParentVisualScale;
         public bool m_randomRotation;
         public bool m_scale;
-        public string m_childTransform = "";
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
@@ -43,7 +36,7 @@ public class EffectList
         return false;
     }
 
-    /// <summary>Spawns every enabled effect at the position (attached to the parent where asked).</summary>
+    /// <summary>Spawns every enabled effect at the position (none here is attached to the parent or keeps to one variant).</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
         List<GameObject> created = new List<GameObject>();
@@ -53,31 +46,15 @@ public class EffectList
         }
         foreach (EffectData data in m_effectPrefabs)
         {
-            if (data == null || !data.m_enabled || data.m_prefab == null || (data.m_variant >= 0 && variant >= 0 && data.m_variant != variant))
+            if (data == null || !data.m_enabled || data.m_prefab == null)
             {
                 continue;
             }
-            Transform parent = baseParent;
-            Vector3 pos = basePos;
-            if (parent != null && !string.IsNullOrEmpty(data.m_childTransform))
-            {
-                Transform child = parent.Find(data.m_childTransform);
-                if (child != null)
-                {
-                    parent = child;
-                    pos = child.position;
-                }
-            }
-            Quaternion rot = data.m_randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f)
-                : data.m_inheritParentRotation && parent != null ? parent.rotation : baseRot;
-            GameObject go = UnityEngine.Object.Instantiate(data.m_prefab, pos, rot);
+            Quaternion rot = data.m_randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : baseRot;
+            GameObject go = UnityEngine.Object.Instantiate(data.m_prefab, basePos, rot);
             if (data.m_scale)
             {
                 go.transform.localScale = go.transform.localScale * scale;
-            }
-            if (data.m_attach && parent != null)
-            {
-                go.transform.SetParent(parent, true);
             }
             created.Add(go);
         }
@@ -135,8 +112,6 @@ public class TimedDestruction : MonoBehaviour
 
     public void Trigger() => Invoke(nameof(DestroyNow), m_timeout);
 
-    public void Trigger(float timeout) => Invoke(nameof(DestroyNow), timeout);
-
     private void DestroyNow()
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -151,10 +126,9 @@ public class TimedDestruction : MonoBehaviour
     }
 }
 
-/// <summary>Scales its particle systems' emission by a global intensity setting.</summary>
+/// <summary>Marks an effect whose particle emission the game scales by its intensity setting.</summary>
 public class ParticleIntensityScaler : MonoBehaviour
 {
-    public float m_intensity = 1f;
 }
 
 /// <summary>Shakes the game camera when spawned near it.</summary>
@@ -162,7 +136,6 @@ public class CamShaker : MonoBehaviour
 {
     public float m_strength = 1f;
     public float m_range = 50f;
-    public float m_delay;
 
     private void Start()
     {

@@ -14,23 +14,16 @@ using UnityEngine.UI;
 /// <summary>Stand-in only: builds and tears down the game world.</summary>
 public static class GameWorld
 {
-    /// <summary>Stand-in only: the shape of the world GameWorld.Create makes.</summary>
-    public class WorldOptions
-    {
-        public string WorldName = "StandInWorld";
-        public long WorldUid = 1234567890L;
-        /// <summary>Height of the flat land (the water surface is at WaterLevel).</summary>
-        public float LandHeight = 32f;
-        public float WaterLevel = 30f;
-        public float SeaFloor = 20f;
-        /// <summary>Land is flat within this distance of the origin, then slopes to the sea floor over ShoreWidth.</summary>
-        public float ShoreDistance = 200f;
-        public float ShoreWidth = 40f;
-        /// <summary>Where the player starts (x, z; y is put on the ground).</summary>
-        public Vector3 PlayerStart = Vector3.zero;
-    }
-
-    public static WorldOptions Options { get; private set; }
+    // The shape of the world Create makes.
+    private const string WorldName = "StandInWorld";
+    private const long WorldUid = 1234567890L;
+    /// <summary>Height of the flat land (the water surface is at WaterLevel).</summary>
+    private const float LandHeight = 32f;
+    private const float WaterLevel = 30f;
+    private const float SeaFloor = 20f;
+    /// <summary>Land is flat within this distance of the origin, then slopes to the sea floor over ShoreWidth.</summary>
+    private const float ShoreDistance = 200f;
+    private const float ShoreWidth = 40f;
 
     /// <summary>The live root holding the world's managers, terrain, water, camera and screens.</summary>
     public static GameObject Root { get; private set; }
@@ -38,42 +31,36 @@ public static class GameWorld
     /// <summary>The inactive root holding the prefabs (never awake, as prefabs are not in a scene).</summary>
     public static GameObject PrefabRoot { get; private set; }
 
-    public static bool Exists => Root != null;
-
     /// <summary>The world's ground height: flat land around the origin, a shore slope, then the sea floor.</summary>
     public static float TerrainHeightAt(float x, float z)
     {
-        WorldOptions o = Options ?? new WorldOptions();
         float r = Mathf.Sqrt(x * x + z * z);
-        if (r <= o.ShoreDistance)
+        if (r <= ShoreDistance)
         {
-            return o.LandHeight;
+            return LandHeight;
         }
-        float t = Mathf.Clamp01((r - o.ShoreDistance) / Mathf.Max(0.01f, o.ShoreWidth));
-        return Mathf.Lerp(o.LandHeight, o.SeaFloor, t);
+        float t = Mathf.Clamp01((r - ShoreDistance) / ShoreWidth);
+        return Mathf.Lerp(LandHeight, SeaFloor, t);
     }
 
     /// <summary>Makes the world and returns the local player.</summary>
-    public static Player Create(WorldOptions options = null)
+    public static Player Create()
     {
         if (Root != null)
         {
             Destroy();
         }
-        Options = options ?? new WorldOptions();
         Game.m_worldLevel = 0;
-        Game.Unpause();
 
         PrefabRoot = new GameObject("_GamePrefabs");
         PrefabRoot.SetActive(false);
         Root = new GameObject("_GameWorld");
 
-        ZNet.World = new World(Options.WorldName, Options.WorldUid);
+        ZNet.World = new World(WorldUid);
         ZNet.IsSinglePlayer = true;
         Root.AddComponent<ZNet>();
-        Root.AddComponent<Game>();
         ZoneSystem zones = Root.AddComponent<ZoneSystem>();
-        zones.m_waterLevel = Options.WaterLevel;
+        zones.m_waterLevel = WaterLevel;
         zones.TerrainHeight = TerrainHeightAt;
         Root.AddComponent<EnvMan>();
         AudioMan audio = Root.AddComponent<AudioMan>();
@@ -86,10 +73,6 @@ public static class GameWorld
 
         BuildTerrainAndWater();
 
-        Root.AddComponent<Menu>();
-        Root.AddComponent<StoreGui>();
-        Root.AddComponent<TextInput>();
-        Root.AddComponent<Minimap>();
         Root.AddComponent<MessageHud>();
         Child(Root, "Console").AddComponent<Console>();
         Child(Root, "Chat").AddComponent<Chat>();
@@ -102,14 +85,14 @@ public static class GameWorld
         camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
 
-        Vector3 start = Options.PlayerStart;
-        start.y = TerrainHeightAt(start.x, start.z);
+        // The player starts at the origin, on the ground.
+        Vector3 start = new Vector3(0f, TerrainHeightAt(0f, 0f), 0f);
         GameObject playerObject = UnityEngine.Object.Instantiate(scene.GetPrefab("Player"), start, Quaternion.identity);
         Player player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = player;
         ZNet.instance.SetReferencePosition(start);
         camera.transform.position = start + new Vector3(0f, 2f, -4f);
-        Debug.Log("GAME_WORLD: created world '" + Options.WorldName + "' (uid " + Options.WorldUid + ") with " + scene.m_prefabs.Count
+        Debug.Log("GAME_WORLD: created world '" + WorldName + "' (uid " + WorldUid + ") with " + scene.m_prefabs.Count
             + " prefabs, " + db.m_items.Count + " items; player at " + start);
         return player;
     }
@@ -142,8 +125,6 @@ public static class GameWorld
         ZNet.World = null;
         ZInput.Shutdown();
         Terminal.ResetCommands();
-        Game.Unpause();
-        Options = null;
     }
 
     /// <summary>Places a copy of a game prefab in the world (as the spawn command does).</summary>
@@ -183,8 +164,8 @@ public static class GameWorld
         water.layer = LayerMask.NameToLayer("WaterVolume");
         BoxCollider box = water.AddComponent<BoxCollider>();
         box.isTrigger = true;
-        float depth = Mathf.Max(1f, Options.WaterLevel - Options.SeaFloor);
-        box.center = new Vector3(0f, Options.SeaFloor + depth / 2f, 0f);
+        float depth = WaterLevel - SeaFloor;
+        box.center = new Vector3(0f, SeaFloor + depth / 2f, 0f);
         box.size = new Vector3(8192f, depth, 8192f);
         water.AddComponent<WaterVolume>();
     }

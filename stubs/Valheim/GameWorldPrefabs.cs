@@ -181,27 +181,12 @@ internal static class GameWorldPrefabs
         Pickable pick = dandelion.AddComponent<Pickable>();
         pick.m_overrideName = "Dandelion";
         Register(dandelion);
-        GameObject bush = New("Bush01", "Default_small");
-        bush.AddComponent<ZNetView>().m_persistent = true;
-        Box(bush, "bush", new Vector3(0f, 0.5f, 0f), new Vector3(1f, 1f, 1f), Mat("bush_mat", "Custom/Vegetation", new Color(0.2f, 0.5f, 0.2f), 64), true);
-        Destructible bushHealth = bush.AddComponent<Destructible>();
-        bushHealth.m_health = 20f;
-        bushHealth.m_destroyedEffect = Effects(destroyVfx);
-        Register(bush);
-        GameObject tree = New("Beech1", "static_solid");
-        tree.AddComponent<ZNetView>().m_persistent = true;
-        Box(tree, "trunk", new Vector3(0f, 4f, 0f), new Vector3(0.6f, 8f, 0.6f), Mat("beech_bark", "Custom/Vegetation", new Color(0.5f, 0.45f, 0.4f), 64), true);
-        TreeBase treeBase = tree.AddComponent<TreeBase>();
-        treeBase.m_health = 200f;
-        treeBase.m_hitEffect = Effects(hitVfx);
-        Register(tree);
-        GameObject rock = New("rock4_forest", "static_solid");
-        rock.AddComponent<ZNetView>().m_persistent = true;
-        Box(rock, "rock", new Vector3(0f, 1f, 0f), new Vector3(3f, 2f, 3f), Mat("rock_mat", "Custom/Piece", new Color(0.4f, 0.4f, 0.4f), 64), true);
-        MineRock mineRock = rock.AddComponent<MineRock>();
-        mineRock.m_health = 500f;
-        mineRock.m_minToolTier = 2;
-        Register(rock);
+        Breakable<Destructible>("Bush01", "Default_small", "bush", new Vector3(0f, 0.5f, 0f), new Vector3(1f, 1f, 1f),
+            Mat("bush_mat", "Custom/Vegetation", new Color(0.2f, 0.5f, 0.2f), 64), 20f).m_destroyedEffect = Effects(destroyVfx);
+        Breakable<TreeBase>("Beech1", "static_solid", "trunk", new Vector3(0f, 4f, 0f), new Vector3(0.6f, 8f, 0.6f),
+            Mat("beech_bark", "Custom/Vegetation", new Color(0.5f, 0.45f, 0.4f), 64), 200f).m_hitEffect = Effects(hitVfx);
+        Breakable<MineRock>("rock4_forest", "static_solid", "rock", new Vector3(0f, 1f, 0f), new Vector3(3f, 2f, 3f),
+            Mat("rock_mat", "Custom/Piece", new Color(0.4f, 0.4f, 0.4f), 64), 500f).m_minToolTier = 2;
 
         // Characters.
         BuildPlayer(dustVfx);
@@ -234,6 +219,19 @@ internal static class GameWorldPrefabs
         {
             s_scene.m_prefabs.Add(prefab);
         }
+    }
+
+    /// <summary>A registered, persistent world object of one solid box (vegetation, a rock) that breaks when its health runs out.</summary>
+    private static T Breakable<T>(string name, string layer, string part, Vector3 center, Vector3 size, Material material, float health)
+        where T : WorldDestructible
+    {
+        GameObject go = New(name, layer);
+        go.AddComponent<ZNetView>().m_persistent = true;
+        Box(go, part, center, size, material, true);
+        T breakable = go.AddComponent<T>();
+        breakable.m_health = health;
+        Register(go);
+        return breakable;
     }
 
     /// <summary>The child at a path below the root, made (empty) where missing.</summary>

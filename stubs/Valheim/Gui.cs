@@ -111,12 +111,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -372,8 +370,6 @@ public class Console : Terminal
 {
     public static Console instance;
 
-    private bool m_visible;
-
     protected override void Awake()
     {
         base.Awake();
@@ -388,8 +384,8 @@ public class Console : Terminal
         }
     }
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
-    public void SetVisible(bool visible) => m_visible = visible;
+    /// <summary>Nothing opens the console window here (the host runs its commands directly).</summary>
+    public static bool IsVisible() => false;
 
     /// <summary>Stand-in only: prints a message line where no message HUD exists.</summary>
     public static void WriteMessage(string text) => System.Console.WriteLine("MESSAGE: " + text);
@@ -400,8 +396,6 @@ public class Chat : Terminal
 {
     public static Chat instance;
 
-    private bool m_focus;
-
     protected override void Awake()
     {
         base.Awake();
@@ -416,8 +410,8 @@ public class Chat : Terminal
         }
     }
 
-    public bool HasFocus() => m_focus;
-    public void SetFocus(bool focus) => m_focus = focus;
+    /// <summary>Nothing types in the chat here.</summary>
+    public bool HasFocus() => false;
 }
 
 /// <summary>Messages to the player: each shown message is printed as one "MESSAGE: text" line.</summary>
@@ -430,8 +424,6 @@ public class MessageHud : MonoBehaviour
     }
 
     public static MessageHud instance;
-
-    private readonly List<string> m_shown = new List<string>();
 
     private void Awake()
     {
@@ -446,9 +438,6 @@ public class MessageHud : MonoBehaviour
         }
     }
 
-    /// <summary>Stand-in only: every message shown so far, localized.</summary>
-    public IReadOnlyList<string> Shown => m_shown;
-
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool localize = true)
     {
         string shown = localize && Localization.instance != null ? Localization.instance.Localize(text) : text;
@@ -456,109 +445,40 @@ public class MessageHud : MonoBehaviour
         {
             shown += " x" + amount;
         }
-        m_shown.Add(shown);
         System.Console.WriteLine("MESSAGE: " + shown);
     }
 }
 
+// The windows below capture the keyboard while open; nothing opens them here.
+
 /// <summary>The pause menu.</summary>
 public class Menu : MonoBehaviour
 {
-    public static Menu instance;
-
-    private bool m_visible;
-
-    private void Awake() => instance = this;
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
+    public static bool IsVisible() => false;
 }
 
 /// <summary>The trader's window.</summary>
 public class StoreGui : MonoBehaviour
 {
-    public static StoreGui instance;
-
-    private bool m_visible;
-
-    private void Awake() => instance = this;
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
+    public static bool IsVisible() => false;
 }
 
 /// <summary>The text entry dialog (signs, names).</summary>
 public class TextInput : MonoBehaviour
 {
-    public static TextInput instance;
-
-    private bool m_visible;
-
-    private void Awake() => instance = this;
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-    public void Show() => m_visible = true;
-    public void Hide() => m_visible = false;
+    public static bool IsVisible() => false;
 }
 
 /// <summary>The map (its pin-name field captures the keyboard).</summary>
 public class Minimap : MonoBehaviour
 {
-    public static Minimap instance;
-
-    private bool m_inTextInput;
-
-    private void Awake() => instance = this;
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
-    public static bool InTextInput() => instance != null && instance.m_inTextInput;
-    public void SetTextInput(bool active) => m_inTextInput = active;
+    public static bool InTextInput() => false;
 }
 
 /// <summary>A tooltip text on a UI element.</summary>
 public class UITooltip : MonoBehaviour
 {
     public string m_text = "";
-    public string m_topic = "";
-
-    public void Set(string topic, string text)
-    {
-        m_topic = topic;
-        m_text = text;
-    }
 }
 
 /// <summary>A horizontal bar whose fill width shows a value 0..1.</summary>

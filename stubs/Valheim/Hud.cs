@@ -195,10 +195,7 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    public int GetSelectedVariant() => m_selectedVariant;
     public void SetSelectedVariant(int variant) => m_selectedVariant = variant;
-    public void SetMultiCrafting(bool multi) => m_multiCrafting = multi;
-    public bool IsCrafting() => m_craftRecipe != null;
 
     /// <summary>Opens the panel; at a station it lists that station's recipes.</summary>
     public void Show(CraftingStation station)
@@ -434,7 +431,6 @@ public class GameCamera : MonoBehaviour
     private float m_distance = 4f;
     private Vector3 m_smoothedCameraUp = Vector3.up;
     private Vector3 m_smoothedCameraUpVel = Vector3.zero;
-    private bool m_freeFly;
     private float m_shake;
 
     private void Awake()
@@ -454,9 +450,8 @@ public class GameCamera : MonoBehaviour
         }
     }
 
-    public static bool InFreeFly() => instance != null && instance.m_freeFly;
-
-    public float GetDistance() => m_distance;
+    /// <summary>Nothing turns on the free-fly camera here.</summary>
+    public static bool InFreeFly() => false;
 
     public void AddShake(Vector3 point, float range, float strength)
     {

@@ -9,8 +9,6 @@ using UnityEngine;
 /// <summary>A timed effect on a character (only its identity is used here).</summary>
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
-    public float m_ttl;
 }
 
 /// <summary>A weapon or tool swing's settings.</summary>
@@ -27,11 +25,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public ItemData m_itemData = new ItemData();
 
-    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
-
     private void Awake()
     {
-        s_instances.Add(this);
         if (m_itemData == null)
         {
             m_itemData = new ItemData();
@@ -43,13 +38,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             m_itemData.m_dropPrefab = prefab;
         }
     }
-
-    private void OnDestroy()
-    {
-        s_instances.Remove(this);
-    }
-
-    public static List<ItemDrop> GetInstances() => new List<ItemDrop>(s_instances);
 
     /// <summary>Spawns the item's prefab in the world carrying a copy of the item with the given amount.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -74,7 +62,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return drop;
     }
 
-    public string GetHoverName() => m_itemData.m_shared.m_name;
 
     public string GetHoverText()
     {
@@ -103,10 +90,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
-        public long m_crafterID;
-        public string m_crafterName = "";
         public bool m_equipped;
-        public bool m_pickedUp;
         public Vector2i m_gridPos;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public SharedData m_shared = new SharedData();
@@ -124,21 +108,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Shield = 5,
             Helmet = 6,
             Chest = 7,
-            Ammo = 9,
-            Customization = 10,
             Legs = 11,
-            Hands = 12,
-            Trophy = 13,
             TwoHandedWeapon = 14,
             Torch = 15,
             Misc = 16,
             Shoulder = 17,
             Utility = 18,
             Tool = 19,
-            Attach_Atgeir = 20,
-            Fish = 21,
             TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23,
             Trinket = 24
         }
 
@@ -146,17 +123,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             Default,
             Hidden,
-            HiddenHat,
-            HiddenHood,
-            HiddenNeck,
-            HiddenScarf
+            HiddenHat
         }
 
         [Serializable]
         public class HelmetHairSettings
         {
-            public HelmetHairType m_setting;
-            public ItemDrop m_hairPrefab;
         }
 
         /// <summary>What every item of one type shares.</summary>
@@ -165,7 +137,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             public string m_name = "";
             public string m_description = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
@@ -203,12 +174,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_durabilityPerLevel = 50f;
             public bool m_canBeReparied = true;
             public bool m_destroyBroken = true;
-            public int m_toolTier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public HelmetHairType m_helmetHideHair;
             public HelmetHairType m_helmetHideBeard;
             public List<HelmetHairSettings> m_helmetHairSettings = new List<HelmetHairSettings>();
@@ -216,7 +185,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
             public PieceTable m_buildPieces;
             public Attack m_attack = new Attack();
-            public HitData.DamageTypes m_damages;
         }
 
         /// <summary>A copy of this item with its own custom data (the shared data stays shared).</summary>
@@ -291,7 +259,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
 
@@ -300,7 +267,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -336,19 +302,6 @@ public class Inventory
             }
         }
         return count;
-    }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            string itemName = isPrefabName ? (item.m_dropPrefab != null ? item.m_dropPrefab.name : null) : item.m_shared.m_name;
-            if (itemName == name && (quality < 0 || item.m_quality == quality))
-            {
-                return item;
-            }
-        }
-        return null;
     }
 
     private bool FindEmptySlot(out Vector2i slot)
@@ -474,10 +427,7 @@ public class Inventory
         item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
         item.m_worldLevel = worldLevel;
-        item.m_pickedUp = pickedUp;
         item.m_durability = item.GetMaxDurability(quality);
         return AddItem(item) ? item : null;
     }
@@ -539,13 +489,12 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + Mathf.Max(0, quality - 1);
 
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation != null ? m_craftingStation : m_repairStation;
+    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
 }
 
 /// <summary>The item and recipe database of the running world.</summary>
@@ -604,18 +553,4 @@ public class ObjectDB : MonoBehaviour
         }
         return null;
     }
-
-    /// <summary>The recipe that makes an item.</summary>
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
-
 }

@@ -47,12 +47,9 @@ public class ZDO
 {
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
     private long m_owner;
-    public uint m_uid;
 
-    public int GetPrefab() => GetInt("__prefab", 0);
     public void SetPrefab(int prefab) => Set("__prefab", prefab);
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => ZNet.instance == null || m_owner == ZNet.GetUID();
 
@@ -61,17 +58,10 @@ public class ZDO
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value;
     public void Set(int hash, string value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, Quaternion value) => m_values[hash] = value;
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
@@ -79,14 +69,7 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
 }
 
 /// <summary>The session: a local single-player world with its identity, clock and save event.</summary>
@@ -154,14 +137,10 @@ public class ZNet : MonoBehaviour
 /// <summary>A world's identity.</summary>
 public class World
 {
-    public string m_name;
-    public string m_seedName;
     public long m_uid;
 
-    public World(string name, long uid)
+    public World(long uid)
     {
-        m_name = name;
-        m_seedName = name;
         m_uid = uid;
     }
 }
@@ -175,7 +154,6 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    private uint m_nextUid = 1;
 
     private void Awake()
     {
@@ -243,7 +221,7 @@ public class ZNetScene : MonoBehaviour
 
     internal ZDO CreateZDO(ZNetView view)
     {
-        ZDO zdo = new ZDO { m_uid = m_nextUid++ };
+        ZDO zdo = new ZDO();
         zdo.SetOwner(ZNet.GetUID());
         zdo.SetPrefab(PrefabNameOf(view.gameObject).GetStableHashCode());
         return zdo;

@@ -19,17 +19,8 @@ public class Player : Humanoid
     {
         Valid,
         Invalid,
-        NoBuildZone,
-        BlockedbyPlayer,
         NoRayHits,
-        PrivateZone,
-        MoreSpace,
-        NoTeleportArea,
-        ExtensionMissingStation,
-        WrongBiome,
-        NeedCultivated,
-        NeedDirt,
-        NotInDungeon
+        PrivateZone
     }
 
     public static Player m_localPlayer;
@@ -40,13 +31,11 @@ public class Player : Humanoid
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
     public float m_maxStamina = 100f;
-    public float m_maxEitr = 0f;
     public string m_playerName = "Viking";
 
     // Seat / attach state.
     private bool m_attached;
     private bool m_attachedToShip;
-    private bool m_sleeping;
     private Transform m_attachPoint;
     private Transform m_attachPointCamera;
     private Vector3 m_detachOffset;
@@ -75,9 +64,7 @@ public class Player : Humanoid
 
     // Actions and stats.
     private CraftingStation m_currentStation;
-    private readonly List<string> m_actionQueue = new List<string>();
     private float m_stamina = 100f;
-    private float m_eitr;
     private float m_lastHoldInteract;
     private GameObject m_hoverOverride;
     private float m_knownUpdateTimer;
@@ -95,7 +82,6 @@ public class Player : Humanoid
             m_eye = transform.Find("EyePos");
         }
         m_stamina = m_maxStamina;
-        m_eitr = m_maxEitr;
         m_inventory.m_onChanged += UpdateKnownRecipesList;
     }
 
@@ -122,17 +108,19 @@ public class Player : Humanoid
     public bool InPlaceMode() => m_buildPieces != null;
     public PieceTable GetBuildTool() => m_buildPieces;
     public Piece GetHoveringPiece() => InPlaceMode() ? m_hoveringPiece : null;
-    public GameObject GetPlacementGhost() => m_placementGhost;
-    public int GetActionQueueCount() => m_actionQueue.Count;
+    /// <summary>Nothing queues timed actions (equipping, eating) here.</summary>
+    public int GetActionQueueCount() => 0;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public float GetStamina() => m_stamina;
-    public float GetEitr() => m_eitr;
 
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.7f;
 
     public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
-    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
+    /// <summary>The player has no eitr here (it comes from food this world lacks), so there is none to spend.</summary>
+    public void UseEitr(float v)
+    {
+    }
 
     /// <summary>Turns the body to the horizontal look direction.</summary>
     public void FaceLookDirection()
@@ -443,7 +431,6 @@ public class Player : Humanoid
         m_detachOffset = detachOffset;
         m_attachAnimation = attachAnimation ?? "";
         m_attachPointCamera = cameraPos;
-        m_sleeping = isBed;
         if (m_zanim != null && m_attachAnimation.Length > 0)
         {
             m_zanim.SetBool(m_attachAnimation, true);
@@ -523,7 +510,6 @@ public class Player : Humanoid
         }
         m_attached = false;
         m_attachedToShip = false;
-        m_sleeping = false;
         m_attachPoint = null;
         m_attachPointCamera = null;
     }
@@ -536,13 +522,6 @@ public class Player : Humanoid
         m_dead = true;
         Debug.Log("Player died: " + m_playerName);
         Message(MessageHud.MessageType.Center, "$msg_youdied");
-    }
-
-    /// <summary>Stand-in only: brings a dead player back with full health.</summary>
-    public void Revive()
-    {
-        m_dead = false;
-        m_currentHealth = m_health;
     }
 
     // Messages -------------------------------------------------------------------------------

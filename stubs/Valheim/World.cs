@@ -6,7 +6,7 @@ using UnityEngine;
 
 /// <summary>An integer 2D vector (zone and inventory grid coordinates).</summary>
 [Serializable]
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x;
     public int y;
@@ -16,13 +16,6 @@ public struct Vector2i : IEquatable<Vector2i>
         this.x = x;
         this.y = y;
     }
-
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
-    public override int GetHashCode() => x * 73856093 ^ y * 19349663;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 /// <summary>World modifiers kept as global keys.</summary>
@@ -31,15 +24,9 @@ public enum GlobalKeys
     NoBuildCost,
     NoCraftCost,
     NoWorkbench,
-    NoMap,
     PassiveMobs,
     AllPiecesUnlocked,
-    AllRecipesUnlocked,
-    NoPortals,
-    NoBossPortals,
-    DeathKeepEquip,
-    Preset,
-    WorldLevel
+    AllRecipesUnlocked
 }
 
 /// <summary>Zones, terrain height queries, the water level and the global keys.</summary>
@@ -158,12 +145,9 @@ public class ZoneSystem : MonoBehaviour
 
     // Global keys ---------------------------------------------------------------------------
 
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
 
@@ -175,29 +159,17 @@ public class Heightmap : MonoBehaviour
     {
         None = 0,
         Meadows = 1,
-        Swamp = 2,
-        Mountain = 4,
-        BlackForest = 8,
-        Plains = 16,
-        AshLands = 32,
-        DeepNorth = 64,
-        Ocean = 256,
-        Mistlands = 512,
-        All = 895
+        Ocean = 256
     }
 
     [Flags]
     public enum BiomeArea
     {
-        Edge = 1,
         Median = 2,
         Everything = 3
     }
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
-
-    /// <summary>Paint per one-metre cell: r dirt, g cultivated, b paved; unpainted cells are grass (black).</summary>
-    private readonly Dictionary<Vector2i, Color> m_paint = new Dictionary<Vector2i, Color>();
 
     private void Awake()
     {
@@ -223,29 +195,8 @@ public class Heightmap : MonoBehaviour
         return zones.GetGroundHeight(point) < zones.m_waterLevel ? Biome.Ocean : Biome.Meadows;
     }
 
-    public Color GetPaintMask(Vector3 point)
-    {
-        return m_paint.TryGetValue(Cell(point), out Color paint) ? paint : Color.black;
-    }
-
-    /// <summary>Paints the ground in a radius (r dirt, g cultivated, b paved), as the hoe and cultivator do.</summary>
-    public void PaintCircle(Vector3 centre, float radius, Color paint)
-    {
-        int r = Mathf.CeilToInt(radius);
-        Vector2i c = Cell(centre);
-        for (int dx = -r; dx <= r; dx++)
-        {
-            for (int dz = -r; dz <= r; dz++)
-            {
-                if (dx * dx + dz * dz <= radius * radius)
-                {
-                    m_paint[new Vector2i(c.x + dx, c.y + dz)] = paint;
-                }
-            }
-        }
-    }
-
-    private static Vector2i Cell(Vector3 p) => new Vector2i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.z));
+    /// <summary>Paint: r dirt, g cultivated, b paved. Nothing paints the ground here, so it is grass (black) everywhere.</summary>
+    public Color GetPaintMask(Vector3 point) => Color.black;
 }
 
 /// <summary>A body of water with a flat surface; covers the region of its collider's bounds.</summary>
@@ -253,7 +204,6 @@ public class WaterVolume : MonoBehaviour
 {
     private static readonly List<WaterVolume> s_instances = new List<WaterVolume>();
 
-    public float m_surfaceOffset;
     private Collider m_collider;
 
     private void Awake()
@@ -283,7 +233,7 @@ public class WaterVolume : MonoBehaviour
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
     {
         float level = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-        return level + m_surfaceOffset;
+        return level;
     }
 }
 
@@ -317,8 +267,6 @@ public class EnvSetup
     public string m_name = "";
     public bool m_default;
     public bool m_isWet;
-    public bool m_isFreezing;
-    public bool m_alwaysDark;
     public float m_windMin;
     public float m_windMax = 1f;
 }
@@ -433,39 +381,12 @@ public static class Version
 /// <summary>Session switches of the running game.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
     /// <summary>The world level (world modifier), 0 by default.</summary>
     public static int m_worldLevel = 0;
 
     /// <summary>Multiplier on durability drain.</summary>
     public static float m_durabilityRate = 1f;
 
-    private static bool s_paused;
-
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
-    public static bool IsPaused() => s_paused;
-    public static void Pause() => s_paused = true;
-    public static void Unpause() => s_paused = false;
-
-    /// <summary>Saves the world (the game's periodic and manual save).</summary>
-    public void SavePlayerProfile(bool setLogoutPoint)
-    {
-        if (ZNet.instance != null)
-        {
-            ZNet.instance.Save(false);
-        }
-    }
+    /// <summary>Nothing pauses the game here.</summary>
+    public static bool IsPaused() => false;
 }

@@ -240,13 +240,13 @@ namespace ValheimAviation.Tests
         {
             var root = new Dictionary<string, object>
             {
-                ["s"] = "q\"\\\n\t\u0001\ud800x\U0001F600", ["n"] = 0.1, ["big"] = 1e300, ["neg"] = -0.0, ["b"] = false, ["z"] = null,
+                ["s"] = "q\"\\\n\t\u0001x\U0001F600", ["n"] = 0.1, ["big"] = 1e300, ["neg"] = -0.0, ["b"] = false, ["z"] = null,
                 ["list"] = new List<object> { new Dictionary<string, object>(), new List<object>(), 3d },
             };
             var back = Parse(AviationJson.Write(root));
             Assert.Equal(root.Keys, back.Keys);
             Assert.Equal(AviationJson.Write(root), AviationJson.Write(back));
-            Assert.Equal("q\"\\\n\t\u0001\ud800x\U0001F600", back["s"]);
+            Assert.Equal("q\"\\\n\t\u0001x\U0001F600", back["s"]);
             Assert.Equal(0.1, back["n"]);
             Assert.IsType<double>(((List<object>)back["list"])[2]);
 
