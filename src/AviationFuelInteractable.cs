@@ -155,7 +155,7 @@ namespace ValheimAviation
             }
 
             return "Fuel " + CanPour.Percent(Controller.FuelUnits, Controller.FuelCapacityUnits) + "%"
-                + "\nHold " + UseKeyLabel() + " to interact";
+                + "\n" + (CanHoverLine() ?? "Hold " + UseKeyLabel() + " to interact");
         }
 
         /// <summary>

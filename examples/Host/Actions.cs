@@ -99,6 +99,7 @@ namespace ValheimAviation.Host
             ItemDrop.ItemData item = Item(w[1]);
             NeedPlayer().SetHover(Named(w, 3));
             Player.UseItem(null, item, false);
+            Player.SetHover(null);
         }
 
         // give ITEM N: puts N of the item prefab into the inventory.
@@ -280,8 +281,8 @@ namespace ValheimAviation.Host
         }
 
         // The game's camera sits behind the eye on the look line, raised by its offset, so looking from that point
-        // makes its ray pass through the target. It follows the eye a frame late: a few frames settle it, and one
-        // more lets the HUD show what is hovered.
+        // makes its ray pass through the target. It follows the eye a frame late: a few frames settle it, one more
+        // lets the player aim along it, and one after that the HUD (updated before the player) show what is hovered.
         private static void LookAt(Vector3 target)
         {
             Player player = NeedPlayer();
@@ -296,6 +297,7 @@ namespace ValheimAviation.Host
                     break;
                 }
             }
+            EngineLoop.Step(Frame);
             EngineLoop.Step(Frame);
         }
 

@@ -106,7 +106,8 @@ namespace ValheimAviation.Tests
                 {
                     AviationConfig.DebugFuelEnabledOverride = true;
                     session.Run(AtTheTank);
-                    session.Run("aviation_fuel_give", "give AviationMoonshineJerrycan 1", "aviation_can_set 50", "look FuelTankInteractionPoint");
+                    session.Run("aviation_fuel_give", "give AviationMoonshineJerrycan 1", "aviation_can_set 50");
+                    Assert.Contains("</color>] Pour the jerrycan (50% left)", session.Run("hover FuelTankInteractionPoint"));
 
                     // The pour goes on while the use key is held and stops when it is let go.
                     string held = session.Run("key E down", "wait 2", "key E up", "wait 0.5");
@@ -122,6 +123,9 @@ namespace ValheimAviation.Tests
                     Assert.Equal(0, Carried("AviationMoonshineJerrycan"));
                     Assert.Equal(5f, Aircraft.FuelUnits, 3);
                     Assert.Equal(5, Carried("AviationStrongSpirits"));
+                    // With the can gone the tank offers the plain interaction again, and the aim is no longer pinned on it.
+                    Assert.Contains("</color>] to interact", session.Run("hover FuelTankInteractionPoint"));
+                    Assert.Contains("HOVER: Aircraft Seat", session.Run("hover Seat"));
                 }
             }
             finally
