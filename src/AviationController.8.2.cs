@@ -151,7 +151,7 @@ namespace ValheimAviation
             // diagnostics still show it.
             LastStormRawIntensity01 = windActive ? SampleStormRawIntensity() : 0f;
             if (!windActive || !AviationConfig.StormExtrasEnabled || _debugAerodynamicsDisabled) return;
-            if (LastStormRawIntensity01 <= FallbackAvatarCapsuleRadiusMeters) return;
+            if (LastStormRawIntensity01 <= AviationMath.StormRawIntensityThreshold) return;
 
             // Fades the gusts out with ground contact and water immersion.
             float gate = AviationMath.GustAirborneGate01(groundFraction, LastWaterImmersion01);
