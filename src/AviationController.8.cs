@@ -485,7 +485,7 @@ namespace ValheimAviation
             {
                 return;
             }
-            if (LastStormRawIntensity01 <= FallbackAvatarCapsuleRadiusMeters)
+            if (LastStormRawIntensity01 <= AviationMath.StormRawIntensityThreshold)
             {
                 return;
             }
