@@ -67,7 +67,7 @@ namespace ValheimAviation
     {
         /// <summary>
         /// One budget covers all roles. s_attempts is shared, so the not-found limit of 8 × 4 = 32
-        /// counts lookups of every role together, not per role.
+        /// counts frames with lookups of any role together, not per role.
         /// </summary>
         private const int MaxResolutionAttempts = 8;
 
@@ -82,6 +82,7 @@ namespace ValheimAviation
         /// </summary>
         private static readonly HashSet<StillMaterialRole> s_loggedFailure = new HashSet<StillMaterialRole>();
         private static int s_attempts;
+        private static int s_lastAttemptFrame = -1;
         /// <summary>
         /// Set once all six roles are owned, so the success line is logged once.
         /// </summary>
@@ -110,6 +111,7 @@ namespace ValheimAviation
             s_failed.Clear();
             s_loggedFailure.Clear();
             s_attempts = 0;
+            s_lastAttemptFrame = -1;
             s_loggedOk = false;
             PrefabLookupOverride = null;
             SceneReadyOverride = null;
@@ -214,8 +216,12 @@ namespace ValheimAviation
                 return null;
             }
             // An attempt is counted only when the scene is ready and the role is neither owned nor
-            // failed.
-            s_attempts++;
+            // failed, and in play mode at most once per frame.
+            if (!Application.isPlaying || Time.frameCount != s_lastAttemptFrame)
+            {
+                s_lastAttemptFrame = Time.frameCount;
+                s_attempts++;
+            }
             // First throws when no donor names the role; Validate checks that each role has one.
             StillDonor donor = AviationCopperStillCatalog.Donors.First(d => d.Role == role);
             try
@@ -233,7 +239,7 @@ namespace ValheimAviation
                     // a window before declaring the donor missing (WHY issue 039).
                     if (s_attempts >= MaxResolutionAttempts * 4)
                     {
-                        // This is reached only once 32 lookups have been counted across all roles.
+                        // This is reached only once 32 attempts have been counted across all roles.
                         // The message also reports the material and shader actually found, if any.
                         Fail(role, "the native material '" + donor.MaterialName + "' (" + donor.ShaderName + ") of '" +
                             donor.Prefab + "' was not found" + (native != null ? " (found '" + native.name + "' / " + (native.shader != null ? native.shader.name : "no shader") + ")" : ""));
