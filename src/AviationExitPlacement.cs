@@ -172,8 +172,8 @@ namespace ValheimAviation
             int rejectedRoute = 0;
             string lastBlocker = null;
             // Candidates are tried nearest first, so the first that passes every check is the
-            // closest valid exit; origin itself, when added, has distance zero and is tried first.
-            foreach (Vector3 candidate in candidates.OrderBy(p => (p - origin).sqrMagnitude))
+            // closest valid exit; origin itself, when added, is kept as the last fallback.
+            foreach (Vector3 candidate in candidates.OrderBy(p => destruction && p == origin ? float.MaxValue : (p - origin).sqrMagnitude))
             {
                 Vector3 point0 = candidate + rotatedCenterOffset - Vector3.up * cylinderHalfHeight;
                 Vector3 point1 = candidate + rotatedCenterOffset + Vector3.up * cylinderHalfHeight;

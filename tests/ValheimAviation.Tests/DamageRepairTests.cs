@@ -81,6 +81,8 @@ namespace ValheimAviation.Tests
                     Assert.Contains("AVIATION_ENGINE_STATE: aircraftDestroyed", session.Output);
                     Assert.Contains("AVIATION_DESTRUCTION: pilot release Released", session.Output);
                     Assert.False(Player.m_localPlayer.IsAttached());
+                    // The pilot steps out beside the wreck; staying put is only the fallback.
+                    Assert.StartsWith("checked-candidate", AviationPatches.LastDestructionExitKind);
                     Assert.Contains("AVIATION_SALVAGE: aircraft " + aircraft.PersistentId + " destroyed (attack:EnemyHit): returned 9 item drop(s)", session.Output);
                     Assert.Equal(new[] { "AviationEngineItem x1", "AviationFuelTankItem x1", "AviationPropellerItem x1", "BronzeNails x20", "DeerHide x5", "FineWood x20",
                         "LeatherScraps x30", "Resin x20", "RoundLog x6" },
