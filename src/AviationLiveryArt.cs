@@ -388,11 +388,12 @@ namespace ValheimAviation
                         }
                         else
                         {
-                            cov[o + 0] = shape.R * a + cov[o + 0] * (1f - a);
-                            cov[o + 1] = shape.G * a + cov[o + 1] * (1f - a);
-                            cov[o + 2] = shape.B * a + cov[o + 2] * (1f - a);
+                            float da = cov[o + 3] * (1f - a), oa = a + da;
+                            cov[o + 0] = (shape.R * a + cov[o + 0] * da) / oa;
+                            cov[o + 1] = (shape.G * a + cov[o + 1] * da) / oa;
+                            cov[o + 2] = (shape.B * a + cov[o + 2] * da) / oa;
                             // Alpha follows source-over: a + dst * (1 - a).
-                            cov[o + 3] = a + cov[o + 3] * (1f - a);
+                            cov[o + 3] = oa;
                         }
                     }
                 }
