@@ -858,9 +858,13 @@ namespace ValheimAviation
             velocity.x = new ParticleSystem.MinMaxCurve(p.LateralSpreadMps,
                 new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, -1f)),
                 new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)));
-            // Constant range mode here; it is a random rise between 0 and UpMaxMps, not a curve.
-            velocity.y = new ParticleSystem.MinMaxCurve(0f, p.UpMaxMps);
-            velocity.z = new ParticleSystem.MinMaxCurve(0f);
+            // Curve mode like x, but held flat over life; it is a random rise between 0 and UpMaxMps.
+            velocity.y = new ParticleSystem.MinMaxCurve(p.UpMaxMps,
+                new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 0f)),
+                new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 1f)));
+            velocity.z = new ParticleSystem.MinMaxCurve(1f,
+                new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 0f)),
+                new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 0f)));
 
             // Every module not configured here is switched off, so settings authored on a native
             // emitter cannot leak into the trail.
