@@ -134,7 +134,7 @@ internal static class AviationSpawnPlacement
         int footprintSampleCount)
     {
         Collider[] ownColliders = instance.GetComponentsInChildren<Collider>(true)
-            .Where(c => !c.isTrigger)
+            .Where(c => !c.isTrigger && c.enabled && c.gameObject.activeInHierarchy)
             .ToArray();
         if (ownColliders.Length == 0)
         {
