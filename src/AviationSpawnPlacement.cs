@@ -174,10 +174,10 @@ namespace ValheimAviation
             int footprintSampleCount,
             bool primaryOnly)
         {
-            // Inactive children are included. Triggers are dropped because they have no physical
-            // extent to rest on ground.
+            // Triggers, disabled colliders and colliders on inactive children are dropped: they
+            // have no physical extent to rest on ground, and their empty bounds sit at the origin.
             Collider[] ownColliders = instance.GetComponentsInChildren<Collider>(true)
-                .Where(c => !c.isTrigger)
+                .Where(c => !c.isTrigger && c.enabled && c.gameObject.activeInHierarchy)
                 .ToArray();
             // Without solid colliders there is no footprint to measure. The instance is left where
             // it is and no attempt is recorded.
