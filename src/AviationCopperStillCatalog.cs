@@ -36,7 +36,7 @@ namespace ValheimAviation
             "Moonshine Mash at the lid, keep a fire burning under the vessel for " +
             "180 seconds, then collect a Moonshine Jerrycan at the outlet.";
         internal const string PieceTable = "Hammer";
-        internal const int CategoryCrafting = 1; // Category.Crafting by game identity (Guide 3.5)
+        internal const int CategoryCrafting = 1; // Category.Crafting by game identity
         internal const int UsageTagCrafting = 2;
         internal const string Station = "piece_workbench";
         internal const int StationLevelProvisional = 1;
@@ -106,8 +106,7 @@ namespace ValheimAviation
         /// The tuning of the three soot clones.
         internal const float SootMetallic = 0.25f;
         /// <summary>
-        /// These equal the literals Tune writes, but Tune does not read them, so both must change
-        /// together.
+        /// Tune writes these to the soot clones.
         /// </summary>
         internal const float SootSmoothness = 0.18f;
         internal const float SootMidMetallic = 0.6f;
@@ -116,7 +115,7 @@ namespace ValheimAviation
         internal const float SootLightSmoothness = 0.4f;
 
         /// Soot is placed by height below the vessel's lowest rim: the gradient
-        /// band of the bake is bounded by these cuts (WHY issue 056).
+        /// band of the bake is bounded by these cuts.
         internal const float SootDarkBelow = 0.575f; // StillMaterialRole.Soot below this height
         /// <summary>
         /// The bands rise from the vessel's lowest point at 0.50: Soot up to 0.575, SootMid to
@@ -130,7 +129,7 @@ namespace ValheimAviation
         /// darkness changes.
         internal const float IronMetallic = 0.5f;
         /// <summary>
-        /// These are the same as Tune's Iron literals, metallic 0.5 and smoothness 0.35.
+        /// Tune writes these to the iron clone: metallic 0.5 and smoothness 0.35.
         /// </summary>
         internal const float IronSmoothness = 0.35f;
 
@@ -247,10 +246,10 @@ namespace ValheimAviation
         internal static readonly float[] IronColor = { 0.55f, 0.56f, 0.6f };
 
         /// The part -> material roles map, the one authority for every renderer's
-        /// slots (WHY issue 039). The donors -- the Mead Ketill's new/default
+        /// slots. The donors -- the Mead Ketill's new/default
         /// material, the Iron item model's material and the Cart's barrel_iron --
         /// are NAMED in Donors and resolved at use; a donor that does not arrive
-        /// keeps the model's own placeholder (Guide 9). Each role gets a fresh
+        /// keeps the model's own placeholder. Each role gets a fresh
         /// clone, so a game material is never recoloured by this still.
         internal static StillMaterialRole[] SlotsOf(string part)
         {
@@ -339,8 +338,7 @@ namespace ValheimAviation
             return null;
         }
 
-        /// Placement-local point -> world with the yaw applied FIRST
-        /// (Guide 5; the same primitive as AviationAutogyroPlacement).
+        /// Placement-local point -> world with the yaw applied FIRST.
         internal static void PlacedPoint(float originX, float originY, float originZ,
             float yawDegrees, float localX, float localY, float localZ,
             out float wx, out float wy, out float wz)

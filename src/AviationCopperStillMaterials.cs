@@ -33,7 +33,7 @@ namespace ValheimAviation
         Barrel,
     }
 
-    /// One donor material (WHY issue 051).
+    /// One donor material.
     ///
     /// Naming the material rather than the path is the point: the same diffuse can
     /// be reached through more than one prefab. The donor is a *copy* of a shared
@@ -53,7 +53,7 @@ namespace ValheimAviation
         public string ChildPath;
         /// The material we look for on it.
         public string MaterialName;
-        /// The shader the material must be using to be accepted (WHY issue 051):
+        /// The shader the material must be using to be accepted:
         /// a name collision with a different effect can never be taken as ours.
         public string ShaderName;
         public string Why;
@@ -236,7 +236,7 @@ namespace ValheimAviation
                 if (native == null || native.name != donor.MaterialName || native.shader == null || native.shader.name != donor.ShaderName)
                 {
                     // Renderers build late on the first ZNetScene instance; give it
-                    // a window before declaring the donor missing (WHY issue 039).
+                    // a window before declaring the donor missing.
                     if (s_attempts >= MaxResolutionAttempts * 4)
                     {
                         // This is reached only once 32 attempts have been counted across all roles.
@@ -249,7 +249,7 @@ namespace ValheimAviation
                     return null;
                 }
                 // A copy owned by this still: sharing the asset would recolour every
-                // cauldron in the game through this piece (WHY issue 039).
+                // cauldron in the game through this piece.
                 Material clone = new Material(native)
                 {
                     name = "AviationStill_" + role,
@@ -281,8 +281,8 @@ namespace ValheimAviation
         /// these surfaces sample the accepted atlas windows and nothing else.
         internal static void Tune(StillMaterialRole role, Material m)
         {
-            // The model's UVs address the donors' atlas windows directly (WHY issue
-            // 051), so the texture is neither tiled nor offset.
+            // The model's UVs address the donors' atlas windows directly, so the
+            // texture is neither tiled nor offset.
             m.mainTextureScale = Vector2.one;
             m.mainTextureOffset = Vector2.zero;
             // Copper matches no case, so its clone keeps the donor's colour, metallic and
@@ -291,32 +291,29 @@ namespace ValheimAviation
             {
                 case StillMaterialRole.Soot:
                     SetColor(m, AviationCopperStillCatalog.SootColor);
-                    // These literals equal SootMetallic and SootSmoothness in the catalog, and
-                    // neither reads the other, so a change must be made in both places. The same
-                    // holds for SootMid, SootLight and Iron below.
-                    SetFloat(m, "_Metallic", 0.25f);
-                    SetFloat(m, "_Glossiness", 0.18f);
+                    SetFloat(m, "_Metallic", AviationCopperStillCatalog.SootMetallic);
+                    SetFloat(m, "_Glossiness", AviationCopperStillCatalog.SootSmoothness);
                     // The Standard shader uses _GlossMapScale instead of _Glossiness when
                     // smoothness comes from a texture, so both are set to one value.
-                    SetFloat(m, "_GlossMapScale", 0.18f);
+                    SetFloat(m, "_GlossMapScale", AviationCopperStillCatalog.SootSmoothness);
                     break;
                 case StillMaterialRole.SootMid:
                     SetColor(m, AviationCopperStillCatalog.SootMidColor);
-                    SetFloat(m, "_Metallic", 0.60f);
-                    SetFloat(m, "_Glossiness", 0.30f);
-                    SetFloat(m, "_GlossMapScale", 0.30f);
+                    SetFloat(m, "_Metallic", AviationCopperStillCatalog.SootMidMetallic);
+                    SetFloat(m, "_Glossiness", AviationCopperStillCatalog.SootMidSmoothness);
+                    SetFloat(m, "_GlossMapScale", AviationCopperStillCatalog.SootMidSmoothness);
                     break;
                 case StillMaterialRole.SootLight:
                     SetColor(m, AviationCopperStillCatalog.SootLightColor);
-                    SetFloat(m, "_Metallic", 0.85f);
-                    SetFloat(m, "_Glossiness", 0.40f);
-                    SetFloat(m, "_GlossMapScale", 0.40f);
+                    SetFloat(m, "_Metallic", AviationCopperStillCatalog.SootLightMetallic);
+                    SetFloat(m, "_Glossiness", AviationCopperStillCatalog.SootLightSmoothness);
+                    SetFloat(m, "_GlossMapScale", AviationCopperStillCatalog.SootLightSmoothness);
                     break;
                 case StillMaterialRole.Iron:
                     SetColor(m, AviationCopperStillCatalog.IronColor);
-                    SetFloat(m, "_Metallic", 0.5f);
-                    SetFloat(m, "_Glossiness", 0.35f);
-                    SetFloat(m, "_GlossMapScale", 0.35f);
+                    SetFloat(m, "_Metallic", AviationCopperStillCatalog.IronMetallic);
+                    SetFloat(m, "_Glossiness", AviationCopperStillCatalog.IronSmoothness);
+                    SetFloat(m, "_GlossMapScale", AviationCopperStillCatalog.IronSmoothness);
                     break;
                 case StillMaterialRole.Barrel:
                     // Vertex ripple and value noise off: the barrel is a fixed piece.
@@ -360,7 +357,7 @@ namespace ValheimAviation
             if (s_loggedFailure.Add(role))
             {
                 // A missing donor keeps the model's own placeholder: a visible wrong
-                // colour, never an invisible surface (Guide 9; WHY issue 051).
+                // colour, never an invisible surface.
                 Debug.LogWarning("AVIATION_STILL: " + why + " - the " + role + " parts keep the model's placeholder material.");
             }
         }

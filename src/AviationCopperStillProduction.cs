@@ -84,8 +84,8 @@ internal sealed class AviationCopperStillProduction : MonoBehaviour
         if (zdo == null) return;
         // A nonzero "avi_still_v" marks a still that has saved state at least once. Without it the
         // machine is built as fresh.
-        bool has = zdo.GetInt("avi_still_v", 0) != 0;
-        _machine = StillMachine.FromSaved(has, zdo.GetInt("avi_still_phase", 0), zdo.GetFloat("avi_still_progress", 0f), zdo.GetLong("avi_still_serial", 0L));
+        bool has = zdo.GetInt(StillMachine.KeyVersion, 0) != 0;
+        _machine = StillMachine.FromSaved(has, zdo.GetInt(StillMachine.KeyPhase, 0), zdo.GetFloat(StillMachine.KeyProgress, 0f), zdo.GetLong(StillMachine.KeySerial, 0L));
         _dirty = false;
     }
 
@@ -93,11 +93,11 @@ internal sealed class AviationCopperStillProduction : MonoBehaviour
     {
         var zdo = _nview != null ? _nview.GetZDO() : null;
         if (zdo == null) return;
-        zdo.Set("avi_still_v", 1);
-        zdo.Set("avi_still_phase", (int)_machine.Phase);
+        zdo.Set(StillMachine.KeyVersion, StillMachine.Version);
+        zdo.Set(StillMachine.KeyPhase, (int)_machine.Phase);
         // The ZDO keeps progress as a float.
-        zdo.Set("avi_still_progress", (float)_machine.ProgressSeconds);
-        zdo.Set("avi_still_serial", _machine.Serial);
+        zdo.Set(StillMachine.KeyProgress, (float)_machine.ProgressSeconds);
+        zdo.Set(StillMachine.KeySerial, _machine.Serial);
         _dirty = false;
         // Restarts the write throttle, so an immediate save also delays the next periodic one.
         _sinceWrite = 0f;
@@ -137,7 +137,7 @@ internal sealed class AviationCopperStillProduction : MonoBehaviour
             {
                 _dirty = true;
                 SaveState();
-                Debug.Log("AVIATION_STILL_PRODUCTION: batch " + _machine.Serial + " finished after " + 180d + " s of active heat; the jerrycan waits at the outlet.");
+                Debug.Log("AVIATION_STILL_PRODUCTION: batch " + _machine.Serial + " finished after " + StillMachine.DurationSeconds + " s of active heat; the jerrycan waits at the outlet.");
                 active = false;
             }
             else if (_heated) _dirty = true;
@@ -180,8 +180,7 @@ internal sealed class AviationCopperStillProduction : MonoBehaviour
         if (inventory == null) return false;
         // Without an offered item the first fermented bucket in the inventory is used; the item
         // is removed once, only when the still accepts it.
-        ItemDrop.ItemData? candidate = offered ?? inventory.GetAllItems().FirstOrDefault(i => KindOf(i) == StillItemKind.FermentedMash);
-        var item = candidate;
+        ItemDrop.ItemData? item = offered ?? inventory.GetAllItems().FirstOrDefault(i => KindOf(i) == StillItemKind.FermentedMash);
         if (item == null) { player.Message(MessageHud.MessageType.Center, "The still needs one Fermented Moonshine Mash.", 0, null); return true; }
         var kind = KindOf(item);
         // The removal runs only when the machine accepts. It fails if the item left the inventory,
@@ -260,6 +259,6 @@ internal sealed class AviationCopperStillProduction : MonoBehaviour
         if (All.Count == 0) { yield return "No placed Copper Still is loaded."; yield break; }
         // Skips destroyed Unity objects still listed in All.
         foreach (var s in All.Where(x => x != null))
-            yield return string.Format("still at {0}: {1}, progress {2:F0}/{3:F0} s, batches {4}, heated now {5}, owner {6}, steam systems {7}", s.transform.position, s._machine.Phase, s._machine.ProgressSeconds, 180d, s._machine.Serial, s._heated, s._nview != null && s._nview.IsValid() && s._nview.IsOwner(), s._steam.ParticleSystemCount);
+            yield return string.Format("still at {0}: {1}, progress {2:F0}/{3:F0} s, batches {4}, heated now {5}, owner {6}, steam systems {7}", s.transform.position, s._machine.Phase, s._machine.ProgressSeconds, StillMachine.DurationSeconds, s._machine.Serial, s._heated, s._nview != null && s._nview.IsValid() && s._nview.IsOwner(), s._steam.ParticleSystemCount);
     }
 }

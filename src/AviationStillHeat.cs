@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace ValheimAviation
 {
-    /// The still's heated test (WHY issue 042): whether a fire burns at a point,
+    /// The still's heated test: whether a fire burns at a point,
     /// read through the game's own effect areas. Override is the test seam,
     /// like every other environment read in this fork.
     internal static class AviationStillHeat

@@ -45,8 +45,8 @@ internal static class AviationStillInteraction
             if (child != null) UnityEngine.Object.DestroyImmediate(child.gameObject);
         }
         var production = root.AddComponent<AviationCopperStillProduction>();
-        var lid = AviationComponentItems.FindExact(root.transform, "Marker_LidInput");
-        var outlet = AviationComponentItems.FindExact(root.transform, "Marker_OutletCollect");
+        var lid = AviationComponentItems.FindExact(root.transform, AviationCopperStillCatalog.MarkerLidInput);
+        var outlet = AviationComponentItems.FindExact(root.transform, AviationCopperStillCatalog.MarkerOutletCollect);
         // If a marker is absent, that interaction point is not created.
         if (lid != null) NewPoint(root.transform, LidPointName, lid.localPosition, LidPointRadius).AddComponent<AviationStillLidPoint>().Production = production;
         if (outlet != null) NewPoint(root.transform, OutletPointName, outlet.localPosition + Vector3.up * OutletPointLift, OutletPointRadius).AddComponent<AviationStillOutletPoint>().Production = production;

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace ValheimAviation
 {
     /// The still's native steam, read once from "piece_cauldron/HaveFire/steam" --
-    /// the vanilla cauldron's own steam -- and spawned twice (WHY issue 043):
+    /// the vanilla cauldron's own steam -- and spawned twice:
     ///
     ///  * CONDENSER. At the condenser marker, at the donor's scale, on while the
     ///    still is processing.
@@ -27,7 +27,7 @@ namespace ValheimAviation
         /// </summary>
         internal const float LidScale = 0.35f;
 
-        /// The lid plume pulses while processing (WHY issue 055): on for
+        /// The lid plume pulses while processing: on for
         /// LidPulseOnSeconds of every LidPulsePeriodSeconds.
         internal const float LidPulseOnSeconds = 1.6f;
         /// <summary>
@@ -95,7 +95,7 @@ namespace ValheimAviation
                 // No warm-started backlog of flowing smoke: the first frame starts
                 // from nothing.
                 ParticleSystem.MainModule main = system.main;
-                main.playOnAwake = false; // the view owns Play/Stop (Guide 7)
+                main.playOnAwake = false; // the view owns Play/Stop
                 system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear); // not Play yet
             }
             return copy;
@@ -170,7 +170,7 @@ namespace ValheimAviation
                 return;
             }
             Drive(_condenserSystems, processing, ref _condenserOn);
-            // The lid pulses rather than staying on while processing (WHY issue 055).
+            // The lid pulses rather than staying on while processing.
             bool lidOn = processing && (time % LidPulsePeriodSeconds) < LidPulseOnSeconds;
             Drive(_lidSystems, lidOn, ref _lidOn);
         }
