@@ -47,24 +47,24 @@ namespace ValheimAviation
             Vector3 planeRight = transform.right;
             // The sideways component is removed so the angle of attack is measured only in the
             // forward/up plane and does not change with sideslip.
-            Vector3 airVelocityLocal =
+            Vector3 airVelocityInPitchPlane =
                 airVelocity - Vector3.Dot(airVelocity, planeRight) * planeRight;
-            float forwardAirVelocity = Vector3.Dot(airVelocityLocal, planeForward);
-            float upwardAirVelocity = Vector3.Dot(airVelocityLocal, planeUp);
+            float forwardAirVelocity = Vector3.Dot(airVelocityInPitchPlane, planeForward);
+            float upwardAirVelocity = Vector3.Dot(airVelocityInPitchPlane, planeUp);
             float angleOfAttackRadians =
                 AviationMath.AngleOfAttackRad(forwardAirVelocity, upwardAirVelocity);
             LastAngleOfAttackDeg = angleOfAttackRadians * Mathf.Rad2Deg;
 
             // The upward component is removed so sideslip is measured only in the forward/right
             // plane and does not change with the angle of attack.
-            Vector3 airVelocityWind =
+            Vector3 airVelocityInYawPlane =
                 airVelocity - Vector3.Dot(airVelocity, planeUp) * planeUp;
-            float windForwardAirVelocity = Vector3.Dot(airVelocityWind, planeForward);
-            float rightwardAirVelocity = Vector3.Dot(airVelocityWind, planeRight);
+            float yawPlaneForwardAirVelocity = Vector3.Dot(airVelocityInYawPlane, planeForward);
+            float rightwardAirVelocity = Vector3.Dot(airVelocityInYawPlane, planeRight);
             // This reuses the angle-of-attack helper with the rightward component negated to get
             // the sideslip angle.
             float sideslipRadians =
-                AviationMath.AngleOfAttackRad(windForwardAirVelocity, -rightwardAirVelocity);
+                AviationMath.AngleOfAttackRad(yawPlaneForwardAirVelocity, -rightwardAirVelocity);
             LastSideslipDeg = sideslipRadians * Mathf.Rad2Deg;
 
             float rightComponentOfVelocity = Vector3.Dot(airVelocity, planeRight);
@@ -424,38 +424,38 @@ namespace ValheimAviation
             float staticThreshold = AviationConfig.BrakeStaticThresholdMps;
 
             // One fixed step's velocity change under full brake force.
-            float equivalentBrakeAccelForce =
+            float stepSpeedChange =
                 brakeForce * Time.fixedDeltaTime / _rb.mass;
             // For example, 5000 N over 0.02 s on 1000 kg is 0.1 m/s. The larger of this and the
             // static threshold decides when the kinetic brake hands over to the static hold.
-            float advisoryThreshold =
-                Mathf.Max(staticThreshold, equivalentBrakeAccelForce);
+            float kineticThreshold =
+                Mathf.Max(staticThreshold, stepSpeedChange);
 
-            float termination = AviationMath.KineticBrakeForceNewtons(
-                speed, advisoryThreshold, brakeForce);
+            float kineticForce = AviationMath.KineticBrakeForceNewtons(
+                speed, kineticThreshold, brakeForce);
 
             // A zero result falls through to the static hold below.
-            if (termination > 0f)
+            if (kineticForce > 0f)
             {
-                Vector3 opposeVelocity = -groundVelocity.normalized * termination;
-                _rb.AddForce(opposeVelocity, ForceMode.Force);
-                RecordForce("brakeKinetic", false, ForceMode.Force, opposeVelocity);
-                DebugLastBrakeForceNewtons = termination;
+                Vector3 kineticBrakeForce = -groundVelocity.normalized * kineticForce;
+                _rb.AddForce(kineticBrakeForce, ForceMode.Force);
+                RecordForce("brakeKinetic", false, ForceMode.Force, kineticBrakeForce);
+                DebugLastBrakeForceNewtons = kineticForce;
                 return;
             }
 
             // This is the force the hold must cancel: gravity and drive along the ground, plus
             // m*v/dt to stop the residual ground velocity in one step. For example, 1000 kg at
             // 0.05 m/s with dt 0.02 adds 2500 N.
-            Vector3 gravityAlongGround =
+            Vector3 holdDemand =
                 Vector3.ProjectOnPlane(Physics.gravity * _rb.mass + driveForce,
                     groundNormal) +
                 groundVelocity * (_rb.mass / Time.fixedDeltaTime);
             float holdForce = AviationMath.StaticHoldForceNewtons(
-                gravityAlongGround.magnitude, brakeForce);
+                holdDemand.magnitude, brakeForce);
             if (holdForce > 0.0001f)
             {
-                Vector3 holdStill = -gravityAlongGround.normalized * holdForce;
+                Vector3 holdStill = -holdDemand.normalized * holdForce;
                 _rb.AddForce(holdStill, ForceMode.Force);
                 RecordForce("brakeStaticHold", false, ForceMode.Force, holdStill);
                 DebugLastBrakeForceNewtons = holdForce;
@@ -471,10 +471,10 @@ namespace ValheimAviation
 
             // Dismount hold timing runs in Update (frame rate) so the hold duration is measured
             // in real time.
-            bool uiBlocking =
+            bool inputBlocked =
                 !IsPilotedByLocalPlayer() || IsUiBlockingInput();
             var (newTimer, fired) = AviationMath.UpdateDismountHold(_dismountHeld,
-                uiBlocking, _dismountHoldTimer, Time.deltaTime,
+                inputBlocked, _dismountHoldTimer, Time.deltaTime,
                 AviationConfig.DismountHoldSeconds);
             _dismountHoldTimer = newTimer;
             if (fired)
@@ -545,10 +545,6 @@ namespace ValheimAviation
         {
             // The engine must run above 20% RPM. The probe reaches 3 m down and the strength falls
             // off over 7 m.
-            const float PropWashMinimumRpm01 = 0.2f;
-            const float PropWashProbeDistanceMeters = 3f;
-            const float PropWashReachMeters = 7f;
-            const float PropWashBackOffsetMeters = 1f;
             // A normal with y below 0.5 means a slope steeper than 60°, which is rejected.
             const float MinimumSurfaceNormalY = 0.5f;
 
@@ -556,7 +552,7 @@ namespace ValheimAviation
             {
                 return default;
             }
-            if (_engineRpm01 <= PropWashMinimumRpm01)
+            if (_engineRpm01 <= AviationMath.PropWashMinRpm01)
             {
                 return default;
             }
@@ -571,7 +567,7 @@ namespace ValheimAviation
             // Raycast hits come back unsorted, so the loop keeps the nearest hit that does not
             // belong to this vessel.
             int hitCount = Physics.RaycastNonAlloc(origin, Vector3.down, _propWashHits,
-                PropWashProbeDistanceMeters, ~0, QueryTriggerInteraction.Ignore);
+                PropWashMaxHeightMeters, ~0, QueryTriggerInteraction.Ignore);
             int selected = -1;
             float best = float.MaxValue;
             for (int i = 0; i < hitCount; i++)
@@ -619,7 +615,7 @@ namespace ValheimAviation
             backward.Normalize();
 
             PropWashLobe centreLobe = ProbePropWashOrigin(centre.point, centre.normal,
-                backward * PropWashBackOffsetMeters, out AviationMath.DustSurface surface);
+                backward * PropWashOriginAftMeters, out AviationMath.DustSurface surface);
             if (!centreLobe.Valid || surface == AviationMath.DustSurface.None)
             {
                 return default;
@@ -627,8 +623,8 @@ namespace ValheimAviation
 
             float distance = Vector3.Distance(origin, centreLobe.Point);
             float strength = AviationMath.PropWashStrength01(_engineRpm01, distance,
-                                 PropWashReachMeters, AviationMath.PropWashProfile(surface).FalloffPower) *
-                             (surface == AviationMath.DustSurface.Faint ? 0.5f : 1f);
+                                 PropWashMaxReachMeters, AviationMath.PropWashProfile(surface).FalloffPower) *
+                             (surface == AviationMath.DustSurface.Faint ? PropWashFaintSurfaceScale : 1f);
             if (strength <= 0f)
             {
                 return default;
@@ -747,9 +743,6 @@ namespace ValheimAviation
         private void UpdateGroundDustDiagnosticWindow(GroundDustContactSample[] samples,
             GroundDustDiagnosticInfo[] diagnostics, float dt)
         {
-            const int MaxDiagnosticWindows = 3;
-            const float DiagnosticWindowSeconds = 3f;
-            const float AirborneRearmSeconds = 1f;
             const int EmitterCount = 4;
 
             bool anyTouching = samples[0].Touching || samples[1].Touching ||
@@ -758,12 +751,12 @@ namespace ValheimAviation
             {
                 // && binds tighter than ||, so the first window ignores the airborne requirement.
                 bool shouldStart = _groundDustDiagnosticWindowsLogged == 0 ||
-                                   anyTouching && _groundDustDiagnosticAirborneElapsed >= AirborneRearmSeconds;
+                                   anyTouching && _groundDustDiagnosticAirborneElapsed >= GroundDustDiagnosticRearmAirborneSeconds;
                 // Airborne time resets on any contact and accumulates otherwise, even after all
                 // windows have been used.
                 _groundDustDiagnosticAirborneElapsed =
                     anyTouching ? 0f : _groundDustDiagnosticAirborneElapsed + dt;
-                if (!shouldStart || _groundDustDiagnosticWindowsLogged >= MaxDiagnosticWindows)
+                if (!shouldStart || _groundDustDiagnosticWindowsLogged >= GroundDustDiagnosticMaxWindows)
                 {
                     return;
                 }
@@ -824,14 +817,14 @@ namespace ValheimAviation
                 }
             }
 
-            if (_groundDustDiagnosticWindowElapsed < DiagnosticWindowSeconds)
+            if (_groundDustDiagnosticWindowElapsed < GroundDustDiagnosticWindowSeconds)
             {
                 return;
             }
 
             _groundDustDiagnosticWindowsLogged++;
             var report = new StringBuilder(
-                $"AVIATION_GROUND_DUST_DIAGNOSTIC window={_groundDustDiagnosticWindowsLogged}/{MaxDiagnosticWindows} durationS={_groundDustDiagnosticWindowElapsed:F2} | ");
+                $"AVIATION_GROUND_DUST_DIAGNOSTIC window={_groundDustDiagnosticWindowsLogged}/{GroundDustDiagnosticMaxWindows} durationS={_groundDustDiagnosticWindowElapsed:F2} | ");
             for (int i = 0; i < EmitterCount; i++)
             {
                 GroundDustDiagnosticAccumulator accumulator = _groundDustDiagnosticAccumulators[i];
@@ -859,11 +852,6 @@ namespace ValheimAviation
 
         private void UpdateControlSurfaceVisuals(float dt)
         {
-            const float ElevatorMaxDeg = 25f;
-            const float AileronMaxDeg = 25f;
-            const float RudderMaxDeg = 25f;
-            const float StickMaxDeg = 6f;
-
             float pitchTarget = Mathf.Clamp(_pitchCommand, -1f, 1f);
             float turnTarget = Mathf.Clamp(_turnInputRaw, -1f, 1f);
             // The step is normalized by the largest travel (25°), so the 0-1 values move at the

@@ -323,13 +323,13 @@ namespace ValheimAviation
             {
                 if (!_releaseGaveUp)
                 {
-                    if (DebugPilotReleaseAttempts < 4)
+                    if (DebugPilotReleaseAttempts < AviationPilotRelease.MaxReleaseAttempts)
                     {
                         TryReleasePilot();
                         // Returning here waits for the next frame. When the fourth attempt also
                         // fails, control falls through to the give-up branch below in the same
                         // call.
-                        if (_pilotReleaseOutcome == AviationPilotRelease.Outcome.Failed && DebugPilotReleaseAttempts < 4)
+                        if (_pilotReleaseOutcome == AviationPilotRelease.Outcome.Failed && DebugPilotReleaseAttempts < AviationPilotRelease.MaxReleaseAttempts)
                         {
                             return;
                         }
@@ -419,7 +419,7 @@ namespace ValheimAviation
             }
             if (_pilotReleaseOutcome == AviationPilotRelease.Outcome.Failed)
             {
-                Debug.LogWarning($"AVIATION_DESTRUCTION: pilot release attempt {DebugPilotReleaseAttempts}/{4} FAILED: {DebugPilotReleaseDetail}");
+                Debug.LogWarning($"AVIATION_DESTRUCTION: pilot release attempt {DebugPilotReleaseAttempts}/{AviationPilotRelease.MaxReleaseAttempts} FAILED: {DebugPilotReleaseDetail}");
                 return;
             }
             Debug.Log($"AVIATION_DESTRUCTION: pilot release {_pilotReleaseOutcome} (attempt {DebugPilotReleaseAttempts}): {DebugPilotReleaseDetail}");

@@ -176,8 +176,8 @@ namespace ValheimAviation
 
             // The bank and heading checks below depend on this vector's squared length; when it is
             // not defined, heading and bank are recorded as null.
-            Vector3 planarForward = Vector3.ProjectOnPlane(Vector3.up, forward);
-            bool bankHeadingDefined = FlightRecorderMath.IsBankHeadingDefined(planarForward.sqrMagnitude);
+            Vector3 worldUpOnPlane = Vector3.ProjectOnPlane(Vector3.up, forward);
+            bool bankHeadingDefined = FlightRecorderMath.IsBankHeadingDefined(worldUpOnPlane.sqrMagnitude);
             // Heading comes from the horizontal forward components, wrapped to [0, 360). Forward
             // along +x gives Atan2(1, 0) = 90°.
             float? headingDeg = bankHeadingDefined ? Mathf.Repeat(Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg, 360f) : (float?)null;
@@ -187,8 +187,8 @@ namespace ValheimAviation
             float? bankDeg = null;
             if (bankHeadingDefined)
             {
-                Vector3 planarFwdNorm = planarForward.normalized;
-                bankDeg = FlightRecorderMath.BankDegSigned(planarFwdNorm.x, planarFwdNorm.y, planarFwdNorm.z, up.x, up.y, up.z, forward.x, forward.y, forward.z);
+                Vector3 reference = worldUpOnPlane.normalized;
+                bankDeg = FlightRecorderMath.BankDegSigned(reference.x, reference.y, reference.z, up.x, up.y, up.z, forward.x, forward.y, forward.z);
             }
             float groundSpeedMps = new Vector2(velocity.x, velocity.z).magnitude;
             // Below 0.1 m/s of ground speed the travel heading is recorded as null rather than an
@@ -397,7 +397,7 @@ namespace ValheimAviation
                 UtcStartIso = DateTime.UtcNow.ToString("o"),
                 MonotonicStartSeconds = _flightRealtimeStart,
                 Sequence = _nextFlightSequence++,
-                PluginVersion = "0.2.1",
+                PluginVersion = ValheimAviationPlugin.PluginVersion,
                 BuildFingerprint = FlightRecorder.TryComputeFileFingerprint(typeof(AviationController).Assembly.Location),
                 BundleFingerprint = FlightRecorder.TryComputeFileFingerprint(ValheimAviationPlugin.LastLoadedBundlePath),
                 GameVersion = global::Version.GetVersionString(false),
@@ -509,7 +509,7 @@ namespace ValheimAviation
                 // Stay events are throttled to one per collider every 2 s of recorded time.
                 // StayCount is the number of stay callbacks since the last flush, roughly 100 at
                 // 50 steps per second.
-                if (elapsed - summary.LastFlushElapsed >= 2.0)
+                if (elapsed - summary.LastFlushElapsed >= CollisionStaySummaryIntervalSeconds)
                 {
                     _recorder.RecordEvent("collisionStay", elapsed, w => w
                         .Field("otherName", summary.OtherName)

@@ -46,18 +46,18 @@ namespace ValheimAviation
             // Candidate A prefers the left collider and candidate B prefers the right one.
             if (leftWing != null || rightWing != null)
             {
-                Collider boundsWing = leftWing != null ? leftWing : rightWing;
-                Collider wings = rightWing != null ? rightWing : leftWing;
+                Collider leftPreferredWing = leftWing != null ? leftWing : rightWing;
+                Collider rightPreferredWing = rightWing != null ? rightWing : leftWing;
                 // The left tip takes the minimum root-frame X and the right tip the maximum.
-                samples.Add(("leftWingtip", ExtremeRootXCorner(boundsWing, wantMaxX: false), ExtremeRootXCorner(wings, wantMaxX: false)));
-                samples.Add(("rightWingtip", ExtremeRootXCorner(boundsWing, wantMaxX: true), ExtremeRootXCorner(wings, wantMaxX: true)));
+                samples.Add(("leftWingtip", ExtremeRootXCorner(leftPreferredWing, wantMaxX: false), ExtremeRootXCorner(rightPreferredWing, wantMaxX: false)));
+                samples.Add(("rightWingtip", ExtremeRootXCorner(leftPreferredWing, wantMaxX: true), ExtremeRootXCorner(rightPreferredWing, wantMaxX: true)));
             }
 
             // With no ground colliders the capacity is zero, so the geometric points share the
             // whole weight of 1.
-            float geometricCapacity = _groundSampleColliders.Length > 0 ? AviationConfig.WaterGearContactCapacityFraction : 0.0f;
-            float weightPerGroundPoint = _groundSampleColliders.Length > 0 ? geometricCapacity / _groundSampleColliders.Length : 0.0f;
-            float weightPerGeometricPoint = samples.Count > 0 ? (1.0f - geometricCapacity) / samples.Count : 0.0f;
+            float groundCapacity = _groundSampleColliders.Length > 0 ? AviationConfig.WaterGearContactCapacityFraction : 0.0f;
+            float weightPerGroundPoint = _groundSampleColliders.Length > 0 ? groundCapacity / _groundSampleColliders.Length : 0.0f;
+            float weightPerGeometricPoint = samples.Count > 0 ? (1.0f - groundCapacity) / samples.Count : 0.0f;
 
             var parts = new System.Collections.Generic.List<WaterSamplePart>(samples.Count + _groundSampleColliders.Length);
             foreach (var sample in samples)
@@ -245,12 +245,12 @@ namespace ValheimAviation
             bool brakePressed = (piloted && controlsActive && _brakeHeld) || (!piloted && _parkingBrake);
             // Ground-plane forward direction: the body's forward vector projected onto the contact plane.
             Vector3 bodyForwardOnGround = Vector3.ProjectOnPlane(transform.forward, groundNormal);
-            Vector3 groundwardTangent = bodyForwardOnGround.normalized;
+            Vector3 groundForward = bodyForwardOnGround.normalized;
             // Normalizing a near-zero vector gives zero, so this catches a body pointed along the
             // normal.
-            if (groundwardTangent.sqrMagnitude < 1.0e-4f)
+            if (groundForward.sqrMagnitude < 1.0e-4f)
             {
-                groundwardTangent = transform.forward;  // degenerate: body pointed straight along the ground normal
+                groundForward = transform.forward;  // degenerate: body pointed straight along the ground normal
             }
             // The steer command moves at 3 per second while rudder is held and 8 per second once
             // input is centred, so it returns to zero faster than it builds.
@@ -258,16 +258,16 @@ namespace ValheimAviation
                 _steerCommand,
                 controlsActive ? _rudderInputRaw : 0.0f,
                 Time.fixedDeltaTime * (Mathf.Abs(_rudderInputRaw) < 0.01f ? 8.0f : 3.0f));
-            float groundSpeedAbs = Mathf.Abs(Vector3.Dot(_rb.linearVelocity, groundwardTangent));
+            float groundSpeedAbs = Mathf.Abs(Vector3.Dot(_rb.linearVelocity, groundForward));
             // Target yaw rate is 1.2 rad/s at full steer, faded in above 0.15 m/s and divided by 1
             // + v²/9. At 3 m/s with the fade-in complete, this gives 1.2 / 2 = 0.6 rad/s.
-            float scrubIdealSpinRate = _steerCommand * 1.2f
-                * Mathf.Clamp01((groundSpeedAbs - 0.15f) / FallbackAvatarCapsuleRadiusMeters)
+            float targetYawRate = _steerCommand * 1.2f
+                * Mathf.Clamp01((groundSpeedAbs - 0.15f) / 0.35f)
                 / (1.0f + groundSpeedAbs * groundSpeedAbs / 9.0f);
             float currentSpinRate = Vector3.Dot(_rb.angularVelocity, groundNormal);
             // Full SteerTorqueNewtonMeters is reached once the yaw-rate error reaches 0.125 rad/s
             // (8 × 0.125 = 1).
-            float proportionalTorque = Mathf.Clamp((scrubIdealSpinRate - currentSpinRate) * 8.0f, -1.0f, 1.0f)
+            float proportionalTorque = Mathf.Clamp((targetYawRate - currentSpinRate) * 8.0f, -1.0f, 1.0f)
                 * AviationConfig.SteerTorqueNewtonMeters
                 * groundFraction;
             Vector3 yawAroundNormal = groundNormal * proportionalTorque;
@@ -276,7 +276,7 @@ namespace ValheimAviation
 
             // Normal × forward lies in the ground plane; on flat ground it points to the body's
             // right.
-            Vector3 lateralAxis = Vector3.Cross(groundNormal, groundwardTangent);
+            Vector3 lateralAxis = Vector3.Cross(groundNormal, groundForward);
             float lateralVelocity = Vector3.Dot(_rb.linearVelocity, lateralAxis);
             float lateralGravity = Vector3.Dot(Physics.gravity * _rb.mass, lateralAxis);
             // Opposes sideways velocity and cancels the downslope pull of gravity, so the aircraft
@@ -291,7 +291,7 @@ namespace ValheimAviation
                 : 1.0f;
             // The larger probe weight of the two tail skids is used. The bonus is zero when
             // neither skid touches or neither skid exists.
-            float tailSkidTouches = Mathf.Max(
+            float tailSkidContactWeight = Mathf.Max(
                 _tailSkidColliderL != null ? ProbeGroundContact(_tailSkidColliderL).Weight : 0f,
                 _tailSkidColliderR != null ? ProbeGroundContact(_tailSkidColliderR).Weight : 0f);
             // Only a positive pitch command counts, and the bonus scales with engine power
@@ -301,7 +301,7 @@ namespace ValheimAviation
                 * AviationMath.EnginePowerFraction(EffectiveThrottle01)
                 * elevatorBonusSpeedFade
                 * groundFraction
-                * tailSkidTouches;
+                * tailSkidContactWeight;
             // A zero bonus is skipped so that no empty record is written.
             if (extraNoseUpTorque != 0.0f)
             {
@@ -312,16 +312,16 @@ namespace ValheimAviation
 
             // The lift-reduced normal load makes rolling resistance fade as the wings unload the
             // wheels.
-            float requestedLift = EffectiveNormalLoadNewtons(groundNormal, out _);
+            float normalLoadNewtons = EffectiveNormalLoadNewtons(groundNormal, out _);
             float rollingResistance = AviationMath.RollingResistanceForceNewtons(
-                Vector3.Dot(_rb.linearVelocity, groundwardTangent),
-                requestedLift,
+                Vector3.Dot(_rb.linearVelocity, groundForward),
+                normalLoadNewtons,
                 groundFraction,
                 AviationConfig.RollingResistanceCoefficient,
                 AviationConfig.RollingResistanceRampSpeedMps);
             if (rollingResistance != 0f)
             {
-                Vector3 forceAlongSurface = rollingResistance * groundwardTangent;
+                Vector3 forceAlongSurface = rollingResistance * groundForward;
                 _rb.AddForce(forceAlongSurface, ForceMode.Force);
                 RecordForce("rollingResistance", false, ForceMode.Force, forceAlongSurface);
             }
@@ -503,10 +503,10 @@ namespace ValheimAviation
             Vector3 bodyForward = transform.forward;
             Vector3 bodyUp = transform.up;
             Vector3 bodyRight = transform.right;
-            Vector3 flatIdleWind = Vector3.ProjectOnPlane(wind, Vector3.up);
+            Vector3 flatWind = Vector3.ProjectOnPlane(wind, Vector3.up);
             // The cross direction is horizontal and perpendicular to the wind. With calm or
             // near-vertical wind it falls back to world forward, which gives world right.
-            Vector3 crossDir = flatIdleWind.sqrMagnitude > 1e-4f ? flatIdleWind.normalized : Vector3.forward;
+            Vector3 crossDir = flatWind.sqrMagnitude > 1e-4f ? flatWind.normalized : Vector3.forward;
             crossDir = Vector3.Cross(Vector3.up, crossDir).normalized;
             Vector3 wingCentreLeft = transform.TransformPoint(_stormWingCentreL);
             Vector3 wingCentreRight = transform.TransformPoint(_stormWingCentreR);

@@ -35,7 +35,7 @@ namespace ValheimAviation
                 Transform t = transform;
                 Vector3 forward = t.forward;
                 Vector3 right = t.right;
-                Vector3 o = _rb.position;
+                Vector3 position = _rb.position;
                 // The clamps keep Asin from returning NaN when rounding pushes a component
                 // slightly past ±1. A right.y of 0.5 is 30° of roll, positive when the right wing
                 // is raised.
@@ -47,7 +47,7 @@ namespace ValheimAviation
                     RollDeg = Mathf.Asin(Mathf.Clamp(right.y, -1f, 1f)) * Mathf.Rad2Deg,
                     PitchDeg = Mathf.Asin(Mathf.Clamp(forward.y, -1f, 1f)) * Mathf.Rad2Deg,
                     TiltDeg = Vector3.Angle(t.up, Vector3.up),
-                    X = o.x, Y = o.y, Z = o.z,
+                    X = position.x, Y = position.y, Z = position.z,
                     LinearSpeed = _rb.linearVelocity.magnitude,
                     AngularSpeed = _rb.angularVelocity.magnitude,
                     GroundFraction = groundFraction,
@@ -98,9 +98,9 @@ namespace ValheimAviation
                 return;
             }
             // Context read on demand, because this is a sparse event, not a per-step cost.
-            float windIntensity = (UnityEngine.Object)EnvMan.instance != (UnityEngine.Object)null
+            float windIntensity = EnvMan.instance != null
                 ? EnvMan.instance.GetWindIntensity() : -1f;
-            string env = (UnityEngine.Object)EnvMan.instance != (UnityEngine.Object)null
+            string env = EnvMan.instance != null
                 ? EnvMan.instance.GetCurrentEnvironment()?.m_name : null;
             string rain = AviationRainWeatherSafe();
             Vector3 wind = LastWindVelocity;
@@ -748,7 +748,7 @@ namespace ValheimAviation
                 return;
             }
             Debug.Log("AVIATION_PROPELLER: swept-blade geometry from the real model - " + _rotor.BladeCount + " blades, "
-                + _rotor.Description + "; at most " + MaxTrackedImpactEpisodes + " box queries per physics step.");
+                + _rotor.Description + "; at most " + AviationRotorContact.MaxQueriesPerStep + " box queries per physics step.");
         }
 
         private static int RotorMask()
@@ -765,8 +765,8 @@ namespace ValheimAviation
         private static void RotorLog(string message, bool warning = false)
         {
             // The counter is static, so the cap is shared by every aircraft. Post-increment lets
-            // exactly MaxTrackedImpactEpisodes lines through.
-            if (s_rotorLogs++ >= MaxTrackedImpactEpisodes)
+            // exactly 24 lines through.
+            if (s_rotorLogs++ >= 24)
             {
                 return;
             }
@@ -838,7 +838,7 @@ namespace ValheimAviation
                 // rpm cut-off below is 180 deg/s.
                 float rpm = degPerSec / 6f;
                 // While blocked and nearly still, re-check the blockage every 25 steps.
-                if (_rotorBlocked && rpm <= 30f && ++_rotorClearCheckSteps >= 25)
+                if (_rotorBlocked && rpm <= AviationMath.PropellerContactStoppedRpm && ++_rotorClearCheckSteps >= 25)
                 {
                     _rotorClearCheckSteps = 0;
                     if (!IsRotorBlockedNow(out _))
@@ -849,7 +849,7 @@ namespace ValheimAviation
                 }
                 // A slow rotor that is not being cranked is not swept at all, so it deals no
                 // strikes. Any crank movement always queries, however slow.
-                if (rpm <= 30f && crankDeg <= 0d)
+                if (rpm <= AviationMath.PropellerContactStoppedRpm && crankDeg <= 0d)
                 {
                     return;
                 }

@@ -168,7 +168,7 @@ namespace ValheimAviation
             {
                 // Holds at most 16 events, dropping the oldest first. Twenty hits while unmounted
                 // leave the last 16.
-                if (_pendingDamageEventsForNextFlight.Count >= 16)
+                if (_pendingDamageEventsForNextFlight.Count >= MaxPendingDamageEvents)
                 {
                     _pendingDamageEventsForNextFlight.RemoveAt(0);
                 }
@@ -269,7 +269,7 @@ namespace ValheimAviation
             int live = liveryVariant == int.MinValue ? variant : liveryVariant;
             // The flag is judged on the raw value before normalising. The readable range is 0 to
             // 4, so 5 or -1 sets it.
-            _variantUnreadable = live < 0 || live >= 5;
+            _variantUnreadable = live < 0 || live >= AviationPropellerStyles.Count;
             LiveryVariant = AviationLiveries.Resolve(live);
             // The variant is normalised only after the flag and livery are taken, so an
             // out-of-range record is still flagged.
@@ -317,9 +317,9 @@ namespace ValheimAviation
             bool piloted = _decayStepPiloted || IsPilotedByLocalPlayer();
             // Parked means: not piloted, at least half grounded, moving at most 0.25 m/s, and
             // turning at most 0.15 rad/s.
-            s.Parked = !piloted && _decayGroundFraction >= 0.5f
-                && _rb.linearVelocity.magnitude <= 0.25f
-                && _rb.angularVelocity.magnitude <= 0.15f;
+            s.Parked = !piloted && _decayGroundFraction >= AviationWreckDecay.ParkedMinGroundFraction
+                && _rb.linearVelocity.magnitude <= AviationWreckDecay.ParkedMaxLinearSpeedMps
+                && _rb.angularVelocity.magnitude <= AviationWreckDecay.ParkedMaxAngularSpeedRadPerSec;
             // Not parked is a known answer (Known stays true), unlike the failed weather and
             // shelter queries below.
             if (!s.Parked)
@@ -793,7 +793,7 @@ namespace ValheimAviation
             }
             else
             {
-                if (_pendingFuelEventsForNextFlight.Count >= 16)
+                if (_pendingFuelEventsForNextFlight.Count >= MaxPendingFuelEvents)
                 {
                     _pendingFuelEventsForNextFlight.RemoveAt(0);
                 }
@@ -844,8 +844,8 @@ namespace ValheimAviation
         {
             _engineState = AviationMath.EngineLifecycleState.Running;
             _engineStateTimer = 0f;
-            // 0.12 is passed as the running-RPM floor argument for the current throttle.
-            _engineRpm01 = AviationMath.RunningRpm01(_throttle01, 0.12f);
+            // EngineIdleRpm01 is passed as the running-RPM floor argument for the current throttle.
+            _engineRpm01 = AviationMath.RunningRpm01(_throttle01, AviationMath.EngineIdleRpm01);
         }
 
         public void DebugResetEngineToStopped()

@@ -144,7 +144,7 @@ namespace ValheimAviation
                 double lastHitAt;
                 // Per-target cooldown: a target hit less than 0.35 s ago on the engine clock is
                 // skipped. Consecutive steps therefore cannot repeat the damage.
-                if (_rotorLastHitAt.TryGetValue(targetId, out lastHitAt) && _engineClockSeconds - lastHitAt < 0.35f)
+                if (_rotorLastHitAt.TryGetValue(targetId, out lastHitAt) && _engineClockSeconds - lastHitAt < AviationMath.PropellerContactIntervalSeconds)
                 {
                     continue;
                 }
@@ -211,7 +211,7 @@ namespace ValheimAviation
             direction.y = Mathf.Max(0f, direction.y);
             hit.m_dir = direction.sqrMagnitude > 0.0001f ? direction.normalized : transform.forward;
             // Push force grows with the strike factor, so it is zero wherever striking is off.
-            hit.m_pushForce = MaxPlausibleFeedbackDistanceMeters * AviationMath.PropellerStrikeFactor(speed01);
+            hit.m_pushForce = 20f * AviationMath.PropellerStrikeFactor(speed01);
             hit.m_dodgeable = false;
             hit.m_blockable = false;
             hit.m_ranged = false;
@@ -496,7 +496,7 @@ namespace ValheimAviation
         {
             // At full speed: 2600 × 6 = 15600 deg/s, times PropellerMaxDegPerSecond / 3600. With a
             // configured 3600 that is 15600 deg/s, and at speed01 = 0.5 it is 7800.
-            get { return _propellerSpeed01 * 2600f * 6f * (AviationConfig.PropellerMaxDegPerSecond / 3600f); }
+            get { return _propellerSpeed01 * AviationMath.PropellerFullRpm * 6f * (AviationConfig.PropellerMaxDegPerSecond / 3600f); }
         }
 
         public bool LastInvalidStateThisStep { get; private set; }
@@ -699,8 +699,8 @@ namespace ValheimAviation
 
             // Drag scales by a smoothstep of overall immersion reaching full at 0.5. At 0
             // immersion it is 0.02, at 0.25 it is 0.51, and from 0.5 upward it is 1.
-            float normalizedSpeed = UnityEngine.Mathf.Clamp01(overallImmersion01 / 0.5f);
-            waterDragScale = UnityEngine.Mathf.Lerp(0.02f, 1f, normalizedSpeed * normalizedSpeed * (3f - 2f * normalizedSpeed));
+            float immersionRamp = UnityEngine.Mathf.Clamp01(overallImmersion01 / 0.5f);
+            waterDragScale = UnityEngine.Mathf.Lerp(0.02f, 1f, immersionRamp * immersionRamp * (3f - 2f * immersionRamp));
             linearDragForce *= waterDragScale;
             angularDragTorque *= waterDragScale;
 

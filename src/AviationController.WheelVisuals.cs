@@ -63,10 +63,10 @@ namespace ValheimAviation
         /// These four arrays share an index with GroundDustEmitterLabels: 0 WheelL, 1 WheelR, 2
         /// SkidL, 3 SkidR.
         /// </summary>
-        private readonly GroundDustContactSample[] _groundDustSamples = new GroundDustContactSample[4];
-        private readonly GroundDustContactSample[] _groundDustNoSamples = new GroundDustContactSample[4];
+        private readonly GroundDustContactSample[] _groundDustSamples = new GroundDustContactSample[AviationGroundContactPresentation.EmitterCount];
+        private readonly GroundDustContactSample[] _groundDustNoSamples = new GroundDustContactSample[AviationGroundContactPresentation.EmitterCount];
         private static readonly string[] GroundDustEmitterLabels = { "WheelL", "WheelR", "SkidL", "SkidR" };
-        private readonly GroundDustDiagnosticInfo[] _groundDustDiagnostics = new GroundDustDiagnosticInfo[4];
+        private readonly GroundDustDiagnosticInfo[] _groundDustDiagnostics = new GroundDustDiagnosticInfo[AviationGroundContactPresentation.EmitterCount];
         private readonly StormPointDiagnostic[] _lastStormPointDiagnostics = new StormPointDiagnostic[3];
 
         private readonly struct GroundDustDiagnosticInfo
@@ -147,7 +147,7 @@ namespace ValheimAviation
         private readonly List<ValueTuple<string, string, float, float, float, float>> _pendingDamageEventsForNextFlight = new List<ValueTuple<string, string, float, float, float, float>>();
         private readonly List<ValueTuple<string, string, float>> _pendingFuelEventsForNextFlight = new List<ValueTuple<string, string, float>>();
 
-        public int LiveryVariant { get; private set; } = 2;
+        public int LiveryVariant { get; private set; } = AviationLiveries.Unpainted;
 
 
         private readonly RaycastHit[] _propWashHits = new RaycastHit[16];
@@ -319,7 +319,7 @@ namespace ValheimAviation
             // is roll speed over radius: 10 m/s on a 0.4 m wheel is 25 rad/s, about 28.6° per 0.02
             // s step. Rotation is about the visual's local Z axis, so the mesh's axle must lie
             // along Z.
-            if(wheelVisual==null||wheelRoot==null||wheelCollider==null||radius<=0f){ return; } var hit=ProbeGroundContact(wheelCollider); if(hit.Hit&&hit.Weight>0.05f) { var forwardOnGround=Vector3.ProjectOnPlane(transform.forward,hit.Normal).normalized; if(forwardOnGround.sqrMagnitude<1e-4f) { forwardOnGround=transform.forward; } var rootVel=_rb.GetPointVelocity(wheelRoot.position); var hitBody=hit.Collider!=null?hit.Collider.attachedRigidbody:null; var pointVel=hitBody!=null?hitBody.GetPointVelocity(hit.Point):Vector3.zero; var rollSpeed=Vector3.Dot(rootVel-pointVel,forwardOnGround); angularSpeedRad=rollSpeed/radius; } else { angularSpeedRad=Mathf.MoveTowards(angularSpeedRad,0f,AirborneWheelSpinDownRadPerSecondSquared*dt); } wheelVisual.Rotate(Vector3.forward,angularSpeedRad*Mathf.Rad2Deg*dt,Space.Self);
+            if(wheelVisual==null||wheelRoot==null||wheelCollider==null||radius<=0f){ return; } var hit=ProbeGroundContact(wheelCollider); if(hit.Hit&&hit.Weight>WheelVisualGroundedWeightThreshold) { var forwardOnGround=Vector3.ProjectOnPlane(transform.forward,hit.Normal).normalized; if(forwardOnGround.sqrMagnitude<1e-4f) { forwardOnGround=transform.forward; } var rootVel=_rb.GetPointVelocity(wheelRoot.position); var hitBody=hit.Collider!=null?hit.Collider.attachedRigidbody:null; var pointVel=hitBody!=null?hitBody.GetPointVelocity(hit.Point):Vector3.zero; var rollSpeed=Vector3.Dot(rootVel-pointVel,forwardOnGround); angularSpeedRad=rollSpeed/radius; } else { angularSpeedRad=Mathf.MoveTowards(angularSpeedRad,0f,AirborneWheelSpinDownRadPerSecondSquared*dt); } wheelVisual.Rotate(Vector3.forward,angularSpeedRad*Mathf.Rad2Deg*dt,Space.Self);
         }
 
         private static void SetHinge(Transform hinge, Vector3 localAxis, float deg) {

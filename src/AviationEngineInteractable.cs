@@ -71,12 +71,12 @@ namespace ValheimAviation
             Vector3 engineLineDir = Vector3.Cross(Vector3.up, aircraftForward).normalized;
             // Orients the axis toward whichever side of the engine centre the interaction point
             // sits on, so the test works for a point on either side.
-            Vector3 hubSide = Vector3.Dot(interactionPointPosition - engineCenter, engineLineDir) >= 0f
+            Vector3 pointSide = Vector3.Dot(interactionPointPosition - engineCenter, engineLineDir) >= 0f
                 ? engineLineDir : -engineLineDir;
             // The player may stand up to 0.15 m past the point toward the engine centre. Point 0.5
             // m out: a player at 0.4 m gives -0.1 and passes; a player at 0.3 m gives -0.2 and
             // fails.
-            return Vector3.Dot(playerPosition - interactionPointPosition, hubSide) >= -0.15f;
+            return Vector3.Dot(playerPosition - interactionPointPosition, pointSide) >= -0.15f;
         }
 
         private bool EligibleNow(Humanoid human)
@@ -158,14 +158,14 @@ namespace ValheimAviation
                     return "<color=#888888>" + (Player.m_localPlayer != null
                         && Player.m_localPlayer.GetAttachPoint() != null ? "Not while seated" : "Too far") + "</color>";
                 }
-                string afAction = UseKeyLabel() + (Controller.IgnitionOn ? " Ignition off" : " Ignition on");
-                string afResult = "Ignition switch\n" + afAction;
+                string switchAction = UseKeyLabel() + (Controller.IgnitionOn ? " Ignition off" : " Ignition on");
+                string switchResult = "Ignition switch\n" + switchAction;
                 if (AviationConfig.DamageEnabled)
                 {
-                    afResult += "\nAIRFRAME: " + AviationController.DescribeAirframeCondition(
+                    switchResult += "\nAIRFRAME: " + AviationController.DescribeAirframeCondition(
                         Controller.Health, Controller.MaxHealthUnits);
                 }
-                return afResult;
+                return switchResult;
             }
         }
 
@@ -331,16 +331,16 @@ namespace ValheimAviation
                 if (hubAnchor != null && stopAnchor != null)
                 {
                     AviationEngineInteractable hub = CreateSeparatedTarget(controller, HubObjectName,
-                        hubAnchor, TargetKind.PropellerHub, 0.15f);
+                        hubAnchor, TargetKind.PropellerHub, AviationMaterialPreviewMap.EngineHubTargetRadius);
                     CreateSeparatedTarget(controller, SwitchObjectName, stopAnchor,
-                        TargetKind.CutOffSwitch, 0.09f);
+                        TargetKind.CutOffSwitch, AviationMaterialPreviewMap.EngineStopTargetRadius);
                     // Must run before the lever attaches, so the controller knows a physical
                     // switch exists.
                     controller.SetIgnitionSwitchPresent(true);
                     AviationEngineSwitchLever.Attach(controller);
                     Debug.Log(string.Format(
                         "AVIATION_ENGINE: preview aircraft - start-only target at the propeller hub (sphere {0:F2} m) and the wired ignition switch (sphere {1:F2} m); no casing toggle.",
-                        0.15f, 0.09f));
+                        AviationMaterialPreviewMap.EngineHubTargetRadius, AviationMaterialPreviewMap.EngineStopTargetRadius));
                     // Only the hub target is returned; the switch is reachable by its object name.
                     return hub;
                 }

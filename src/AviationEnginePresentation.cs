@@ -628,7 +628,7 @@ namespace ValheimAviation
             _crankFailSource.outputAudioMixerGroup = _sfxGroup;
             // StepCrankFail overwrites this in the same tick with the controller's live remaining
             // time, so the value mainly marks the one-shot as active.
-            _crankFailAudioRemaining = 1.15f;
+            _crankFailAudioRemaining = AviationController.CrankFailSeconds;
             DebugCrankFailPlayCount++;
             _crankFailGrain = -1;
             ApplyCrankFailFrame(AviationHandCrankSound.At(0f));
@@ -677,7 +677,7 @@ namespace ValheimAviation
             // moves by at most 0.08 per tick.
             float fadeStep = dt / FadeSecondsPerFullGain;
             float idle, medium, high;
-            AviationMath.EngineAudioGains(rpm, 0.12f, out idle, out medium, out high);
+            AviationMath.EngineAudioGains(rpm, AviationMath.EngineIdleRpm01, out idle, out medium, out high);
             float[] target = new[] { idle, medium, high };
             // While the start clip plays, the loop stack fades out.
             if (_startClipRemaining > 0f) target = new float[3];

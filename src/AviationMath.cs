@@ -139,8 +139,7 @@ namespace ValheimAviation
             // Smoothstep easing gives zero slope at both ends of the post-stall fade, so the
             // coefficient has no kink where the fade begins or ends.
             var easing = amount * amount * (3f - 2f * amount);
-            var coefficient = sign * peak * (1f - 0.6f * easing);
-            return coefficient;
+            return sign * peak * (1f - 0.6f * easing);
         }
 
         public static float DragCoefficient(float liftCoefficient, float zeroLiftDragCoefficient, float inducedDragFactor)
@@ -347,8 +346,8 @@ namespace ValheimAviation
         public static float StormRampFraction01(float rawIntensity)
         {
             // This maps raw intensity 0.35..1 to 0..1 with smoothstep. Example: 0.675 gives t =
-            // 0.5, which gives 0.5. The 0.35 here matches StormRawIntensityThreshold.
-            float t = Clamp01((rawIntensity - 0.35f) / 0.65f);
+            // 0.5, which gives 0.5.
+            float t = Clamp01((rawIntensity - StormRawIntensityThreshold) / 0.65f);
             return t * t * (3f - 2f * t);
         }
 
@@ -750,13 +749,13 @@ namespace ValheimAviation
         public static float StepPropellerSpeed01(float current, float engineRpm01, float dt)
         {
             var e = Clamp01(engineRpm01);
-            // This idle speed equals PropellerIdleRpm / PropellerFullRpm (1500 / 2600), and 0.12
-            // and 0.88 match EngineIdleRpm01. The map sends engine idle to propeller idle and full
+            // This idle speed equals PropellerIdleRpm / PropellerFullRpm (1500 / 2600), and 0.88
+            // is 1 - EngineIdleRpm01. The map sends engine idle to propeller idle and full
             // engine rpm to full propeller speed, piecewise linearly.
             var idleSpeed = 0.5769231f;
-            var target = e <= 0.12f
-                ? idleSpeed * e / 0.12f
-                : idleSpeed + (1f - idleSpeed) * (e - 0.12f) / 0.88f;
+            var target = e <= EngineIdleRpm01
+                ? idleSpeed * e / EngineIdleRpm01
+                : idleSpeed + (1f - idleSpeed) * (e - EngineIdleRpm01) / 0.88f;
             // The step limit lets the propeller cross the full 0..1 range in 3 s when spooling up
             // and 9 s when spinning down. A negative dt makes no step.
             var limit = Math.Max(0f, dt) / (target > current ? 3f : 9f);
@@ -967,7 +966,7 @@ namespace ValheimAviation
 
             // A NaN or infinite distance is never eligible, and neither is any distance when the
             // radius is zero.
-            return IsFiniteOrZero(distanceMeters) && radiusMeters > 0f && distanceMeters <= radiusMeters;
+            return IsFinite(distanceMeters) && radiusMeters > 0f && distanceMeters <= radiusMeters;
         }
 
         public static bool IsListenerCurrentlyEligible(double nowSeconds, double expiresAtSeconds)
@@ -989,7 +988,7 @@ namespace ValheimAviation
         public static AirframeCondition ClassifyAirframeCondition(float health01)
         {
             // NaN or infinite health is treated as zero, which makes the aircraft Disabled.
-            if (!IsFiniteOrZero(health01) || health01 <= 0f)
+            if (!IsFinite(health01) || health01 <= 0f)
             {
                 return AirframeCondition.Disabled;
             }
@@ -1010,7 +1009,7 @@ namespace ValheimAviation
             return AirframeCondition.Sound;
         }
 
-        private static bool IsFiniteOrZero(float value)
+        private static bool IsFinite(float value)
         {
             return !float.IsNaN(value) && !float.IsInfinity(value);
         }
@@ -1299,7 +1298,7 @@ namespace ValheimAviation
             }
 
             // Example: wetness 0.3 gives t = 0.5, whose smoothstep is 0.5.
-            float t = Clamp01((0.5f - wetness01) / 0.4f);
+            float t = Clamp01((WetDustSuppressedAt - wetness01) / 0.4f);
             return t * t * (3f - 2f * t);
         }
 
@@ -1324,13 +1323,13 @@ namespace ValheimAviation
             // The small offset puts exact quarter boundaries in the lower stage. Fill up to 25% is
             // stage 0, 26% is stage 1, and full is stage 3. An empty tank would give -1 and is
             // clamped to 0 below.
-            int stage = (int)Math.Ceiling(Clamp01(fuelAfterUnits / capacityUnits) * 4f - 0.0001) - 1;
+            int stage = (int)Math.Ceiling(Clamp01(fuelAfterUnits / capacityUnits) * RefuelStageCount - 0.0001) - 1;
             if (stage < 0)
             {
                 return 0;
             }
 
-            return stage < 4 ? stage : 3;
+            return stage < RefuelStageCount ? stage : RefuelStageCount - 1;
         }
 
         public static float RefuelPourStartSeconds(float durationSeconds, float clipLengthSeconds)
