@@ -318,9 +318,9 @@ namespace ValheimAviation
                 string reason = AviationRefuelSession.InterruptionReason(_actor, _tank, _point,
                     _startPosition, _startedMoving, _startedGrounded, ref _inputReleased,
                     (float)_elapsed);
-                // The 0.15 s grace equals CanPour.GraceSeconds. _elapsed grows only on unpaused,
+                // The grace is CanPour.GraceSeconds (0.15 s). _elapsed grows only on unpaused,
                 // pourable steps, so paused time does not use up the grace.
-                if (reason == null && _requireHold && _elapsed > 0.15d && !UseHeld()) reason = "released";
+                if (reason == null && _requireHold && _elapsed > CanPour.GraceSeconds && !UseHeld()) reason = "released";
                 // Moving or dropping the can out of this inventory ends the pour.
                 if (reason == null && !_inventory.ContainsItem(_item)) reason = "canGone";
                 if (reason != null) { Stop(reason); return; }

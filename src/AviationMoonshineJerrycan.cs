@@ -528,21 +528,21 @@ namespace ValheimAviation
             var uv = new List<Vector2>();
             var t = new List<int>();
             // The arc's ends lie at x = 0 and x = -0.11, and it peaks 0.06 above topY. topY sits 4
-            // mm below the body top so the open tube ends are buried. secr is the half-width of
-            // the 0.016 m square section.
-            float cx = -0.055f, sweep = 0.055f, bar = 0.06f, secr = 0.008f, topY = 0.32f - 0.004f;
+            // mm below the body top so the open tube ends are buried. sectionHalfWidth is the
+            // half-width of the 0.016 m square section.
+            float cx = -0.055f, sweep = 0.055f, arcRise = 0.06f, sectionHalfWidth = 0.008f, topY = 0.32f - 0.004f;
             for (int i = 0; i <= 16; i++)
             {
                 float ang = Mathf.PI * i / 16f;
-                Vector3 c = new Vector3(cx + Mathf.Cos(ang) * sweep, topY + Mathf.Sin(ang) * bar, 0f);
-                // For an ellipse (sweep·cos, bar·sin) the normal is (bar·cos, sweep·sin). This
-                // keeps the section square to the curve.
-                Vector3 radial = new Vector3(Mathf.Cos(ang) * bar, Mathf.Sin(ang) * sweep, 0f).normalized;
+                Vector3 c = new Vector3(cx + Mathf.Cos(ang) * sweep, topY + Mathf.Sin(ang) * arcRise, 0f);
+                // For an ellipse (sweep·cos, arcRise·sin) the normal is (arcRise·cos, sweep·sin).
+                // This keeps the section square to the curve.
+                Vector3 radial = new Vector3(Mathf.Cos(ang) * arcRise, Mathf.Sin(ang) * sweep, 0f).normalized;
                 Vector3 side = Vector3.forward;
-                v.Add(c + radial * secr + side * secr);
-                v.Add(c + radial * secr - side * secr);
-                v.Add(c - radial * secr - side * secr);
-                v.Add(c - radial * secr + side * secr);
+                v.Add(c + radial * sectionHalfWidth + side * sectionHalfWidth);
+                v.Add(c + radial * sectionHalfWidth - side * sectionHalfWidth);
+                v.Add(c - radial * sectionHalfWidth - side * sectionHalfWidth);
+                v.Add(c - radial * sectionHalfWidth + side * sectionHalfWidth);
                 for (int j = 0; j < 4; j++)
                 {
                     uv.Add(new Vector2(i / 16f, j * 0.25f));
@@ -602,10 +602,10 @@ namespace ValheimAviation
             }
 
             float collarR = 0.0351f;
-            float knobHeight = 0.01f, knobR = 0.034f;
+            float collarHeight = 0.01f, knobHeight = 0.034f;
             // The collar runs y 0.316–0.326. The 0.026-radius cylinder above it runs 0.326–0.360.
-            Cylinder(collarR, seat, seat + knobHeight);
-            Cylinder(0.026f, seat + knobHeight, seat + knobHeight + knobR);
+            Cylinder(collarR, seat, seat + collarHeight);
+            Cylinder(0.026f, seat + collarHeight, seat + collarHeight + knobHeight);
             return Finish("AviationJerrycanCap", v, uv, t);
         }
 

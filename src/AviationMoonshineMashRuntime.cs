@@ -599,7 +599,7 @@ namespace ValheimAviation
                 Amount = 1,
                 Enabled = true,
                 CraftingStation = "piece_cauldron",
-                MinStationLevel = 1,
+                MinStationLevel = AviationMoonshineMash.MinStationLevel,
                 Requirements = new RequirementConfig[0]
             };
         }
@@ -648,7 +648,7 @@ namespace ValheimAviation
                 return false; // already present
             }
             s_barrel = fermenter;
-            s_conversion = new Fermenter.ItemConversion { m_from = from, m_to = to, m_producedItems = 1 };
+            s_conversion = new Fermenter.ItemConversion { m_from = from, m_to = to, m_producedItems = AviationMoonshineMash.ProducedBucketsPerBatch };
             fermenter.m_conversion.Add(s_conversion);
             return true;
         }
@@ -700,7 +700,7 @@ namespace ValheimAviation
             // The box matches the pail: 0.30 m tall with its centre at half that height, and 0.34
             // m across, twice the 0.17 m rim radius.
             box.center = new Vector3(0, 0.15f, 0);
-            box.size = new Vector3(0.34f, 0.30f, 0.34f);
+            box.size = new Vector3(0.34f, AviationMoonshineMash.BucketHeight, 0.34f);
             attach.AddComponent<AviationMashBucketVisual>();
             ItemDrop drop = item.GetComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
@@ -742,7 +742,7 @@ namespace ValheimAviation
             const int size = 64;
             // HideAndDontSave objects are not unloaded with scenes, which is why the texture and
             // the sprite both go into s_owned for teardown.
-            Texture2D atlas = new Texture2D(size, size, TextureFormat.RGBA32, false)
+            Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false)
             {
                 name = name, hideFlags = HideFlags.HideAndDontSave, wrapMode = TextureWrapMode.Clamp,
                 filterMode = FilterMode.Bilinear
@@ -754,14 +754,14 @@ namespace ValheimAviation
             {
                 pixels[index] = new Color32(data[index * 4], data[index * 4 + 1], data[index * 4 + 2], data[index * 4 + 3]);
             }
-            atlas.SetPixels32(pixels);
+            texture.SetPixels32(pixels);
             // No mipmaps, and the CPU copy is released, so the pixels cannot be read back from
             // this texture afterwards.
-            atlas.Apply(false, true);
-            Sprite sprite = Sprite.Create(atlas, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
-            sprite.name = atlas.name;
+            texture.Apply(false, true);
+            Sprite sprite = Sprite.Create(texture, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
+            sprite.name = texture.name;
             sprite.hideFlags = HideFlags.HideAndDontSave;
-            s_owned.Add(atlas);
+            s_owned.Add(texture);
             s_owned.Add(sprite);
             return sprite;
         }
@@ -821,29 +821,30 @@ namespace ValheimAviation
         internal static void BuildBucketModel(Transform root, bool fermented)
         {
             const int seg = 24;
-            const float h = 0.30f, rb = 0.13f, rt = 0.17f, wall = 0.012f;
-            Part(root, BodyName, BuildBody(seg, h, rt, rb, wall), Placeholder("Timber", new Color(0.30f, 0.20f, 0.11f)));
+            const float h = AviationMoonshineMash.BucketHeight, bottomRadius = AviationMoonshineMash.BucketBottomRadius,
+                rt = AviationMoonshineMash.BucketTopRadius, wall = AviationMoonshineMash.BucketWall;
+            Part(root, BodyName, BuildBody(seg, h, rt, bottomRadius, wall), Placeholder("Timber", new Color(0.30f, 0.20f, 0.11f)));
             // The hoop radius follows the body's taper, lerping from the 0.13 m base to the 0.17 m
             // rim by normalised height.
-            Part(root, HoopsName, BuildHoops(seg, h, y01 => Mathf.Lerp(rb, rt, y01)),
+            Part(root, HoopsName, BuildHoops(seg, h, y01 => Mathf.Lerp(bottomRadius, rt, y01)),
                 Placeholder("Iron", new Color(0.10f, 0.10f, 0.11f)));
             // The handle radius is 0.17 + 0.005 = 0.175 m, just outside the rim. BuildHandle lifts
             // its arch by 0.75 of that, so the top sits at about 0.30 + 0.131 = 0.43 m.
             Part(root, HandleName, BuildHandle(h, rt + 0.005f, 0.009f), Placeholder("Iron", new Color(0.10f, 0.10f, 0.11f)));
-            const float fill = 0.78f;
+            const float fill = AviationMoonshineMash.ContentLevel;
             // The surface sits at 78% of the height, inside the wall: 0.13 + 0.04 x 0.78 = 0.1612,
             // minus 0.012 = 0.1492 m radius, at 0.30 x 0.78 = 0.234 m high.
-            float surface = Mathf.Lerp(rb, rt, fill) - wall;
+            float surface = Mathf.Lerp(bottomRadius, rt, fill) - wall;
             float[] contentRgb = fermented ? AviationMoonshineMash.FermentedColour : AviationMoonshineMash.MashColour;
             Part(root, ContentsName, BuildDisc(seg, surface, h * fill),
-                Plain("AviationMash_Contents", contentRgb, fermented ? 0f : 0.15f));
+                Plain("AviationMash_Contents", contentRgb, fermented ? AviationMoonshineMash.FermentedGlossiness : AviationMoonshineMash.MashGlossiness));
             // The foam is 93% of the contents radius, about 0.139 m, raised 0.004 m to 0.238 m so
             // it sits above the contents disc.
             if (fermented)
             {
                 // A foam layer just above the fermented contents.
                 Part(root, FoamName, BuildDisc(seg, surface * 0.93f, h * fill + 0.004f),
-                    Plain("AviationMash_Foam", AviationMoonshineMash.FoamColour, 0f));
+                    Plain("AviationMash_Foam", AviationMoonshineMash.FoamColour, AviationMoonshineMash.FermentedFoamGlossiness));
             }
         }
 
@@ -920,7 +921,7 @@ namespace ValheimAviation
             {
                 // Hoop fractions are scaled by the body height, so a fraction of 0.5 lands at 0.15
                 // m.
-                float y01 = frac * h;
+                float hoopY = frac * h;
                 // Two thin offset rings per hoop form the band.
                 int start = v.Count;
                 for (int k = 0; k < 2; k++)
@@ -931,9 +932,9 @@ namespace ValheimAviation
                         // Each ring takes the profile radius at its own height (0.012 m below or
                         // above the hoop, clamped to the body) plus 0.004 m, so the band sits
                         // outside the wall.
-                        float rr = radius(Mathf.Clamp01((y01 + (k == 0 ? -0.012f : 0.012f)) / h)) + 0.004f;
-                        v.Add(new Vector3(Mathf.Cos(a) * rr,
-                            y01 + (k == 0 ? -0.012f : 0.012f), Mathf.Sin(a) * rr));
+                        float ringRadius = radius(Mathf.Clamp01((hoopY + (k == 0 ? -0.012f : 0.012f)) / h)) + 0.004f;
+                        v.Add(new Vector3(Mathf.Cos(a) * ringRadius,
+                            hoopY + (k == 0 ? -0.012f : 0.012f), Mathf.Sin(a) * ringRadius));
                         // u runs from 0 to 4 around the hoop, repeating the texture four times.
                         uv.Add(new Vector2(i / (float)seg * 4f, k));
                     }
@@ -1042,7 +1043,7 @@ namespace ValheimAviation
                     ", fixed requirements " + s_recipe.m_resources.Length +
                     " (the automatic plan supplies the ten items at craft time)"
                 : "NOT found in ObjectDB");
-            yield return "eligible items (any " + 10 + "): " + AviationMoonshineMash.Describe();
+            yield return "eligible items (any " + AviationMoonshineMash.ItemsPerBucket + "): " + AviationMoonshineMash.Describe();
             // Contains confirms the entry is still on the prefab, not just that it was once added.
             yield return "fermenter conversion: " + (s_conversion != null && s_barrel != null && s_barrel.m_conversion.Contains(s_conversion)
                 ? "present on '" + s_barrel.name + "' (" + s_barrel.m_conversion.Count + " conversions, ours produces " +
@@ -1060,7 +1061,7 @@ namespace ValheimAviation
         {
             if (!plan.IsComplete)
             {
-                return "incomplete, carrying " + plan.Carried + " of " + 10 +
+                return "incomplete, carrying " + plan.Carried + " of " + AviationMoonshineMash.ItemsPerBucket +
                     (plan.Carried > 0 ? " (" + plan.Describe(null) + ")" : "");
             }
             return "uses " + plan.Describe(null);

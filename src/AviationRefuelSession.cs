@@ -233,38 +233,38 @@ namespace ValheimAviation
         /// <summary>
         /// The client-side validity re-check, ordered so the observable cancel reason is deterministic.
         /// </summary>
-        /// <param name="_actor">The refuelling actor.</param>
-        /// <param name="_tank">The tank being refuelled.</param>
-        /// <param name="_point">The interaction point stored when the action began.</param>
-        /// <param name="_startPosition">The position stored when the action began.</param>
-        /// <param name="_startedMoving">Whether movement input was already deflected at start.</param>
-        /// <param name="_startedGrounded">Whether the actor was grounded at start.</param>
-        /// <param name="_inputReleased">Latched once any movement input has been observed released.</param>
+        /// <param name="actor">The refuelling actor.</param>
+        /// <param name="tank">The tank being refuelled.</param>
+        /// <param name="point">The interaction point stored when the action began.</param>
+        /// <param name="startPosition">The position stored when the action began.</param>
+        /// <param name="startedMoving">Whether movement input was already deflected at start.</param>
+        /// <param name="startedGrounded">Whether the actor was grounded at start.</param>
+        /// <param name="inputReleased">Latched once any movement input has been observed released.</param>
         /// <param name="elapsedSeconds">Action time elapsed; movement input is forgiven only within
         /// <see cref="MoveGraceSeconds"/>.</param>
         /// <returns>The cancel reason, or null when the action may continue.</returns>
         internal static string InterruptionReason(
-            IRefuelActor _actor, AviationController _tank, Transform _point,
-            Vector3 _startPosition, bool _startedMoving, bool _startedGrounded,
-            ref bool _inputReleased, float elapsedSeconds)
+            IRefuelActor actor, AviationController tank, Transform point,
+            Vector3 startPosition, bool startedMoving, bool startedGrounded,
+            ref bool inputReleased, float elapsedSeconds)
         {
-            if (_actor == null || !_actor.IsValid)
+            if (actor == null || !actor.IsValid)
             {
                 return "playerGone";
             }
-            if (_actor.IsDead)
+            if (actor.IsDead)
             {
                 return "playerDead";
             }
-            if (_actor.IsAttached)
+            if (actor.IsAttached)
             {
                 return "seated";
             }
-            if (_tank == null || _point == null)
+            if (tank == null || point == null)
             {
                 return "tankGone";
             }
-            if (_tank.IsDestroyed)
+            if (tank.IsDestroyed)
             {
                 return "tankDestroyed";
             }
@@ -272,34 +272,34 @@ namespace ValheimAviation
             {
                 return "fuelDisabled";
             }
-            if (_actor.IsNativeActionActive)
+            if (actor.IsNativeActionActive)
             {
                 return "nativeAction";
             }
-            if (!AviationFuelInteractable.IsPlayerEligible(_actor.Position, _point.position,
-                _actor.IsAttached, _actor.IsDead))
+            if (!AviationFuelInteractable.IsPlayerEligible(actor.Position, point.position,
+                actor.IsAttached, actor.IsDead))
             {
                 return "outOfRange";
             }
-            if (_startedGrounded && !_actor.IsGrounded)
+            if (startedGrounded && !actor.IsGrounded)
             {
                 return "airborne";
             }
 
-            if (_actor.IsMoveInput)
+            if (actor.IsMoveInput)
             {
-                if (!_startedMoving || _inputReleased || elapsedSeconds > MoveGraceSeconds)
+                if (!startedMoving || inputReleased || elapsedSeconds > MoveGraceSeconds)
                 {
                     return "moved";
                 }
             }
             else
             {
-                _inputReleased = true;
+                inputReleased = true;
             }
 
             // Distance is the final wander tolerance, independent of the input checks above.
-            if ((_actor.Position - _startPosition).magnitude > MoveCancelMeters)
+            if ((actor.Position - startPosition).magnitude > MoveCancelMeters)
             {
                 return "moved";
             }
