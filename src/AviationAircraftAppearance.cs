@@ -86,10 +86,10 @@ namespace ValheimAviation
                 Material src = mats[2];
                 // A material named "AviationComponentTip_..." counts as a leftover tint. It is not
                 // passed on as the base, and StyleMaterial gets null instead.
-                Material instance = src != null && !src.name.StartsWith("AviationComponentTip_", StringComparison.Ordinal)
+                Material baseTip = src != null && !src.name.StartsWith("AviationComponentTip_", StringComparison.Ordinal)
                     ? src
                     : null;
-                Material paintedTip = StyleMaterial(variant, instance, mats[0]);
+                Material paintedTip = StyleMaterial(variant, baseTip, mats[0]);
                 // When StyleMaterial hands back the material already in the slot, nothing is
                 // written and this blade does not count as changed.
                 if (paintedTip != null && !ReferenceEquals(paintedTip, src))

@@ -65,8 +65,8 @@ namespace ValheimAviation
             }
             // Null when ObjectDB is not up yet or does not know the prefab. Either way, the cost
             // entry gets no key.
-            GameObject singleton = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-            ItemDrop itemDrop = singleton != null ? singleton.GetComponent<ItemDrop>() : null;
+            GameObject itemPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            ItemDrop itemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
             return (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null) ? itemDrop.m_itemData.m_shared.m_name : null;
         }
 
@@ -77,8 +77,8 @@ namespace ValheimAviation
             // below.
             try
             {
-                GameObject singleton = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
-                string name = (singleton != null ? singleton.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name : null);
+                GameObject itemPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+                string name = (itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name : null);
                 if (!string.IsNullOrEmpty(name))
                 {
                     return AviationRequirementsFeedback.LocalizedOrSelf(name);
@@ -583,12 +583,9 @@ namespace ValheimAviation
         {
             if (__result)
             {
-                bool? lastPlacementOk = AviationAssemblyPatches.s_lastPlacementOk;
-                bool notAssembled = false;
-                // Matches only when the gate ran and recorded false. GetValueOrDefault() is false
-                // both for null and for false, so the null test is what excludes an attempt the
-                // gate never saw.
-                if (lastPlacementOk.GetValueOrDefault() == notAssembled && lastPlacementOk != null && AviationAssemblyPieces.IsAssemblyPiece(piece))
+                // Matches only when the gate ran and recorded false; null (the gate never ran)
+                // does not match.
+                if (AviationAssemblyPatches.s_lastPlacementOk == false && AviationAssemblyPieces.IsAssemblyPiece(piece))
                 {
                     __result = false;
                 }

@@ -35,7 +35,7 @@ namespace ValheimAviation
             // other count reads as reduced.
             lines.Add("Requirement list / failure feedback hooks: "
                 + (AviationRequirementsHud.Failed.Count == 0
-                    && AviationRequirementsHud.Applied.Count == 4
+                    && AviationRequirementsHud.Applied.Count == AviationRequirementsHud.HookCount
                     ? "all " + AviationRequirementsHud.Applied.Count
                         + " applied (" + string.Join(", ", AviationRequirementsHud.Applied) + ")"
                     : "REDUCED - applied ["
@@ -108,16 +108,16 @@ namespace ValheimAviation
             // Read-only: no choice is made here (the propeller is chosen at construction, one
             // carried stack at random) and nothing is debited.
             AssemblyPlan plan = AviationAssemblyRuntime.PlanFor(
-                player.GetInventory(), true, true, true, null, out string preview);
+                player.GetInventory(), true, true, true, null, out string problem);
             // Propellers are matched by their stored shared-name key, not by prefab name.
             List<string> carriedPropellers = player.GetInventory().GetAllItems()
                 .Where(i => i.m_shared != null
                     && AviationAssemblyRuntime.KeyOf("AviationPropellerItem") == i.m_shared.m_name)
                 .Select(i => AviationPropellerStyles.NameOf(i.m_variant)).ToList();
-            // A null plan prints preview as the reason it is unavailable.
+            // A null plan prints the problem as the reason it is unavailable.
             lines.Add("Plan against your inventory (diagnostic only: no random choice is made "
                 + "here; at construction ONE carried propeller is chosen at random): "
-                + (plan == null ? "unavailable (" + preview + ")"
+                + (plan == null ? "unavailable (" + problem + ")"
                     : plan.Ok ? "affordable - would consume " + string.Join(", ",
                         plan.Takes.Select(t => t.Amount + "x " + t.Label))
                     : "NOT affordable - " + plan.Message)

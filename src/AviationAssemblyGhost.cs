@@ -20,7 +20,7 @@ namespace ValheimAviation
         /// <summary>
         /// ConfigurePiece also sets this to 2.
         /// </summary>
-        public int Variant = 2;
+        public int Variant = AviationCraftPolicy.DefaultPropellerVariant;
 
         private void Awake()
         {

@@ -74,8 +74,8 @@ namespace ValheimAviation
             return new Jotunn.Configs.PieceConfig{
                 Name = AviationAssemblyCatalog.DisplayName,
                 Description = AviationAssemblyCatalog.Description,
-                PieceTable = "Hammer",
-                CraftingStation = "piece_workbench",
+                PieceTable = AviationAssemblyCatalog.PieceTable,
+                CraftingStation = AviationAssemblyCatalog.Station,
                 Enabled = true,
                 AllowedInDungeons = false,
                 Icon = icon,
@@ -89,10 +89,10 @@ namespace ValheimAviation
         {
             // Validate returns null when the catalog is consistent. Otherwise it returns a
             // description of the problem.
-            string coherence = AviationAssemblyCatalog.Validate();
-            if (coherence != null)
+            string problem = AviationAssemblyCatalog.Validate();
+            if (problem != null)
             {
-                Debug.LogError("AVIATION_ASSEMBLY: the assembly catalog is inconsistent (" + coherence + ") - no build piece registered.");
+                Debug.LogError("AVIATION_ASSEMBLY: the assembly catalog is inconsistent (" + problem + ") - no build piece registered.");
                 return 0;
             }
 
@@ -112,7 +112,7 @@ namespace ValheimAviation
                 return 0;
             }
 
-            Sprite icon = AviationComponentIcons.Get("AviationBiplane", AviationComponentKind.Engine);
+            Sprite icon = AviationComponentIcons.Get(AviationAssemblyCatalog.IconName, AviationComponentKind.Engine);
 
             var piece = new CustomPiece(name, false, BuildPieceConfig(icon));
             if (piece.PiecePrefab == null || piece.Piece == null)
@@ -185,7 +185,7 @@ namespace ValheimAviation
             {
                 UnityEngine.Object.DestroyImmediate(ghost);
             }
-            root.AddComponent<AviationAssemblyGhost>().Variant = 2;
+            root.AddComponent<AviationAssemblyGhost>().Variant = AviationCraftPolicy.DefaultPropellerVariant;
 
             visualReport = BuildGhostVisual(root.transform, aircraft) +
                 (stripped > 0 ? "; " + stripped + " root primitive component(s) removed" : "");
@@ -314,10 +314,9 @@ namespace ValheimAviation
             support.isTrigger = false;
             support.enabled = true;
             support.size = new Vector3(maxX - minX, SupportThicknessMeters, maxZ - minZ);
-            // A centre y of 0.01 is half of SupportThicknessMeters (0.02), so the slab's bottom
-            // sits at y=0. DescribePlacementSupport requires |bottom| < 0.005, so a change to the
-            // thickness means this has to change too.
-            support.center = new Vector3((minX + maxX) * 0.5f, 0.01f, (minZ + maxZ) * 0.5f);
+            // A centre y of half of SupportThicknessMeters puts the slab's bottom at y=0.
+            // DescribePlacementSupport requires |bottom| < 0.005.
+            support.center = new Vector3((minX + maxX) * 0.5f, SupportThicknessMeters * 0.5f, (minZ + maxZ) * 0.5f);
             return support;
         }
 
@@ -341,8 +340,8 @@ namespace ValheimAviation
             bool containsOrigin = Mathf.Abs(slab.center.x) <= slab.size.x * 0.5f &&
                                   Mathf.Abs(slab.center.z) <= slab.size.z * 0.5f;
             int solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
-            // The thickness may not exceed SupportMarginMeters, which is 0.05.
-            ok = slab.enabled && !slab.isTrigger && slab.size.y <= SupportMarginMeters && Mathf.Abs(bottom) < 0.005f &&
+            // The thickness may not exceed 0.05.
+            ok = slab.enabled && !slab.isTrigger && slab.size.y <= 0.05f && Mathf.Abs(bottom) < 0.005f &&
                  containsOrigin && rootClean && ((1 << root.layer) & solidMask) != 0;
 
             return "placement support slab " + slab.size.x.ToString("F2") + " x " + slab.size.y.ToString("F2") + " x " +

@@ -75,9 +75,9 @@ namespace ValheimAviation
                         continue;
                     }
                     Material[] mats = mr.sharedMaterials;
-                    if (mats.Length > 2)
+                    if (mats.Length > AviationPropellerStyles.TipSlot)
                     {
-                        mats[2] = _redTip;
+                        mats[AviationPropellerStyles.TipSlot] = _redTip;
                         mr.sharedMaterials = mats;
                     }
                 }
@@ -111,7 +111,7 @@ namespace ValheimAviation
             int style = AviationPropellerStyles.Normalize(ReadVariant());
             // Styles 0 and 2 use existing materials. Any other style counts as settled only once a
             // native clone exists; until then it is retried up to 30 times.
-            bool usableSwap = style == 0 || style == 2 || s_styleNative[style];
+            bool usableSwap = style == AviationPropellerStyles.Red || style == AviationPropellerStyles.Unpainted || s_styleNative[style];
             if (style == _style)
             {
                 if (usableSwap || _retries >= 30)
@@ -182,26 +182,26 @@ namespace ValheimAviation
                     continue;
                 }
                 Material[] mats = mr.sharedMaterials;
-                // Only blades with at least three material slots are styled. Slot 2 is the tip,
-                // and slot 0 is passed as light wood.
-                if (mats.Length <= 2)
+                // Only blades with at least three material slots are styled. TipSlot is the tip,
+                // and WoodSlot is passed as light wood.
+                if (mats.Length <= AviationPropellerStyles.TipSlot)
                 {
                     continue;
                 }
                 // Only a tip that is not one of the "AviationComponentTip_" clones is kept, so
                 // style 0 can restore the original.
-                if (_redTip == null && mats[2] != null && !mats[2].name.StartsWith("AviationComponentTip_", StringComparison.Ordinal))
+                if (_redTip == null && mats[AviationPropellerStyles.TipSlot] != null && !mats[AviationPropellerStyles.TipSlot].name.StartsWith("AviationComponentTip_", StringComparison.Ordinal))
                 {
-                    _redTip = mats[2];
+                    _redTip = mats[AviationPropellerStyles.TipSlot];
                 }
-                mats[2] = TipMaterial(style, mats[0]);
+                mats[AviationPropellerStyles.TipSlot] = TipMaterial(style, mats[AviationPropellerStyles.WoodSlot]);
                 mr.sharedMaterials = mats;
             }
             _style = style;
         }
 
-        private static readonly Material[] s_styleMaterials = new Material[5];
-        private static readonly bool[] s_styleNative = new bool[5];
+        private static readonly Material[] s_styleMaterials = new Material[AviationPropellerStyles.Count];
+        private static readonly bool[] s_styleNative = new bool[AviationPropellerStyles.Count];
 
         /// <summary>
         /// The tip material for this instance's style, based on its original tip and light wood materials.
@@ -217,11 +217,11 @@ namespace ValheimAviation
         internal static Material StyleMaterial(int style, Material redTip, Material lightWood)
         {
             // Styles 0 and 2 reuse existing materials and are never cached.
-            if (style == 0)
+            if (style == AviationPropellerStyles.Red)
             {
                 return redTip != null ? redTip : lightWood;
             }
-            if (style == 2)
+            if (style == AviationPropellerStyles.Unpainted)
             {
                 return lightWood;
             }

@@ -20,7 +20,7 @@ internal static class AviationCraftDefaults
     /// <summary>
     /// Variant index written into m_selectedVariant when the policy accepts.
     /// </summary>
-    internal const int DefaultPropellerVariant = 2;
+    internal const int DefaultPropellerVariant = AviationCraftPolicy.DefaultPropellerVariant;
 
     private static FieldInfo? s_selectedRecipe;
     private static FieldInfo? s_selectedVariant;

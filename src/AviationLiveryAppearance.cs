@@ -10,12 +10,12 @@ namespace ValheimAviation
         internal static int DebugTexturesCreated { get; private set; }
         internal static int DebugApplyCalls { get; private set; }
         /// <summary>
-        /// Caches are indexed [resolved variant, slot kind]. Textures exist only for kind 0 and
+        /// Caches are indexed [resolved variant, slot kind]. Textures exist only for Wing and
         /// Tail, so they need fewer columns.
         /// </summary>
-        private static readonly Material[,] s_materials = new Material[5, 5];
-        private static readonly bool[,] s_native = new bool[5, 5];
-        private static readonly Texture2D[,] s_textures = new Texture2D[5, 3];
+        private static readonly Material[,] s_materials = new Material[AviationPropellerStyles.Count, 5];
+        private static readonly bool[,] s_native = new bool[AviationPropellerStyles.Count, 5];
+        private static readonly Texture2D[,] s_textures = new Texture2D[AviationPropellerStyles.Count, 3];
         private static readonly List<UnityEngine.Object> s_owned = new List<UnityEngine.Object>();
         private static readonly HashSet<string> s_warned = new HashSet<string>();
 
@@ -84,21 +84,21 @@ namespace ValheimAviation
         internal static Material GetMaterial(int variant, AviationLiveries.SlotKind kind)
         {
             variant = AviationLiveries.Resolve(variant);
-            // Resolved variant 2 never gets a material, so callers receive null.
-            if (variant == 2) return null;
-            int vi = (int)kind;
+            // The resolved Unpainted variant never gets a material, so callers receive null.
+            if (variant == AviationLiveries.Unpainted) return null;
+            int kindIndex = (int)kind;
             // The native canvas look is only tried once the fabric preview material exists.
             bool hasNative = AviationNativeMaterialPreview.DebugOwned(PreviewRole.Fabric) != null;
-            Material cached = s_materials[variant, vi];
+            Material cached = s_materials[variant, kindIndex];
             // A native material is final. A Standard fallback is reused only while no native donor
             // exists, and is rebuilt once one appears.
-            if (cached != null && (s_native[variant, vi] || !hasNative)) return cached;
+            if (cached != null && (s_native[variant, kindIndex] || !hasNative)) return cached;
             Material made = Create(variant, kind, hasNative);
             // If creation fails, the older cached material (possibly null) is still returned.
             if (made == null) return cached;
-            s_materials[variant, vi] = made;
+            s_materials[variant, kindIndex] = made;
             // Marked native only if the clone really carries the Custom/Vegetation shader.
-            s_native[variant, vi] = hasNative && made.shader != null && made.shader.name == "Custom/Vegetation";
+            s_native[variant, kindIndex] = hasNative && made.shader != null && made.shader.name == "Custom/Vegetation";
             // Replaced materials stay in s_owned, so they are destroyed at unload too.
             s_owned.Add(made);
             DebugMaterialsCreated++;
@@ -119,7 +119,7 @@ namespace ValheimAviation
             // Non-solid slots have no material without their texture.
             if (kind != AviationLiveries.SlotKind.Solid && tex == null) return null;
             Material m = native ? AviationNativeMaterialPreview.CreateCanvasDerivedClone(name) : null;
-            bool native2 = m != null;
+            bool isNativeClone = m != null;
             if (m == null)
             {
                 Shader std = Shader.Find("Standard");
@@ -133,7 +133,7 @@ namespace ValheimAviation
                 float[] s = AviationLiveries.UndersideColour[variant];
                 // The Standard fallback darkens the underside colour, e.g. 0.5 becomes 0.4; the
                 // native clone uses it as is.
-                float shade = native2 ? 1f : 0.8f;
+                float shade = isNativeClone ? 1f : 0.8f;
                 if (m.HasProperty("_Color")) m.SetColor("_Color", new Color(s[0] * shade, s[1] * shade, s[2] * shade, 1f));
                 return m;
             }
@@ -148,7 +148,7 @@ namespace ValheimAviation
             if (m.HasProperty("_Cutoff")) m.SetFloat("_Cutoff", 0.5f);
             // The native clone keeps its own blend setup. A Standard material needs cutout mode to
             // honour texture alpha.
-            if (!native2) MakeCutout(m);
+            if (!isNativeClone) MakeCutout(m);
             return m;
         }
 
@@ -168,8 +168,8 @@ namespace ValheimAviation
         internal static Texture2D GetTexture(int variant, AviationLiveries.SlotKind kind)
         {
             variant = AviationLiveries.Resolve(variant);
-            // Only kind 0 and Tail have their own art; other kinds get null.
-            if (variant == 2 || ((int)kind != 0 && kind != AviationLiveries.SlotKind.Tail)) return null;
+            // Only Wing and Tail have their own art; other kinds get null.
+            if (variant == AviationLiveries.Unpainted || (kind != AviationLiveries.SlotKind.Wing && kind != AviationLiveries.SlotKind.Tail)) return null;
             Texture2D cached = s_textures[variant, (int)kind];
             if (cached != null) return cached;
             LiveryBitmap bitmap = AviationLiveryArt.Render(variant, kind);

@@ -168,11 +168,10 @@ namespace ValheimAviation
                                 stripeY(RedStripeEdges[e + 1], -0.66f), -0.66f,
                                 stripeY(RedStripeEdges[e], -0.66f), -0.66f);
                         }
-                        float tipEdge = RedTipEdge;
-                        float tipInner = stripeY(tipEdge, 0.65000004f);
+                        float tipInner = stripeY(RedTipEdge, 0.65000004f);
                         // Running out to 6 m, past WingY1, the tip patch always reaches the panel
                         // edge; the rasteriser clips the excess.
-                        Add(s, PaintRed, tipInner, 0.65000004f, side * 6f, 0.65000004f, side * 6f, -0.66f, stripeY(tipEdge, -0.66f), -0.66f);
+                        Add(s, PaintRed, tipInner, 0.65000004f, side * 6f, 0.65000004f, side * 6f, -0.66f, stripeY(RedTipEdge, -0.66f), -0.66f);
                     }
                     // The half-base 1.39328 equals 1.12 * (0.584 + 0.66), so the triangle's sides
                     // keep the stripe slope.
@@ -277,17 +276,17 @@ namespace ValheimAviation
         {
             // Direction from (3.87, WingX1) to (WingY1, -0.07): about (1.63, -0.62), length about
             // 1.744.
-            float sx = 3.87f, ex = WingX1, ey = WingY1, ox = -0.07f;
-            float dx = ey - sx, dz = ox - ex, len = (float)Math.Sqrt(dx * dx + dz * dz);
+            float startSpan = 3.87f, startChord = WingX1, endSpan = WingY1, endChord = -0.07f;
+            float dx = endSpan - startSpan, dz = endChord - startChord, len = (float)Math.Sqrt(dx * dx + dz * dz);
             dx /= len; dz /= len;
             float nx = -dz, nz = dx;
             // Flips the normal to point away from the corner (WingY1, WingX1), so a positive
             // offset moves the line inboard of the corner.
-            if ((WingY1 - sx) * nx + (WingX1 - ex) * nz > 0f) { nx = -nx; nz = -nz; }
+            if ((WingY1 - startSpan) * nx + (WingX1 - startChord) * nz > 0f) { nx = -nx; nz = -nz; }
             // Ends are pushed 0.30 m past the line's endpoints so the diagonal edge runs beyond
             // the panel.
-            float ax = sx + nx * offset - dx * 0.30f, az = ex + nz * offset - dz * 0.30f;
-            float bx = ey + nx * offset + dx * 0.30f, bz = ox + nz * offset + dz * 0.30f;
+            float ax = startSpan + nx * offset - dx * 0.30f, az = startChord + nz * offset - dz * 0.30f;
+            float bx = endSpan + nx * offset + dx * 0.30f, bz = endChord + nz * offset + dz * 0.30f;
             // The polygon spans from the diagonal out to far span-wise and to 1.65 m chord-wise,
             // well past the panel; sign mirrors it to the left wing.
             return new[] { sign * ax, az, sign * bx, bz, sign * far, bz, sign * far, 1.65f, sign * ax, 1.65f };
@@ -310,7 +309,7 @@ namespace ValheimAviation
                     float ry = yy * co - xx * si, rx = yy * si + xx * co;
                     // Unequal scales: arms reach 0.60 m span-wise but only 0.55 m chord-wise.
                     pts.Add(cy + ry * 0.60f);
-                    pts.Add(cx + rx * WingX1);
+                    pts.Add(cx + rx * 0.55f);
                 }
             }
             s.Add(new LiveryShape { Pts = pts.ToArray(), R = PaintRed[0], G = PaintRed[1], B = PaintRed[2] });
@@ -324,7 +323,7 @@ namespace ValheimAviation
             livery = AviationLiveries.Resolve(livery);
             // Callers must handle null: it is returned for livery 2 and for every panel other than
             // Wing and Tail, TapeTail included.
-            if (livery == 2 || (panel != SlotKind.Wing && panel != SlotKind.Tail))
+            if (livery == AviationLiveries.Unpainted || (panel != SlotKind.Wing && panel != SlotKind.Tail))
             {
                 return null;
             }

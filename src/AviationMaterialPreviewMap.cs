@@ -737,7 +737,7 @@ namespace ValheimAviation
         /// Placed above it, AddedParts would still be null here and the type initializer would
         /// throw. The result keeps the order of AddedParts, one path per added spec.
         /// </summary>
-        internal static readonly string[] AddedPads =
+        internal static readonly string[] AddedPaths =
             AddedParts.Select(a => a.Path).ToArray();
 
         /// <summary>
@@ -813,7 +813,7 @@ namespace ValheimAviation
         /// <summary>First issue found in the contract (null = valid).</summary>
         internal static string Validate()
         {
-            PreviewRole[] roles = ((PreviewRole[])Enum.GetValues(typeof(PreviewRole))).ToArray();
+            PreviewRole[] roles = (PreviewRole[])Enum.GetValues(typeof(PreviewRole));
             // Equal counts plus exactly one donor per enum value together make Donors a one-to-one
             // match with PreviewRole. No role is left without a donor, none appears twice, and no
             // donor can carry a value outside the enum. Adding a role to the enum therefore needs

@@ -493,7 +493,7 @@ internal static class AviationNativeMaterialPreview
                 SetFloat(m, "_AddSnow", 0f);
                 SetFloat(m, "_CamCull", 0f);
                 SetFloat(m, "_BumpScale", 0f);
-                SetFloat(m, "_Glossiness", 0.07f);
+                SetFloat(m, "_Glossiness", AviationMaterialPreviewMap.CanvasGlossiness);
                 if (m.HasProperty("_Color"))
                     m.SetColor("_Color", new Color(AviationMaterialPreviewMap.CanvasTint[0], AviationMaterialPreviewMap.CanvasTint[1], AviationMaterialPreviewMap.CanvasTint[2], 1f));
                 break;
@@ -528,7 +528,7 @@ internal static class AviationNativeMaterialPreview
                 SetPanelEnamel(m, new Color(0.035f, 0.035f, 0.04f, 1f), 0.1f, 0.55f);
                 break;
             case PreviewRole.SwitchMetal:
-                TuneEngine(m, new Color(1.39f, 1.40f, 1.42f, 1f), 0.5f, 0.5f, 0.15f);
+                TuneEngine(m, new Color(1.39f, 1.40f, 1.42f, 1f), AviationMaterialPreviewMap.CasingSteelMetallic, AviationMaterialPreviewMap.CasingSteelSmoothness, AviationMaterialPreviewMap.CasingSteelBumpScale);
                 break;
             case PreviewRole.HandleRed:
                 TuneTinted(m, new Color(0.88f, 0.28f, 0.21f, 1f), 0.1f, 0.36f);
@@ -546,17 +546,17 @@ internal static class AviationNativeMaterialPreview
                 TuneEngine(m, new Color(0.05f, 0.05f, 0.057f, 1f), 0f, 0.45f, 0f);
                 break;
             case PreviewRole.CasingWeathered:
-                SetFloat(m, "_BumpScale", 0.15f);
-                SetFloat(m, "_Metallic", 0.5f);
-                SetFloat(m, "_Glossiness", 0.5f);
-                SetFloat(m, "_GlossMapScale", 0.5f);
+                SetFloat(m, "_BumpScale", AviationMaterialPreviewMap.CasingSteelBumpScale);
+                SetFloat(m, "_Metallic", AviationMaterialPreviewMap.CasingSteelMetallic);
+                SetFloat(m, "_Glossiness", AviationMaterialPreviewMap.CasingSteelSmoothness);
+                SetFloat(m, "_GlossMapScale", AviationMaterialPreviewMap.CasingSteelSmoothness);
                 break;
             case PreviewRole.ExhaustBore:
                 if (m.HasProperty("_Color"))
-                    m.SetColor("_Color", new Color(0.045f, 0.04f, 0.036f, 1f));
-                SetFloat(m, "_Metallic", 0.1f);
-                SetFloat(m, "_Glossiness", 0.15f);
-                SetFloat(m, "_GlossMapScale", 0.15f);
+                    m.SetColor("_Color", new Color(AviationMaterialPreviewMap.ExhaustBoreColorR, AviationMaterialPreviewMap.ExhaustBoreColorG, AviationMaterialPreviewMap.ExhaustBoreColorB, 1f));
+                SetFloat(m, "_Metallic", AviationMaterialPreviewMap.ExhaustBoreMetallic);
+                SetFloat(m, "_Glossiness", AviationMaterialPreviewMap.ExhaustBoreSmoothness);
+                SetFloat(m, "_GlossMapScale", AviationMaterialPreviewMap.ExhaustBoreSmoothness);
                 break;
             case PreviewRole.ExhaustIron:
                 TuneEngine(m, new Color(0.66f, 0.68f, 0.72f, 1f), 0.55f, 0.58f, 0.22f);
@@ -568,9 +568,9 @@ internal static class AviationNativeMaterialPreview
                 TunePropellerTimber(m, 1.50f, 1.12f, 0.80f, 0.45f);
                 break;
             case PreviewRole.PropellerTipRed:
-                // These factors must stay equal to PropellerTipRedMultiplier, or
-                // CreateTipStyleClone re-tints from the wrong base.
-                TunePropellerTimber(m, 2.00f, 0.55f, 0.42f, 0.35f);
+                // These factors are PropellerTipRedMultiplier, so CreateTipStyleClone
+                // re-tints from the right base.
+                TunePropellerTimber(m, PropellerTipRedMultiplier.r, PropellerTipRedMultiplier.g, PropellerTipRedMultiplier.b, 0.35f);
                 if (m.HasProperty("_Glossiness"))
                     m.SetFloat("_Glossiness", 0.12f);
                 break;

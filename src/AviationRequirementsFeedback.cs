@@ -171,8 +171,8 @@ namespace ValheimAviation
                 return null;
             }
             bool stationMissing = StationMissing(player, piece, out string stationLabel);
-            List<RequirementRow> short_ = FreeBuild(piece) ? new List<RequirementRow>() : AviationRequirementReport.Shortages(requirements);
-            return AviationRequirementReport.FormatToast(short_, stationMissing, stationLabel);
+            List<RequirementRow> shortages = FreeBuild(piece) ? new List<RequirementRow>() : AviationRequirementReport.Shortages(requirements);
+            return AviationRequirementReport.FormatToast(shortages, stationMissing, stationLabel);
         }
 
         /// <summary>

@@ -196,9 +196,9 @@ internal static class AviationRequirementsHud
             tile.Go.SetActive(true);
             // Only indices 0-2 share the first line with the station. Every later index goes to
             // the second line, with no upper limit on its length.
-            int line = i >= 3 ? 1 : 0;
-            int col = i < 3 ? i : i - 3;
-            tile.Rect.anchoredPosition = new Vector2(col * 66f, -line * 66f);
+            int line = i >= ComponentCount ? 1 : 0;
+            int col = i < ComponentCount ? i : i - ComponentCount;
+            tile.Rect.anchoredPosition = new Vector2(col * PitchPixels, -line * RowPixels);
 
             var sprite = IconFor(row.Prefab);
             // Each write is made only when the value differs, because Show runs repeatedly while a
@@ -236,7 +236,7 @@ internal static class AviationRequirementsHud
         tile.Go.SetActive(true);
         // 228 = 3 * 66 + 30, which is three resource pitches plus StationGapPixels. The station
         // always sits on the first line.
-        tile.Rect.anchoredPosition = new Vector2(228f, 0f);
+        tile.Rect.anchoredPosition = new Vector2(ComponentCount * PitchPixels + StationGapPixels, 0f);
         if (!tile.Icon.gameObject.activeSelf) tile.Icon.gameObject.SetActive(true);
         if (!tile.Name.gameObject.activeSelf) tile.Name.gameObject.SetActive(true);
         if (!tile.Amount.gameObject.activeSelf) tile.Amount.gameObject.SetActive(true);
@@ -338,8 +338,8 @@ internal static class AviationRequirementsHud
         s_infoSize = info.sizeDelta;
         s_help = info.Find("build_menu_help") as RectTransform;
         s_helpPos = s_help != null ? s_help.anchoredPosition : Vector2.zero;
-        info.sizeDelta = new Vector2(s_infoSize.x, s_infoSize.y + 66f);
-        if (s_help != null) s_help.anchoredPosition = s_helpPos + new Vector2(0f, 66f);
+        info.sizeDelta = new Vector2(s_infoSize.x, s_infoSize.y + RowPixels);
+        if (s_help != null) s_help.anchoredPosition = s_helpPos + new Vector2(0f, RowPixels);
         s_expanded = true;
     }
 
@@ -359,7 +359,7 @@ internal static class AviationRequirementsHud
         float bottom = requirements.anchoredPosition.y - requirements.sizeDelta.y * requirements.pivot.y;
         rect.anchoredPosition = new Vector2(requirements.anchoredPosition.x, bottom);
         // 130 px holds one 64 px tile row plus one 66 px row step below it.
-        rect.sizeDelta = new Vector2(requirements.sizeDelta.x, 130f);
+        rect.sizeDelta = new Vector2(requirements.sizeDelta.x, TilePixels + RowPixels);
         // Created hidden; Show activates it only after the tiles are filled.
         s_root.SetActive(false);
     }
@@ -415,8 +415,8 @@ internal static class AviationRequirementsHud
     }
 
     /// <summary>
-    /// A 64 px tile on a 66 px pitch leaves a 2 px gap. The literals 66 and 228 in the layout match
-    /// these constants.
+    /// A 64 px tile on a 66 px pitch leaves a 2 px gap. The layout is built from these
+    /// constants.
     /// </summary>
     internal const float TilePixels = 64f;
     internal const float PitchPixels = 66f;
