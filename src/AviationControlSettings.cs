@@ -65,10 +65,10 @@ namespace ValheimAviation
             if(keys==null || keys.Count<2) throw new InvalidOperationException("Native controls row template unavailable");
             ScrollRect scroll=__instance.GetComponentInChildren<ScrollRect>(true);
             if(scroll==null || scroll.content==null) throw new InvalidOperationException("Native Controls scroll content unavailable");
-            int binding=(int)AccessTools.Field(typeof(KeyboardMouseSettings),"m_keyRows").GetValue(__instance);
-            // m_keyRows is used as the index of the first row of the second column, so binding-1
+            int secondColumnStart=(int)AccessTools.Field(typeof(KeyboardMouseSettings),"m_keyRows").GetValue(__instance);
+            // m_keyRows is used as the index of the first row of the second column, so secondColumnStart-1
             // is the bottom of the first column and the last key is the bottom of the second.
-            if(binding<1 || binding>=keys.Count) throw new InvalidOperationException("Native Controls columns changed");
+            if(secondColumnStart<1 || secondColumnStart>=keys.Count) throw new InvalidOperationException("Native Controls columns changed");
             // Rebuilding before anything is measured makes the rects reflect the current layout
             // rather than last frame's.
             Canvas.ForceUpdateCanvases();
@@ -83,7 +83,7 @@ namespace ValheimAviation
                 Position=scroll.content.anchoredPosition,
                 PreviousBottom=new Button[]
                 {
-                    keys[binding-1].m_keyTransform.GetComponentInChildren<Button>(true),
+                    keys[secondColumnStart-1].m_keyTransform.GetComponentInChildren<Button>(true),
                     keys[keys.Count-1].m_keyTransform.GetComponentInChildren<Button>(true)
                 }
             };
@@ -106,12 +106,12 @@ namespace ValheimAviation
             float rowHeight=Mathf.Max(template.rect.height+12f,44f);
             // Finds the lowest native edge in content space, so the added block begins below every
             // existing row whatever column layout is in use.
-            float top=scroll.content.rect.yMin;
+            float nativeBottom=scroll.content.rect.yMin;
             Vector3[] corners=new Vector3[4];
             foreach(KeySetting setting in keys)
             {
                 setting.m_keyTransform.GetWorldCorners(corners);
-                top=Mathf.Min(top,corners.Min(c=>scroll.content.InverseTransformPoint(c).y));
+                nativeBottom=Mathf.Min(nativeBottom,corners.Min(c=>scroll.content.InverseTransformPoint(c).y));
             }
 
             List<Vector3> positions=new List<Vector3>();
@@ -130,7 +130,7 @@ namespace ValheimAviation
                     row.sizeDelta=template.rect.size;
                     // Row i is centred 90 below the native bottom, plus a pitch of (i+0.5). With a
                     // pitch of 44, row 0 is 112 below and row 1 is 156 below.
-                    Vector3 local=new Vector3(scroll.content.rect.center.x,top-90f-rowHeight*(i+.5f),0f);
+                    Vector3 local=new Vector3(scroll.content.rect.center.x,nativeBottom-90f-rowHeight*(i+.5f),0f);
                     // The world position is stored and applied only after the content has been
                     // resized, because resizing moves the content's local frame.
                     positions.Add(scroll.content.TransformPoint(local));
@@ -165,7 +165,7 @@ namespace ValheimAviation
                     RectTransform rect=heading.rectTransform;rect.anchorMin=rect.anchorMax=new Vector2(.5f,1f);
                     rect.pivot=new Vector2(.5f,.5f);rect.sizeDelta=new Vector2(340f,rowHeight);
                     (state.Heading.GetComponent<LayoutElement>()??state.Heading.AddComponent<LayoutElement>()).ignoreLayout=true;
-                    Vector3 world=scroll.content.TransformPoint(new Vector3(scroll.content.rect.center.x-150f,top-42f,0f));
+                    Vector3 world=scroll.content.TransformPoint(new Vector3(scroll.content.rect.center.x-150f,nativeBottom-42f,0f));
 
                     // The native reset button is found by its persistent ResetBindings call; if
                     // none is found, the template's bind button is cloned so the look still
@@ -182,11 +182,11 @@ namespace ValheimAviation
                     resetRect.anchorMin=resetRect.anchorMax=new Vector2(.5f,1f);
                     resetRect.pivot=new Vector2(.5f,.5f);resetRect.sizeDelta=new Vector2(280f,rowHeight);
                     (state.Reset.GetComponent<LayoutElement>()??state.Reset.gameObject.AddComponent<LayoutElement>()).ignoreLayout=true;
-                    Vector3 resetWorld=scroll.content.TransformPoint(new Vector3(scroll.content.rect.center.x+180f,top-42f,0f));
+                    Vector3 resetWorld=scroll.content.TransformPoint(new Vector3(scroll.content.rect.center.x+180f,nativeBottom-42f,0f));
 
                     // Extra height covers the gap from the old bottom to the lowest row, the 90
                     // offset, every aircraft row and a 24 margin.
-                    float extra=scroll.content.rect.yMin-top+90f+rowHeight*AviationInput.Names.Length+24f;
+                    float extra=scroll.content.rect.yMin-nativeBottom+90f+rowHeight*AviationInput.Names.Length+24f;
                     scroll.content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical,scroll.content.rect.height+extra);
                     // Shifting by extra*(1-pivot.y) keeps the top edge in place: a pivot of 1
                     // needs no shift and a pivot of 0 shifts by the whole extra height.

@@ -452,8 +452,8 @@ namespace ValheimAviation
 
                 // Particle count follows a sqrt curve of severity.
                 int count = Mathf.Clamp(Mathf.RoundToInt(
-                    Mathf.Lerp(MinParticlesPerBurst, MaxBurstParticles, Mathf.Sqrt(severity01))),
-                    MinParticlesPerBurst, MaxBurstParticles);
+                    Mathf.Lerp(MinParticlesPerBurst, MaxParticlesPerBurst, Mathf.Sqrt(severity01))),
+                    MinParticlesPerBurst, MaxParticlesPerBurst);
 
                 // Speed and size scale with severity.
                 var main = _burst.main;
@@ -478,8 +478,7 @@ namespace ValheimAviation
             // unrouted output.
             if (_audioSource == null || !_routingValid) return;
             // Severity 0-1: < 0.5 = light clip set, >= 0.5 = heavy clip set.
-            var chosenSet = severity01 < 0.5f ? AviationDamageAudio.Light : AviationDamageAudio.Heavy;
-            AudioClip[] all = chosenSet;
+            AudioClip[] all = severity01 < 0.5f ? AviationDamageAudio.Light : AviationDamageAudio.Heavy;
 
             // Each burst picks one clip at random from the selected set.
             AudioClip clip = null;

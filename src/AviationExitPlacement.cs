@@ -94,7 +94,7 @@ namespace ValheimAviation
 
             // Disabled and trigger colliders are left out so the bounds only cover solid hull
             // parts; with none left there is nothing to place around and the exit fails.
-            Collider[] aircraftColliders = ((Component)aircraftBody).GetComponentsInChildren<Collider>()
+            Collider[] aircraftColliders = aircraftBody.GetComponentsInChildren<Collider>()
                 .Where(c => c.enabled && !c.isTrigger).ToArray();
             if (aircraftColliders.Length == 0)
             {
@@ -385,7 +385,7 @@ namespace ValheimAviation
             // Fallback: bounds-derived grid points, for vessels whose authored
             // seat anchors are obstructed while another part of the hull has
             // clear ground (for example a tipped craft).
-            Collider[] aircraftColliders = ((Component)aircraftBody).GetComponentsInChildren<Collider>()
+            Collider[] aircraftColliders = aircraftBody.GetComponentsInChildren<Collider>()
                 .Where(c => !c.isTrigger).ToArray();
             if (aircraftColliders.Length == 0)
             {
@@ -434,7 +434,7 @@ namespace ValheimAviation
         internal static WaterExitAttemptResult TryFindWaterExit(Rigidbody aircraftBody, Vector3 playerPosition, Component selfExclude, float waterSurfaceY)
         {
             List<WaterCandidateOutcome> trace = new List<WaterCandidateOutcome>();
-            Collider[] aircraftColliders = ((Component)aircraftBody).GetComponentsInChildren<Collider>()
+            Collider[] aircraftColliders = aircraftBody.GetComponentsInChildren<Collider>()
                 .Where(c => !c.isTrigger).ToArray();
             if (aircraftColliders.Length == 0)
             {
@@ -631,7 +631,7 @@ namespace ValheimAviation
         internal static bool HasNearbyHullSupport(Rigidbody aircraftBody, float clearanceMeters, out float measuredClearanceMeters)
         {
             measuredClearanceMeters = float.PositiveInfinity;
-            Collider[] aircraftColliders = ((Component)aircraftBody).GetComponentsInChildren<Collider>()
+            Collider[] aircraftColliders = aircraftBody.GetComponentsInChildren<Collider>()
                 .Where(c => !c.isTrigger).ToArray();
             if (aircraftColliders.Length == 0)
             {
@@ -713,8 +713,8 @@ namespace ValheimAviation
             blockingDescription = null;
             // Both ends are raised 0.9 m, about chest height, so low ground bumps and the floor
             // under the player do not block the ray.
-            Vector3 start = origin + Vector3.up * 0.9f;
-            Vector3 end = destination + Vector3.up * 0.9f;
+            Vector3 start = origin + Vector3.up * RouteCheckHeightMeters;
+            Vector3 end = destination + Vector3.up * RouteCheckHeightMeters;
             Vector3 delta = end - start;
             float distance = delta.magnitude;
             // Almost identical start and end give no direction to cast along, so they count as

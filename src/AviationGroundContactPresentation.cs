@@ -179,7 +179,7 @@ namespace ValheimAviation
         /// <summary>Wheel/gear emitters currently emitting above zero (0..4).</summary>
         public int DebugActiveRollingDustEmitterCount { get; private set; }
 
-        /// <summary>How many times <see cref="CleanUp"/> has run over this object's lifetime (Pass B cleanup probe).</summary>
+        /// <summary>How many times <see cref="CleanUp"/> has run over this object's lifetime.</summary>
         public static int DebugCleanUpCallCount;
         public float DryFactor = 1f;
 

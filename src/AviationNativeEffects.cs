@@ -168,22 +168,22 @@ namespace ValheimAviation
             // further attempts.
             if (HitReady && DestroyReady && CartDustReady)
             {
-                LogOnce();
+                LogSummaryOnce();
             }
             else if (s_resolutionAttempts >= MaxResolutionAttempts)
             {
                 // Giving up is permanent until the test reset; the effect APIs keep returning 0 or
                 // null from then on.
                 s_resolutionGivenUp = true;
-                LogOnce();
+                LogSummaryOnce();
             }
         }
 
         /// <summary>
-        /// Logs the summary under its own flag, separate from the keyed overload, so it prints at
+        /// Logs the summary under its own flag, separate from the keyed LogOnce, so it prints at
         /// most once per session.
         /// </summary>
-        private static void LogOnce()
+        private static void LogSummaryOnce()
         {
             if (s_diagnosticsLogged) return;
             s_diagnosticsLogged = true;

@@ -678,43 +678,43 @@ namespace ValheimAviation
             FinishPilotDetach(__instance, __state);
         }
 
-        private static void FinishPilotDetach(Player __instance, Rigidbody __state)
+        private static void FinishPilotDetach(Player player, Rigidbody aircraftBody)
         {
-            __state.GetComponent<AviationController>()?.EnterUnattendedSafeState();
-            if (__instance == Player.m_localPlayer)
+            aircraftBody.GetComponent<AviationController>()?.EnterUnattendedSafeState();
+            if (player == Player.m_localPlayer)
             {
                 RestoreCameraState();
             }
 
             // A dead player is not rotated or given velocity. The controller and camera were
             // already reset above.
-            if (__instance.IsDead())
+            if (player.IsDead())
             {
                 return;
             }
 
             // Stand the player upright, facing along their horizontal forward,
             // and carry over the aircraft's velocity at their position.
-            Vector3 horizontalFacing = Vector3.ProjectOnPlane(__instance.transform.forward, Vector3.up);
+            Vector3 horizontalFacing = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up);
             // When the player faces almost straight up or down, the forward vector has almost no
             // horizontal part. The facing is then taken from the right vector instead.
             if (horizontalFacing.sqrMagnitude < 0.0001f)
             {
-                horizontalFacing = Vector3.Cross(__instance.transform.right, Vector3.up);
+                horizontalFacing = Vector3.Cross(player.transform.right, Vector3.up);
             }
 
             Quaternion uprightRotation = Quaternion.LookRotation(horizontalFacing.normalized, Vector3.up);
-            Rigidbody playerBody = __instance.GetComponent<Rigidbody>();
+            Rigidbody playerBody = player.GetComponent<Rigidbody>();
             if (playerBody != null)
             {
                 // Taking the aircraft's velocity at the player's position lets a pilot who exits
                 // in flight keep its motion, rotation included.
-                playerBody.linearVelocity = __state.GetPointVelocity(__instance.transform.position);
+                playerBody.linearVelocity = aircraftBody.GetPointVelocity(player.transform.position);
                 playerBody.rotation = uprightRotation;
                 playerBody.angularVelocity = Vector3.zero;
             }
 
-            __instance.transform.rotation = uprightRotation;
+            player.transform.rotation = uprightRotation;
         }
 
         private static void RestoreCameraState()

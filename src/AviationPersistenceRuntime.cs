@@ -348,10 +348,10 @@ namespace ValheimAviation
         {
             return DebugGroundQueryOverride
                 ?? _groundQuery
-                ?? (_groundQuery = (AviationSpawnPlacement.GroundHeightQuery)((Vector3 p, out float y) =>
+                ?? (_groundQuery = (Vector3 p, out float y) =>
                 {
                     return TrySupportHeight(p, out y);
-                }));
+                });
         }
 
         private static AviationSpawnPlacement.GroundHeightQuery _groundQuery;
@@ -424,7 +424,7 @@ namespace ValheimAviation
             DebugSinkMeasureCount++;
             int samples;
             Vector3 sinkPoint;
-            float sink = AviationSpawnPlacement.MeasureTerrainSink(c.gameObject, GroundQuery(), 256, out samples, out sinkPoint);
+            float sink = AviationSpawnPlacement.MeasureTerrainSink(c.gameObject, GroundQuery(), AviationSpawnPlacement.MaxSinkProbePoints, out samples, out sinkPoint);
             // A measurement with zero samples is accepted as safe and cached, not rejected.
             if (samples > 0 && sink > MaxTerrainSinkMeters)
             {
@@ -650,7 +650,7 @@ namespace ValheimAviation
                 {
                     LogOnce("capacity-" + s_session.WorldUid + "-" + s_session.UnsavedIds.Count,
                             $"AVIATION_PERSISTENCE: saved ({why}) - {s_session.Records.Count} record(s) but the " +
-                            $"file is AT CAPACITY ({64}): {s_session.UnsavedIds.Count} live aircraft " +
+                            $"file is AT CAPACITY ({AviationPersistenceStore.MaxRecords}): {s_session.UnsavedIds.Count} live aircraft " +
                             $"are NOT saved and will be lost on reload: {string.Join(", ", s_session.UnsavedIds)}. " +
                             $"Existing records were not overwritten.", true);
                 }
@@ -1263,25 +1263,25 @@ namespace ValheimAviation
         /// Fixture ground query: a flat surface at groundY (or none).
         internal static void DebugSetGroundPlane(float? groundY)
         {
-            DebugGroundQueryOverride = (AviationSpawnPlacement.GroundHeightQuery)(
+            DebugGroundQueryOverride =
                 (Vector3 p, out float y) =>
                 {
                     y = groundY ?? 0f;
                     return groundY.HasValue;
-                });
+                };
         }
 
         /// Point-dependent fixture ground query: f(pt) returns the surface top
         /// at `pt`, or null for no surface.
         internal static void DebugSetGroundFunc(System.Func<Vector3, float?> surface)
         {
-            DebugGroundQueryOverride = (AviationSpawnPlacement.GroundHeightQuery)(
+            DebugGroundQueryOverride =
                 (Vector3 p, out float y) =>
                 {
                     float? surfaceY = surface(p);
                     y = surfaceY ?? 0f;
                     return surfaceY.HasValue;
-                });
+                };
         }
 
         internal static void DebugSetRestoredCallback(System.Action<GameObject> cb)

@@ -249,7 +249,7 @@ namespace ValheimAviation
             {
                 // This is the full width × depth of the bounds, used only as a relative weight.
                 // The 0.01 floor keeps a flat collider from contributing zero.
-                float halfArea = Mathf.Max(0.01f, (wMax.x - wMin.x) * (wMax.z - wMin.z));
+                float wingArea = Mathf.Max(0.01f, (wMax.x - wMin.x) * (wMax.z - wMin.z));
                 float wz = 0.5f * (wMin.z + wMax.z);
                 // All five points lie on one line along x at the mid-z, on top of the bounds. Each
                 // gets one fifth of the wing weight.
@@ -259,14 +259,14 @@ namespace ValheimAviation
                     list.Add(new SamplePoint
                     {
                         Local = new Vector3(Mathf.Lerp(wMin.x, wMax.x, wrows[i]), wMax.y, wz),
-                        Weight = halfArea / wrows.Length
+                        Weight = wingArea / wrows.Length
                     });
                 }
             }
 
             if (tail != null && Bounds(tail, _root, out Vector3 tMin, out Vector3 tMax))
             {
-                float thalfArea = Mathf.Max(0.01f, (tMax.x - tMin.x) * (tMax.z - tMin.z));
+                float tailArea = Mathf.Max(0.01f, (tMax.x - tMin.x) * (tMax.z - tMin.z));
                 float tz = 0.5f * (tMin.z + tMax.z);
                 float[] trows = { 0.05f, 0.5f, 0.95f };
                 for (int i = 0; i < trows.Length; i++)
@@ -274,22 +274,22 @@ namespace ValheimAviation
                     list.Add(new SamplePoint
                     {
                         Local = new Vector3(Mathf.Lerp(tMin.x, tMax.x, trows[i]), tMax.y, tz),
-                        Weight = thalfArea / trows.Length
+                        Weight = tailArea / trows.Length
                     });
                 }
             }
 
             // The run between the nose post and the tail: one point over the nose post.
-            Collider poststrip = Find(_root, "Frame_FuelTank_Copper");
+            Collider fuelTankFrame = Find(_root, "Frame_FuelTank_Copper");
             Collider nosePost = Find(_root, "Frame_NosePost_L");
             // Requires all three colliders. The tail supplies the far end of the z span measured
             // from the nose post.
-            if (poststrip != null && nosePost != null && tail != null
-                && Bounds(poststrip, _root, out Vector3 sMin, out Vector3 sMax)
+            if (fuelTankFrame != null && nosePost != null && tail != null
+                && Bounds(fuelTankFrame, _root, out Vector3 sMin, out Vector3 sMax)
                 && Bounds(nosePost, _root, out Vector3 nMin, out  Vector3 nMax)
-                && Bounds(tail, _root, out Vector3 olMin, out  Vector3 olMax))
+                && Bounds(tail, _root, out Vector3 tailMin, out  Vector3 tailMax))
             {
-                float spanZ = Mathf.Abs(0.5f * (nMin.z + nMax.z) - 0.5f * (olMin.z + olMax.z));
+                float spanZ = Mathf.Abs(0.5f * (nMin.z + nMax.z) - 0.5f * (tailMin.z + tailMax.z));
                 // At least 0.6 m wide, so a thin frame still gives this strip a real share. The
                 // two points split the strip area equally.
                 float spanX = Mathf.Max(0.6f, sMax.x - sMin.x);
@@ -367,9 +367,9 @@ namespace ValheimAviation
             }
 
             List<SamplePoint> grid = new List<SamplePoint>();
-            foreach (float fx in new[] { CastRadiusMeters, 0.5f, 0.9f })
+            foreach (float fx in new[] { 0.1f, 0.5f, 0.9f })
             {
-                foreach (float fz in new[] { CastRadiusMeters, 0.5f, 0.9f })
+                foreach (float fz in new[] { 0.1f, 0.5f, 0.9f })
                 {
                     grid.Add(new SamplePoint
                     {

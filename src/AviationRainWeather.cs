@@ -36,10 +36,10 @@ namespace ValheimAviation
                 // Require the Player to be within a lateral bound (100 m) around the aircraft.
                 float dx = player.transform.position.x - aircraftPosition.x;
                 float dz = player.transform.position.z - aircraftPosition.z;
-                // 10000 is 100 m squared, which avoids a square root. Height is ignored. For
+                // Comparing with the bound squared (100 m squared, 10000) avoids a square root. Height is ignored. For
                 // example, dx 60 and dz 80 give 3600 + 6400 = 10000, which is not greater, so
                 // exactly 100 m still counts as within.
-                if (dx * dx + dz * dz > 10000f)
+                if (dx * dx + dz * dz > AviationWreckDecay.RainMaxPlayerDistanceMeters * AviationWreckDecay.RainMaxPlayerDistanceMeters)
                 {
                     return false; // rain state at this box is unknowable from here
                 }

@@ -107,10 +107,10 @@ namespace ValheimAviation
                     // A unit box at the origin puts the corners at ±0.5 in the gauge's own frame,
                     // so the gauge transform's position, rotation and scale alone define the blade
                     // box.
-                    Bounds gaugeDepth = new Bounds(Vector3.zero, Vector3.one);
+                    Bounds unitBounds = new Bounds(Vector3.zero, Vector3.one);
                     sources.Add(
                         new System.Collections.Generic.KeyValuePair<
-                            Transform, Bounds>(gauges[i], gaugeDepth));
+                            Transform, Bounds>(gauges[i], unitBounds));
                 }
                 return sources;
             }
@@ -355,7 +355,7 @@ namespace ValheimAviation
             // The plan covered less than the requested sweep (more than 0.01 degree short). Slices
             // then no longer map to points in time, so each takes the whole step (0..1) for travel
             // and parent turn.
-            bool hugeTurn = remainder > 0f &&
+            bool sweepCapped = remainder > 0f &&
                 Math.Abs(sweepDeg) > remainder + 1e-2;
 
             var hits = new System.Collections.Generic.HashSet<Collider>();
@@ -367,17 +367,17 @@ namespace ValheimAviation
                     // Each slice is posed at its middle. Example: remainder 40, count 2 gives
                     // sliceArc 20, with slices centred 10 and 30 degrees from startDeg in the
                     // sweep direction.
-                    double sliceStart = startDeg +
+                    double sliceMidDeg = startDeg +
                         direction * (sliceArc * (i + 0.5));
                     if (sliceArc <= 0f)
                     {
-                        sliceStart = startDeg;
+                        sliceMidDeg = startDeg;
                     }
 
                     // Where in the step this slice is: its origin and its
                     // parent orientation along the step.
                     float fracLow = 0f, fracHigh = 1f;
-                    if (!hugeTurn && count > 1)
+                    if (!sweepCapped && count > 1)
                     {
                         // Example: count 4, i 1 gives fractions 0.25 to 0.5, mid 0.375, width
                         // 0.25.
@@ -393,7 +393,7 @@ namespace ValheimAviation
                     // Order matters: parent turn, then the rotor's base rotation, then the spin
                     // about local x.
                     Quaternion sliceRotation = sliceParent * _baseLocalRotation *
-                        Quaternion.AngleAxis((float)(sliceStart % 360.0), Vector3.right);
+                        Quaternion.AngleAxis((float)(sliceMidDeg % 360.0), Vector3.right);
                     Vector3 worldAxis = sliceRotation * Vector3.right;
                     Vector3 worldRadial = sliceRotation * blade.Radial;
                     Vector3 worldTangent = sliceRotation * blade.Tangent;
@@ -407,38 +407,38 @@ namespace ValheimAviation
                     // Tip arc length of the parent turn within this slice, halved for a centred
                     // box. Example: R 1.5, turn 10° (0.175 rad), width 0.25 gives ≈ 0.033 m on
                     // every axis.
-                    float arrivedDisplacement =
+                    float parentTurnDisplacement =
                         OuterRadius * totalParentAngleRad * fracWidth * 0.5f;
                     // Component order is x tangential, y axial, z radial. It must match
                     // LookRotation(radial, axis), whose right vector is axis × radial, the
                     // tangent.
                     Vector3 halfExtents = new Vector3(
                         (blade.TMax - blade.TMin) * 0.5f + TangentialMargin +
-                            arcDisplacement + arrivedDisplacement +
+                            arcDisplacement + parentTurnDisplacement +
                             Mathf.Abs(Vector3.Dot(centreDelta,
                                 worldTangent)) * fracWidth * 0.5f,
                         (blade.AMax - blade.AMin) * 0.5f + AxialMargin +
-                            arrivedDisplacement +
+                            parentTurnDisplacement +
                             Mathf.Abs(Vector3.Dot(centreDelta,
                                 worldAxis)) * fracWidth * 0.5f,
                         (blade.RMax - blade.RMin) * 0.5f + RadialMargin +
-                            arrivedDisplacement +
+                            parentTurnDisplacement +
                             Mathf.Abs(Vector3.Dot(centreDelta,
                                 worldRadial)) * fracWidth * 0.5f);
                     // Box centre: the middle of the blade's R, T and A ranges, turned into the
                     // slice pose and placed at the slice origin.
-                    Vector3 halfCentre = sliceOrigin + sliceRotation *
+                    Vector3 boxCentre = sliceOrigin + sliceRotation *
                         (Vector3.right * ((blade.AMin + blade.AMax) * 0.5f) +
                          blade.Radial * ((blade.RMin + blade.RMax) * 0.5f) +
                          blade.Tangent * ((blade.TMin + blade.TMax) * 0.5f));
-                    Quaternion halfOrientation = Quaternion.LookRotation(
+                    Quaternion boxOrientation = Quaternion.LookRotation(
                         worldRadial, worldAxis);
                     // Trigger colliders are never reported.
                     int found = Physics.OverlapBoxNonAlloc(
-                        halfCentre,
+                        boxCentre,
                         halfExtents,
                         s_buffer,
-                        halfOrientation,
+                        boxOrientation,
                         layerMask,
                         QueryTriggerInteraction.Ignore);
                     DebugLastQueries++;

@@ -77,7 +77,7 @@ namespace ValheimAviation
             string source)
         {
             int dropped = 0;
-            var det = new List<string>();
+            var returnedLines = new List<string>();
             foreach (AviationReceiptLine line in receipt)
             {
                 // A throw partway through a line leaves that line's earlier drops in the world and
@@ -144,7 +144,7 @@ namespace ValheimAviation
                     }
                     // Lists the requested amount even when the cap or failed drops cut it short.
                     // Propeller lines always show their style name, including variant 0.
-                    det.Add(line.Amount + "x " + line.Prefab +
+                    returnedLines.Add(line.Amount + "x " + line.Prefab +
                         (line.Variant > 0 || line.Prefab ==
                             "AviationPropellerItem"
                             ? " (" + AviationPropellerStyles.NameOf(
@@ -161,7 +161,7 @@ namespace ValheimAviation
             }
             string what = "AVIATION_SALVAGE: aircraft " + aircraftId +
                 " destroyed (" + source + "): returned " + dropped +
-                " item drop(s): " + string.Join(", ", det.ToArray()) +
+                " item drop(s): " + string.Join(", ", returnedLines.ToArray()) +
                 ". (Moonshine is never returned.)";
             DebugLog.Add(what);
             // Only the newest 32 reports are kept; the oldest is dropped first.

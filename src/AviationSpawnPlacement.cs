@@ -371,12 +371,11 @@ namespace ValheimAviation
                 {
                     Vector3 half = box.size * 0.5f;
                     var corners = new Vector3[8];
-                    int ci = 0;
                     for (int i = 0; i < 8; i++)
                     {
                         // Bits 0, 1 and 2 of i pick the sign on x, y and z, giving each of the
                         // eight corners once.
-                        corners[ci++] = t.TransformPoint(box.center + new Vector3(
+                        corners[i] = t.TransformPoint(box.center + new Vector3(
                             (i & 1) == 0 ? -half.x : half.x,
                             (i & 2) == 0 ? -half.y : half.y,
                             (i & 4) == 0 ? -half.z : half.z));
@@ -678,9 +677,9 @@ namespace ValheimAviation
                 }
                 else if (collider is CapsuleCollider capsule)
                 {
-                    float axisScale = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y),
+                    float maxScale = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y),
                         Mathf.Abs(s.z)));
-                    float reducedRadius = capsule.radius * axisScale - margin;
+                    float reducedRadius = capsule.radius * maxScale - margin;
                     if (reducedRadius <= 0.02f)
                     {
                         continue;

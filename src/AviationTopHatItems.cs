@@ -225,14 +225,14 @@ namespace ValheimAviation
             // A collider no thinner than 5 cm on any axis.
             GameObject collider = new GameObject("AviationCollider") { layer = item.layer };
             collider.transform.SetParent(item.transform, false);
-            BoxCollider _c = collider.AddComponent<BoxCollider>();
+            BoxCollider box = collider.AddComponent<BoxCollider>();
             // The collider sits on the item, while the bounds are measured in AviationModel's
             // space. These agree only while attach and AviationModel keep identity local
             // transforms, as SetParent(..., false) leaves them.
-            _c.center = bounds.center;
+            box.center = bounds.center;
             // Each axis is at least 0.05. For a source box of 0.3 x 0 x 0.28, the collider is 0.3
             // x 0.05 x 0.28.
-            _c.size = new Vector3(Mathf.Max(0.05f, bounds.size.x), Mathf.Max(0.05f, bounds.size.y), Mathf.Max(0.05f, bounds.size.z));
+            box.size = new Vector3(Mathf.Max(0.05f, bounds.size.x), Mathf.Max(0.05f, bounds.size.y), Mathf.Max(0.05f, bounds.size.z));
 
             attach.AddComponent<AviationTopHatVisual>();
 
@@ -362,7 +362,7 @@ namespace ValheimAviation
             // The first corner seeds the box with zero size. Encapsulating into the default Bounds
             // would always pull the origin in: a hat whose corners all lie above y = 0.03 would
             // still get min.y = 0.
-            bool first = false;
+            bool seeded = false;
             for (int sx = -1; sx <= 1; sx += 2)
             {
                 for (int sy = -1; sy <= 1; sy += 2)
@@ -370,7 +370,7 @@ namespace ValheimAviation
                     for (int sz = -1; sz <= 1; sz += 2)
                     {
                         Vector3 p = local.MultiplyPoint3x4(meshBounds.center + Vector3.Scale(meshBounds.extents, new Vector3(sx, sy, sz)));
-                        if (!first) { bounds = new Bounds(p, Vector3.zero); first = true; } else { bounds.Encapsulate(p); }
+                        if (!seeded) { bounds = new Bounds(p, Vector3.zero); seeded = true; } else { bounds.Encapsulate(p); }
                     }
                 }
             }

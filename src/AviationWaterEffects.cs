@@ -412,9 +412,9 @@ namespace ValheimAviation
                 // skim. Only while the point is still just above the surface, contact was live
                 // moments ago and the point is still moving at skim speed.
                 if (skimStrength <= 0f && state.WasWet && state.Group != null && point.Immersion01 <= 0f
-                    && state.GapSteps < 3
+                    && state.GapSteps < AviationMath.WaterSkimGapMaxSteps
                     && (point.WorldPosition.y - point.WaterLevel) >= -0.001f
-                    && (point.WorldPosition.y - point.WaterLevel) <= 0.12f
+                    && (point.WorldPosition.y - point.WaterLevel) <= AviationMath.WaterSkimGapClearanceMeters
                     && horizontalVelocity.magnitude >= AviationConfig.WaterEffectsSkimMinSpeedMps)
                 {
                     skimStrength = state.LastStrength * 0.6f;

@@ -791,7 +791,7 @@ namespace ValheimAviation
 
             var main = ps.main;
             main.maxParticles = pool;
-            main.gravityModifier = 0.35f; // droplets fall back after the throw
+            main.gravityModifier = AviationMath.WaterSkimSprayGravityModifier; // droplets fall back after the throw
             main.startLifetime = new ParticleSystem.MinMaxCurve(p.SprayLifeMin, p.SprayLifeMax);
             main.startSize = new ParticleSystem.MinMaxCurve(p.SpraySizeMin * sizeScale, p.SpraySizeMax * sizeScale);
             main.startSpeed = new ParticleSystem.MinMaxCurve(0f);

@@ -618,8 +618,8 @@ namespace ValheimAviation
         {
             var sourcePrefab = PrefabManager.Instance.GetPrefab(FuelSourceVanillaPrefabName);
             if (sourcePrefab == null) { Logger.LogError($"AVIATION_FUEL: vanilla prefab '{FuelSourceVanillaPrefabName}' not found - Strong Spirits not registered. aviation_fuel_give will have nothing to grant."); return; }
-            // GiveFuelItem finds the item by this clone name, so the two strings must match.
-            var clone = PrefabManager.Instance.CreateClonedPrefab("AviationStrongSpirits", sourcePrefab);
+            // GiveFuelItem finds the item by this clone name, so both use FuelItemPrefabName.
+            var clone = PrefabManager.Instance.CreateClonedPrefab(AviationController.FuelItemPrefabName, sourcePrefab);
             var itemDrop = clone.GetComponent<ItemDrop>();
             // If the clone has no ItemDrop or SharedData, the function returns without adding the
             // item, and aviation_fuel_give reports that it is not registered.
@@ -628,7 +628,7 @@ namespace ValheimAviation
                 Logger.LogError("AVIATION_FUEL: cloned 'Resin' has no ItemDrop/SharedData - Strong Spirits not registered.");
                 return;
             }
-            itemDrop.m_itemData.m_shared.m_name = "Strong Spirits";
+            itemDrop.m_itemData.m_shared.m_name = AviationController.FuelItemName;
             itemDrop.m_itemData.m_shared.m_description = "Placeholder aircraft fuel (temporary vanilla Resin visual/art - not final). Development-only: granted via aviation_fuel_give, no crafting recipe yet.";
             // fixReference true lets Jotunn resolve references on the cloned item.
             var customItem = new CustomItem(clone, fixReference: true);
@@ -643,13 +643,13 @@ namespace ValheimAviation
         public void GiveFuelItem(Player player)
         {
             if (player == null) { Logger.LogError("No local player - cannot grant fuel item (run this from an active game session)."); return; }
-            var prefab = PrefabManager.Instance.GetPrefab("AviationStrongSpirits");
+            var prefab = PrefabManager.Instance.GetPrefab(AviationController.FuelItemPrefabName);
             if (prefab == null) { Logger.LogError("AVIATION_FUEL: 'AviationStrongSpirits' is not registered - check the earlier AVIATION_FUEL registration error."); return; }
             var inventory = player.GetInventory();
             // AddItem reports false when the inventory has no room. Nothing is granted in that
             // case.
             var added = inventory.AddItem(prefab, FuelGiveCount);
-            Logger.LogInfo(added ? $"AVIATION_FUEL: granted {FuelGiveCount}x {"Strong Spirits"} to the local player." : "AVIATION_FUEL: inventory has no room for the fuel item.");
+            Logger.LogInfo(added ? $"AVIATION_FUEL: granted {FuelGiveCount}x {AviationController.FuelItemName} to the local player." : "AVIATION_FUEL: inventory has no room for the fuel item.");
         }
 
         public void SpawnAircraft(Player player)
@@ -752,14 +752,14 @@ namespace ValheimAviation
                 var controller = go.GetComponent<AviationController>();
                 var grounded = controller != null ? controller.IsGrounded().ToString() : "n/a";
                 // Throttle01 is shown as a percentage, e.g. 0.65 prints as "65%".
-                var engine = controller != null ? $"{controller.Throttle01 * 100f:F0}%" : "n/a";
-                var speed = controller != null ? $"{controller.LastAirspeedMps:F2}m/s" : "n/a";
+                var throttle = controller != null ? $"{controller.Throttle01 * 100f:F0}%" : "n/a";
+                var airspeed = controller != null ? $"{controller.LastAirspeedMps:F2}m/s" : "n/a";
                 var aoa = controller != null ? $"{controller.LastAngleOfAttackDeg:F1}deg" : "n/a";
                 var groundContactFraction = controller != null ? $"{controller.LastGroundContactFraction:F2}" : "n/a";
                 Logger.LogInfo($"AVIATION_STATUS [{i}] {go.name}: pos={body.position} sleeping={body.IsSleeping()} " +
                     $"speed={body.linearVelocity.magnitude:F3}m/s angularSpeed={body.angularVelocity.magnitude:F3}rad/s " +
-                    $"seatOccupied={seatOccupied} grounded={grounded} throttle={engine} " +
-                    $"airspeed={speed} aoa={aoa} groundContactFraction={groundContactFraction}");
+                    $"seatOccupied={seatOccupied} grounded={grounded} throttle={throttle} " +
+                    $"airspeed={airspeed} aoa={aoa} groundContactFraction={groundContactFraction}");
             }
         }
     }
