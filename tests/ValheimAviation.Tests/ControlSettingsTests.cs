@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ValheimAviation.Tests
 {
-    /// <summary>The flight keys in the game's controls settings (issue 10).</summary>
+    /// <summary>The flight keys in the game's controls settings.</summary>
     [Collection("Boot")]
     public class ControlSettingsTests
     {

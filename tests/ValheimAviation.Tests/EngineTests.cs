@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValheimAviation.Tests
 {
-    /// <summary>Starting and stopping the engine, its sound, smoke and shake, and its fuel (issue 10).</summary>
+    /// <summary>Starting and stopping the engine, its sound, smoke and shake, and its fuel.</summary>
     [Collection("Boot")]
     public class EngineTests
     {

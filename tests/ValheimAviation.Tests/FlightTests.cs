@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ValheimAviation.Tests
 {
-    /// <summary>Boarding the aircraft, flying it and leaving it (issue 10).</summary>
+    /// <summary>Boarding the aircraft, flying it and leaving it.</summary>
     [Collection("Boot")]
     public class FlightTests
     {
